@@ -1,0 +1,77 @@
+using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Syncfusion.SfDataGrid.XForms;
+using System.Threading.Tasks;
+using GeneGenie.Gedcom;
+using GeneGenie.GedcomViewer;
+using GFWeb;
+using GFWeb.BackEnd.APIs;
+
+namespace RalvoVo.Views.People
+{
+    public partial class GedcomToWatoPage : ContentPage
+    {
+        public GedcomToWatoPage()
+        {
+            InitializeComponent();
+
+            // Bind view model to Wato page.
+            this.ViewModel = new ViewModels.GedcomToWatoViewModel();
+            // The grid is handed to the view model both by property and by SetDataGrid; both are
+            // kept as they are.
+            this.ViewModel.DataGrid = this.DataGrid;
+            this.ViewModel.SetDataGrid(this.DataGrid);
+            this.ViewModel.SetSearchBar(this.filterText);
+            this.BindingContext = this.ViewModel;
+
+            // The view model's filter search control is added to the Search layout after the
+            // bindings are set up.
+            Search.Children.Add(ViewModel.FilterSearch);
+        }
+
+        /// <summary>
+        /// Completes at once; callers can await it, but it does no work.
+        /// </summary>
+        public async Task Init()
+        {
+            await Task.CompletedTask;
+        }
+
+        void DataGrid_SelectionChanged(object sender, GridSelectionChangedEventArgs e)
+        {
+            ViewModel.DataGrid_SelectionChanged();
+        }
+
+        void OnFilterTextChanged(object sender, TextChangedEventArgs e)
+        {
+            ViewModel.OnFilterTextChanged(e.NewTextValue);
+        }
+
+        /// <summary>
+        /// Despite the handler's name, the panel only allows directories to be chosen.
+        /// </summary>
+        void OnFileClicked(object sender, EventArgs args)
+        {
+            var openPanel = new AppKit.NSOpenPanel();
+            openPanel.CanChooseFiles = false;
+            openPanel.AllowsMultipleSelection = false;
+            openPanel.CanChooseDirectories = true;
+
+            var result = openPanel.RunModal();
+
+            // A RunModal result of 1 means the user confirmed a choice; the chosen path is read
+            // but not stored or used anywhere.
+            if (result == 1)
+            {
+                var url = openPanel.Urls[0];
+                var fileName = openPanel.Filenames[0];
+
+                if (url != null)
+                {
+                    var path = url.Path;
+                }
+            }
+        }
+    }
+}
