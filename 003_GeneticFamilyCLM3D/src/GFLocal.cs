@@ -49,8 +49,7 @@ namespace Genetic.Family.CLM3D
             // so the server reads it from the environment rather than from a parameter.
             Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
 
-            /* Asynchronous effect! */
-            await host.RunAsync(cts.Token);
+            await host.StartAsync(cts.Token);
 
             _active = true;
             
