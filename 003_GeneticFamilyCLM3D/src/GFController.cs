@@ -49,7 +49,7 @@ namespace Genetic.Family.CLM3D
             var httpClient = new HttpClient();
             var content = new StringContent(JsonConvert.SerializeObject(data));
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            var res = await httpClient.PostAsync(url, content);
+            var res = await httpClient.PostAsync(Sites.Url(url), content);
             string s = res.Content.ReadAsStringAsync().Result;
             return JsonConvert.DeserializeObject<Object>(s);
         }

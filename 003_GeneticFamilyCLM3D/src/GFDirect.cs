@@ -152,7 +152,7 @@ namespace Genetic.Family.CLM3D
             StringContent content = new StringContent(JsonConvert.SerializeObject(data));
             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-            var res = await httpClient.PostAsync(url, content);
+            var res = await httpClient.PostAsync(Sites.Url(url), content);
             // Blocks on the body read instead of awaiting it.
             var s = res.Content.ReadAsStringAsync().Result;
             // Parses any body, including error replies, since the status code is never checked.
