@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Xamarin.Forms.Platform.MacOS;
 
 namespace AlnoTro.Tests
 {
@@ -18,6 +19,42 @@ namespace AlnoTro.Tests
             var port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        // A new user: HOME (where the settings file and the database folder live) is a new folder.
+        public static string NewHome()
+        {
+            var home = Directory.CreateTempSubdirectory("alnotro-home").FullName;
+            Environment.SetEnvironmentVariable("HOME", home);
+            return home;
+        }
+
+        // Runs the program with the console commands of the script, as a user types them, and returns
+        // the transcript; startup (if any) runs on the UI thread before the first command.
+        public static string Run(string script, Action startup = null)
+        {
+            var output = new StringWriter();
+            TextReader oldIn = Console.In;
+            TextWriter oldOut = Console.Out;
+            ConsoleHost.Startup = startup;
+            Console.SetIn(new StringReader(script));
+            Console.SetOut(output);
+            try
+            {
+                RalvoVo.MainClass.Main(new string[0]);
+            }
+            finally
+            {
+                Console.SetIn(oldIn);
+                Console.SetOut(oldOut);
+            }
+            return output.ToString();
+        }
+
+        // Opens a page on top of the login page, for jobs that begin behind the subscription check.
+        public static void Open(Xamarin.Forms.Page page)
+        {
+            Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(page);
         }
 
         public static string Start()

@@ -78,15 +78,15 @@ namespace RalvoVo
             // Forms must be initialized before LoadApplication creates the shared App.
             Forms.Init();
 
+            // Hands the forms layer a way to persist settings without it referencing this platform
+            // class.
+            AppSettings.SaveSettings = new SaveFunction(Preferences.SaveSettings);
             LoadApplication(new App());
             base.DidFinishLaunching(notification);
 
             ExcelPackage.LicenseContext = LicenseContext.Commercial;
             SyncfusionLicenseProvider.RegisterLicense("YOUR_SYNCFUSION_LICENSE_KEY");
             SfDataGridRenderer.Init();
-            // Hands the forms layer a way to persist settings without it referencing this platform
-            // class.
-            AppSettings.SaveSettings = new SaveFunction(Preferences.SaveSettings);
         }
 
         public void CheckForUpdate()

@@ -29,7 +29,7 @@ namespace RalvoVo
             if (!string.IsNullOrEmpty(s))
                 AppSettings.DBFolder = s;
             else
-                AppSettings.DBFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+                AppSettings.DBFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify);
 
             // Override via environment -> Database folder beside the application
             if (env == "developer")
@@ -48,7 +48,7 @@ namespace RalvoVo
             catch
             {
                 // fall back to Documents if the path can't be created
-                AppSettings.DBFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+                AppSettings.DBFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify);
             }
 
             // An empty saved name gives the default file name, so the database is never opened

@@ -22,7 +22,7 @@ namespace RalvoVo.Renderer
                 {
                     // Runs only on IsEnabled changes, so the initial colour depends on the first
                     // toggle.
-                    Control.SetValue(Picker.TextColorProperty, Element.IsEnabled ? Color.Black : Color.DarkGray);
+                    Element.TextColor = Element.IsEnabled ? Color.Black : Color.DarkGray;
                 }
             }
         }

@@ -1,6 +1,4 @@
-using AlnoTroLib;
 using GeneGenie.Gedcom;
-using RalvoVo.Models;
 using RalvoVo.Views;
 using System;
 using System.Timers;

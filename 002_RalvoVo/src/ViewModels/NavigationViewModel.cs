@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using RalvoVo.Views;
-using RalvoVo.Views.DNATesters;
-using RalvoVo.Views.Trees;
 using Xamarin.Forms;
 
 namespace RalvoVo.ViewModels

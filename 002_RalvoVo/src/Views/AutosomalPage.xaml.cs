@@ -20,6 +20,7 @@ namespace RalvoVo.Views
         CMAPage mPage;
         KSKitSearchPage matchPage;
         GedcomToWatoPage watoPage;
+        NavigationViewModel nv;
 
         public AutosomalPage()
         {

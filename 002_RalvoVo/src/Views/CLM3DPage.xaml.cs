@@ -1,6 +1,5 @@
 using RalvoVo.Utilities;
 using RalvoVo.ViewModels;
-using Syncfusion.Data;
 using Syncfusion.SfDataGrid.XForms;
 using System;
 using System.Collections.Generic;
@@ -44,6 +43,16 @@ namespace RalvoVo.Views
 
 		public List<DNA_Kits> dkList;
 		public List<DNA_Kits> dkListFiltered;
+
+		public CLM3DViewModel ViewModel { get; set; }
+
+		public CLM3DPage()
+		{
+			InitializeComponent();
+			dbM = new DBManager();
+			ViewModel = new CLM3DViewModel();
+			BindingContext = ViewModel;
+		}
 
 		public async Task Init()
 		{

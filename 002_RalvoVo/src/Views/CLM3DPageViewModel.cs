@@ -15,6 +15,7 @@ namespace RalvoVo.Views
         /// </summary>
         /// 
         public event PropertyChangedEventHandler PropertyChanged;
+        private List<DNA_Kits> dkList;
         /// <summary>
         /// Returns the dkList instance itself, so the page and this model share one list. Changes
         /// to its contents raise no notification.
@@ -46,6 +47,26 @@ namespace RalvoVo.Views
     public class TagSelection : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
+
+        private string name;
+        private bool include;
+        private bool exclude;
+
+        public string Name
+        {
+            get { return name; }
+            set { name = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Name")); }
+        }
+        public bool Include
+        {
+            get { return include; }
+            set { include = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Include")); }
+        }
+        public bool Exclude
+        {
+            get { return exclude; }
+            set { exclude = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Exclude")); }
+        }
     }
     public partial class SchedulingEntry : INotifyPropertyChanged
     {

@@ -6,8 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using DatabaseCore;
-using RalvoVo.Logic;
-using RalvoVo.Models;
 using RalvoVo.Utilities;
 using Plugin.FilePicker;
 using System.IO;
@@ -34,6 +32,16 @@ namespace RalvoVo.Views
         public int minSNPs;
         DBManager dbM;
         public List<DNA_Kits> dkList, dkListFiltered;
+
+        public ViewModels.CMAViewModel ViewModel { get; set; }
+
+        public CMAPage()
+        {
+            InitializeComponent();
+            dbM = new DBManager();
+            ViewModel = new ViewModels.CMAViewModel();
+            BindingContext = ViewModel;
+        }
 
         public async Task Init()
         {
@@ -378,7 +386,7 @@ namespace RalvoVo.Views
 
                     if (SwitchAncestors.IsToggled)
                     {
-                        lstAnc = await dbM.GetCLAncestor(atID, k.company, minCm, maxCm);
+                        lstAnc = await dbM.GetCLAncestor(atID, k.company, minCm, maxCm, string.Empty);
                         Ancestors = lstAnc;
                     }
 
@@ -535,15 +543,15 @@ namespace RalvoVo.Views
                 // reports progress.
                 tool.ProgressChanged += UpdateStatus;
 
-                // FullTags are the user's tag choices. A tag flagged both Include and Exclude is
-                // added to both lists.
-                if (FullTags != null)
+                // TagCollection holds the user's tag choices. A tag flagged both Include and Exclude
+                // is added to both lists.
+                if (ViewModel.TagCollection != null)
                 {
-                    foreach (TagSelection ts in FullTags.Where(x => (x.Include)))
+                    foreach (TagSelection ts in ViewModel.TagCollection.Where(x => (x.Include)))
                     {
                         tool.Options.IncludeTags.Add(ts.Name);
                     }
-                    foreach (TagSelection ts in FullTags.Where(x => (x.Exclude)))
+                    foreach (TagSelection ts in ViewModel.TagCollection.Where(x => (x.Exclude)))
                     {
                         tool.Options.ExcludeTags.Add(ts.Name);
                     }

@@ -15,6 +15,7 @@ namespace RalvoVo.Views
         /// </summary>
         /// 
         public event PropertyChangedEventHandler PropertyChanged;
+        private List<DNA_Kits> dkList;
         /// <summary>
         /// Returns the same list instance held in dkList, not a copy. Edits to it change the
         /// model's data, and List raises no add or remove notice to bindings.

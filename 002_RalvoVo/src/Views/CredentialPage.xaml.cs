@@ -11,6 +11,8 @@ namespace RalvoVo.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CredentialPage : ContentPage
     {
+        CredentialPageViewModel ViewModel;
+
         public CredentialPage()
         {
             InitializeComponent();

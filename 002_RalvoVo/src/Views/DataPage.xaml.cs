@@ -14,6 +14,7 @@ namespace RalvoVo.Views
     {
         SchedulingPage sPage;
         GatherHistoryPage hPage;
+        NavigationViewModel nv;
 
         public DataPage()
         {

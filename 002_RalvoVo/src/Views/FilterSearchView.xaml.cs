@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Syncfusion.SfDataGrid.XForms;
+using RalvoVo.ViewModels;
 
 namespace RalvoVo.Views
 {
@@ -18,6 +20,57 @@ namespace RalvoVo.Views
         /// Everything else is dropped.
         /// </summary>
         private static Regex allowedDateText = new Regex("[0-9\\b\\/]");
+
+        public ViewModelBase ViewModelBase { get; set; }
+
+        /// <summary>
+        /// One filter field for each grid column not in HiddenSearchField: a From/To pair for numeric and date
+        /// columns (whole numbers; dates filter by year), a text field for the rest. searches gives initial values.
+        /// </summary>
+        public FilterSearchViewPage(ViewModelBase viewModel, List<FilterSearch> searches)
+        {
+            InitializeComponent();
+            ViewModelBase = viewModel;
+            BindingContext = new FilterSearchViewModel(this);
+
+            foreach (GridColumn column in viewModel.DataGrid.Columns)
+            {
+                if (viewModel.HiddenSearchField != null && viewModel.HiddenSearchField.Contains(column)) continue;
+
+                string name = column.MappingName;
+                FilterFields.Children.Add(new Label { Text = string.IsNullOrEmpty(column.HeaderText) ? name : column.HeaderText });
+
+                if (column is GridNumericColumn || column is GridDateTimeColumn)
+                {
+                    Grid grid = GetColumnGrid(2);
+                    Entry fromEntry = new Entry { Placeholder = "From" };
+                    Entry toEntry = new Entry { Placeholder = "To" };
+                    fromEntry.TextChanged += (s, e) => { NumberChanged(fromEntry, e); viewModel.OnFiltersRangeChanged(name, fromEntry.Text, true); };
+                    toEntry.TextChanged += (s, e) => { NumberChanged(toEntry, e); viewModel.OnFiltersRangeChanged(name, toEntry.Text, false); };
+                    grid.Children.Add(fromEntry, 0, 0);
+                    grid.Children.Add(toEntry, 1, 0);
+                    FilterFields.Children.Add(grid);
+
+                    if (searches != null)
+                    {
+                        foreach (FilterSearch search in searches.Where(x => x.Name == name))
+                        {
+                            if (search.From) fromEntry.Text = search.Text;
+                            if (search.To) toEntry.Text = search.Text;
+                        }
+                    }
+                }
+                else
+                {
+                    Entry entry = new Entry();
+                    entry.TextChanged += (s, e) => viewModel.OnFiltersTextChanged(name, entry.Text);
+                    FilterFields.Children.Add(entry);
+
+                    FilterSearch search = searches?.FirstOrDefault(x => x.Name == name && !x.From && !x.To);
+                    if (search != null) entry.Text = search.Text;
+                }
+            }
+        }
 
         private Grid GetColumnGrid(int columnCnt)
         {

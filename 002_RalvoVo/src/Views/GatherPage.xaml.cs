@@ -6,23 +6,10 @@ using Xamarin.Forms.Xaml;
 using AppKit;
 using Xamarin.Forms.Platform.MacOS;
 
-using DNAParse.DataModels;
-using GeneGenie.Gedcom.Enums;
-using DNAParse.SerializedData;
-using GeneGenie.Gedcom.Parsers;
-
 using DatabaseCore;
 using Plugin.FilePicker;
-using GeneGenie.Gedcom.Processor;
-using DNAParse.AutoMatching;
 using RalvoVo.Views.Gather;
-using DNAParse.DatasetMatching;
 
-using GeneGenie.GedcomF.Interfaces;
-using GeneGenie.GedcomP.Models;
-using GeneGenie.OmPersistence.Sql;
-using GeneGenie.DBData;
-using bp = DNAParse.AutoMatching.BetterParsing;
 using System.Security.Principal;
 
 using Xamarin.Forms.Shapes;

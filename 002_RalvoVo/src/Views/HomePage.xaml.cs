@@ -19,6 +19,8 @@ namespace RalvoVo.Views
         /// </summary>
         private static bool dbinit = true;
 
+        ViewModels.NavigationViewModel vm;
+
         public HomePage()
         {
             InitializeComponent();

@@ -12,6 +12,8 @@ namespace RalvoVo.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ItemsPage : ContentPage
     {
+        ItemsViewModel viewModel;
+
         public ItemsPage()
         {
             InitializeComponent();

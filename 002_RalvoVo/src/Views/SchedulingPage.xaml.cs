@@ -16,6 +16,14 @@ namespace RalvoVo.Views
 	public partial class SchedulingPage : ContentPage
 	{
 		public List<ProfileItem> profileList;
+		public System.Collections.ObjectModel.ObservableCollection<SchedulingEntry> ScheduleList;
+		private SchedulingEntry currentSchedulingEntry;
+
+		public SchedulingPage()
+		{
+			InitializeComponent();
+			LoadComboBasics();
+		}
 
 		public async Task Init()
 		{

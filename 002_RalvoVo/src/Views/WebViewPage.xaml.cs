@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 
 using System.Net.Http;
-using RalvoVo.Controls;
 
 namespace RalvoVo.Views
 {

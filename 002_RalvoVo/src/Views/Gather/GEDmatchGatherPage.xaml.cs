@@ -143,7 +143,7 @@ namespace RalvoVo.Views.Gather
 
         public async void Credentials_Clicked(object sender, EventArgs args)
         {
-            var p = new Views.Gather.CredentialPage("GEDmatch");
+            var p = new CredentialPage("GEDmatch");
 
             // The credential list is rebuilt when the modal closes, so added or removed
             // credentials show up at once.

@@ -16,14 +16,8 @@ using System.Threading.Tasks;
 using System.Timers;
 
 using GeneGenie.Gedcom;               // add for GeneGenie
-using GeneGenie.Gedcom.Enums;
-using GeneGenie.Gedcom.Parser;
-using GeneGenie.Gedcom.Transformers;
-using GeneGenie.Gedcom.Parser.Xml;
 
 using Foundation;
-using SelectorProject.Models;
-using RalvoVo.Views.Settings;
 
 namespace RalvoVo.Views.Gather
 {

@@ -2,7 +2,6 @@ using AppKit;
 using DatabaseCore;
 using RalvoVo.Utilities;
 using Foundation;
-using GFWeb;
 using Syncfusion.SfDataGrid.XForms;
 using System;
 using System.Collections.Generic;

@@ -14,6 +14,8 @@ namespace RalvoVo.Views.Kits
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KSAncestorSearchPage : ContentPage
     {
+        KSAncestorSearchViewModel ViewModel;
+
         /// <summary>
         /// Each kit gets its own view model, keyed by company and kit identifier.
         /// </summary>

@@ -10,6 +10,8 @@ namespace RalvoVo.Views.Kits
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KSKitSearchPage : ContentPage
     {
+        KSKitSearchViewModel ViewModel;
+
         public KSKitSearchPage (bool fromMatch)
         {
             InitializeComponent ();

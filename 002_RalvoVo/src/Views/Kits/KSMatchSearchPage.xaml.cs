@@ -8,6 +8,8 @@ namespace RalvoVo.Views.Kits
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KSMatchSearchPage : ContentPage
     {
+        ViewModels.KSMatchSearchViewModel ViewModel;
+
         /// <summary>
         /// Surname and given name default to empty, so the page can open for a kit with no name
         /// chosen.

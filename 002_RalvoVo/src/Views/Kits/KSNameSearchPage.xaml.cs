@@ -15,6 +15,7 @@ namespace RalvoVo.Views.Kits
         string Company;
         string KitIdentifier;
         string Surname;
+        ViewModels.KSNameSearchViewModel ViewModel;
         /// <summary>
         /// Each page shows one kit's names; the surname narrows them, and the grid, search bar and
         /// data all belong to the view model built here.

@@ -7,6 +7,8 @@ namespace RalvoVo.Views.Kits
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KSSurnameSearchPage : ContentPage
     {
+        ViewModels.KSSurnameSearchViewModel ViewModel;
+
         /// <summary>
         /// Lists the surnames of one kit; selection and filter events are passed to the view model
         /// unchanged.

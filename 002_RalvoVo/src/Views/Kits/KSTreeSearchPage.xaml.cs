@@ -8,6 +8,8 @@ namespace RalvoVo.Views.Kits
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class KSTreeSearchPage : ContentPage
     {
+        ViewModels.KSTreeSearchViewModel ViewModel;
+
         /// <summary>
         /// Takes a KSName rather than a surname string, so the tree search is tied to one chosen
         /// name.

@@ -4,14 +4,13 @@ using Xamarin.Forms.Xaml;
 using Syncfusion.SfDataGrid.XForms;
 using System.Threading.Tasks;
 using GeneGenie.Gedcom;
-using GeneGenie.GedcomViewer;
-using GFWeb;
-using GFWeb.BackEnd.APIs;
 
 namespace RalvoVo.Views.People
 {
     public partial class GedcomToWatoPage : ContentPage
     {
+        ViewModels.GedcomToWatoViewModel ViewModel;
+
         public GedcomToWatoPage()
         {
             InitializeComponent();

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 using RalvoVo.ViewModels;
 using RalvoVo.Utilities;
-using RalvoVo.Design;
 using RalvoVo.Views.Kits;
 
 namespace RalvoVo.Views.People
@@ -23,6 +22,7 @@ namespace RalvoVo.Views.People
         GatherHistoryPage hPage;
         WikiTreePage wPage;
         KSKitSearchPage kPage;
+        NavigationViewModel nv;
 
         public PeoplePage ()
 		{

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using RalvoVo.Design;
 using DatabaseCore;
 using System.CodeDom.Compiler;
 

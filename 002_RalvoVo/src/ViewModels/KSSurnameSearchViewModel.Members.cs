@@ -1,0 +1,16 @@
+using System.Collections.ObjectModel;
+using System.Windows.Input;
+using DatabaseCore;
+
+namespace RalvoVo.ViewModels
+{
+    public partial class KSSurnameSearchViewModel
+    {
+        string _company;
+        string _kitIdentifier;
+        KSSurname _selectedSurname;
+
+        public ObservableCollection<KSSurname> SurnameCollection { get; set; }
+        public ICommand SurnameTappedCommand { get; set; }
+    }
+}
