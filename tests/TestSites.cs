@@ -57,6 +57,18 @@ namespace AlnoTro.Tests
             Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(page);
         }
 
+        // Another stubs/Sites on its own port, with a copy of the data that edit changes; returns its address.
+        public static string StartWith(Action<string> edit)
+        {
+            var data = Directory.CreateTempSubdirectory("alnotro-data").FullName;
+            foreach (var f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "data")))
+                File.Copy(f, Path.Combine(data, Path.GetFileName(f)));
+            edit(data);
+            var address = "http://127.0.0.1:" + FreePort();
+            Stubs.Sites.Program.Create(new[] { "--urls", address }, data).StartAsync().Wait();
+            return address;
+        }
+
         public static string Start()
         {
             lock (typeof(TestSites))

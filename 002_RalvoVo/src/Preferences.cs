@@ -62,6 +62,7 @@ namespace RalvoVo
             // This block uses literal keys, not nameof. Renaming the AppSettings members will not
             // move these stored values, and SaveSettings writes the same literals.
             AppSettings.RememberMe = PlatformGet("DGRemember", false);
+            AppSettings.Anon = PlatformGet(nameof(AppSettings.Anon), false);
             // Stored credentials are read only when RememberMe is set. Otherwise the user and
             // password fields keep whatever AppSettings already holds.
             if (AppSettings.RememberMe)
@@ -187,6 +188,7 @@ namespace RalvoVo
             PlatformSet(nameof(AppSettings.DBName), AppSettings.DBName);
 
             PlatformSet("DGRemember", AppSettings.RememberMe);
+            PlatformSet(nameof(AppSettings.Anon), AppSettings.Anon);
             PlatformSet("DGUsername", AppSettings.DGUser);
             PlatformSet("DGPassword", AppSettings.DGPass);
 

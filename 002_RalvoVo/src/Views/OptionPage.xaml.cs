@@ -427,7 +427,7 @@ namespace RalvoVo.Views
                 data.ClientSource = "Client";
                 data.ClientOS = AppSettings.OS;
                 data.ClientVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
-                var response = PostAsJsonAsync(@"https://subscriber-auth.example/Auth/Authenticate", data);
+                var response = PostAsJsonAsync(Genetic.Family.CLM3D.Sites.Url(@"https://subscriber-auth.example/Auth/Authenticate"), data);
                 try { Token = response.Token; } catch { Token = string.Empty; }
                 AppSettings.Token = Token;
                 string message = response.Message;  // this is for Invalid login

@@ -37,11 +37,11 @@ namespace RalvoVo.Views
                 DBName.Text = AppSettings.DBName;
                 labelWebStatus.IsVisible = true;
 
-                // A null Token is not equal to "", so it reaches GFLocal.Running; a null GFLocal
-                // then throws and lands in the catch.
+                // A null Token is not equal to "", so it reaches GFLocal.Running; the bridge exists
+                // only after its first Start.
                 if (AppSettings.Token != "")
                 {
-                    if (AppSettings.GFLocal.Running)
+                    if (AppSettings.GFLocal != null && AppSettings.GFLocal.Running)
                     {
                         labelWebStatus.Text = "Click 'Stop' to stop website.";
                     }
@@ -188,7 +188,7 @@ namespace RalvoVo.Views
             AppKit.NSWorkspace.SharedWorkspace.OpenFile(AppSettings.DBFolder);
         }
 
-        private void BtnStartServer_Clicked(object sender, EventArgs e)
+        private async void BtnStartServer_Clicked(object sender, EventArgs e)
         {
             try
             {
@@ -197,7 +197,8 @@ namespace RalvoVo.Views
                 if (AppSettings.GFLocal == null)
                     AppSettings.GFLocal = new Genetic.Family.CLM3D.GFLocal("8080");
 
-                AppSettings.GFLocal.Start(AppSettings.Token, "8080");
+                await AppSettings.GFLocal.Start(AppSettings.Token, "8080");
+                labelWebStatus.Text = "Click 'Stop' to stop website.";
                 btnStartServer.IsEnabled = false;
                 btnStopServer.IsEnabled = true;
             }
@@ -209,11 +210,12 @@ namespace RalvoVo.Views
             }
         }
 
-        private void BtnStopServer_Clicked(object sender, EventArgs e)
+        private async void BtnStopServer_Clicked(object sender, EventArgs e)
         {
-            // Stop assumes Start has run at least once; GFLocal is only created in
-            // BtnStartServer_Clicked on this page.
-            AppSettings.GFLocal.Stop();
+            // GFLocal is only created in BtnStartServer_Clicked on this page.
+            if (AppSettings.GFLocal != null)
+                await AppSettings.GFLocal.Stop();
+            labelWebStatus.Text = "Click 'Start' to start website.";
             btnStartServer.IsEnabled = true;
             btnStopServer.IsEnabled = false;
         }
