@@ -159,9 +159,8 @@ namespace RalvoVo.ViewModels
         public bool FilerRecords(object o)
         {
             bool parsed = double.TryParse(FilterText, out double tResult);
-            // A non-null object that is not a KSType throws here. A null row falls through and is
-            // filtered out.
-            var obj = (KSType)o;
+            // A null row falls through and is filtered out.
+            var obj = o;
 
             // Empty search text shows every row. A null FilterText fails the comparison here and
             // reaches the per-type tests instead.
@@ -244,6 +243,8 @@ namespace RalvoVo.ViewModels
                             return false;
                         return true;
                     }
+                    else if (obj is DGIndividual ind)
+                        return (ind.given + " " + ind.surname + " " + ind.birthdate + " " + ind.deathdate).ToLower().Contains(FilterText.ToLower());
                 }
                 else
                 {
@@ -258,7 +259,7 @@ namespace RalvoVo.ViewModels
         public bool FilersRecords(object o)
         {
             bool parsed = double.TryParse(FilterText, out double tResult);
-            var obj = (KSType)o;
+            var obj = o;
 
             // An empty or null FilterTexts passes every row. Entries whose values are all empty
             // also end up passing every row of a known type, because each empty field skips its
@@ -467,6 +468,8 @@ namespace RalvoVo.ViewModels
                             ((scmf && scmt) || (match.SharedCM >= sfrom && (match.SharedCM <= sto || sto < sfrom))))
                             return true;
                     }
+                    else if (obj is DGIndividual ind)
+                        return new[] { "given", "surname", "birthdate", "deathdate" }.All(c => string.IsNullOrEmpty(GetFilter(c)) || (typeof(DGIndividual).GetProperty(c).GetValue(ind) ?? "").ToString().ToLower().Contains(GetFilter(c).ToLower()));
                 }
                 else
                 {

@@ -48,19 +48,18 @@ namespace RalvoVo.Views.People
         }
 
         /// <summary>
-        /// Despite the handler's name, the panel only allows directories to be chosen.
+        /// Lets the user choose one GEDCOM file and lists its people.
         /// </summary>
         void OnFileClicked(object sender, EventArgs args)
         {
             var openPanel = new AppKit.NSOpenPanel();
-            openPanel.CanChooseFiles = false;
+            openPanel.CanChooseFiles = true;
             openPanel.AllowsMultipleSelection = false;
-            openPanel.CanChooseDirectories = true;
+            openPanel.CanChooseDirectories = false;
 
             var result = openPanel.RunModal();
 
-            // A RunModal result of 1 means the user confirmed a choice; the chosen path is read
-            // but not stored or used anywhere.
+            // A RunModal result of 1 means the user confirmed a choice.
             if (result == 1)
             {
                 var url = openPanel.Urls[0];
@@ -69,6 +68,7 @@ namespace RalvoVo.Views.People
                 if (url != null)
                 {
                     var path = url.Path;
+                    ViewModel.LoadIndividuals(new DNAParse.DGedcom(path));
                 }
             }
         }

@@ -66,6 +66,7 @@ namespace RalvoVo.Views.People
             dbM.ExportDir = saveFolder;
             await dbM.InitDB(dbName, false);
             summary = await dbM.LoadSurname("", 0m, 9000m);
+            DisplaySummary(string.Empty, false);
         }
 
         /// <summary>
