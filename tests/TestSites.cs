@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xamarin.Forms.Platform.MacOS;
@@ -47,6 +48,12 @@ namespace AlnoTro.Tests
             {
                 Console.SetIn(oldIn);
                 Console.SetOut(oldOut);
+                // The program keeps some pages in static fields; in the next run, as in a new process,
+                // they have no parent.
+                var nav = Xamarin.Forms.Application.Current?.MainPage as Xamarin.Forms.NavigationPage;
+                if (nav != null)
+                    foreach (var page in nav.Navigation.NavigationStack.Concat(nav.Navigation.ModalStack).ToList())
+                        page.Parent = null;
             }
             return output.ToString();
         }

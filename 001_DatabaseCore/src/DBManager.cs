@@ -433,14 +433,15 @@ namespace DatabaseCore
 
 						await dbConnection.CreateTableAsync<GM_Kit>();
 						await dbConnection.CreateIndexAsync("IDX_GM_KIT", "GM_Kit", new string[] { "kit_num" }, false);
+						await dbConnection.CreateTableAsync<GM_Triag>();
 
                         if (init)
                         {
                             // Removes spaces from stored GEDmatch kit numbers, so that lookups by
                             // kit number match.
                             await dbConnection.ExecuteAsync("update gm_segment set kita = replace(kita, ' ', '') where kita like '% %'");
-                            // Company rows named Genesis are folded into Gedmatch.
-                            await dbConnection.ExecuteAsync("update dna_kits set company='Gedmatch' where company='Genesis'");
+                            // Company rows named Genesis are folded into GEDmatch.
+                            await dbConnection.ExecuteAsync("update dna_kits set company='GEDmatch' where company='Genesis'");
                         }
                     }
 					catch (System.OperationCanceledException)
@@ -681,11 +682,11 @@ namespace DatabaseCore
                         // The shared-DNA text is cast to a number, so SQLite keeps the leading
                         // numeric part, and it is then scaled by 7440. For example, "1.5 %" gives
                         // 1.5 * 7440 = 11160. A null value becomes "0 % ", which gives 0.
-                        query = "select ehid as MatchID, name as Name, cast(ifnull(dnashared, \"0 % \") as float) * 7440 as SharedCM, null as TreeURL, null as MatchURL from MeAnd23W_Relatives where psid = ?";
+                        query = "select ehid as MatchID, name as Name, cast(ifnull(dnashared, '0 % ') as float) * 7440 as SharedCM, null as TreeURL, null as MatchURL from MeAnd23W_Relatives where psid = ?";
                         break;
                     case "GEDmatch":
                     case "Genesis":
-                        query = "select kitb as MatchID, name as Name, shared as SharedCM, 'https://www.wikitree.com/treeewidget/' + wtnameid + '/89', null as MatchURL from GM_Match m inner join GM_Kit k on k.kit_num=m.kitb where kita = ?";
+                        query = "select kitb as MatchID, name as Name, shared as SharedCM, 'https://www.wikitree.com/treeewidget/' || wtnameid || '/89' as TreeURL, null as MatchURL from GM_Match m inner join GM_Kit k on k.kit_num=m.kitb where kita = ?";
                         break;
                     case "MyHeritage":
                         query = "select matchid as MatchID, name as Name, totalCM as SharedCM, tree_url as TreeURL, person_url as MatchURL from MH_Match where testid = ?";
@@ -916,7 +917,7 @@ namespace DatabaseCore
                         query = "select kitb as MatchID, name as Name, shared as SharedCM, 'https://www.wikitree.com/treeewidget/' + wtnameid + '/89', null as MatchURL from GM_Match m inner join GM_Kit k on k.kit_num = m.kitb where kita = ?";
                         break;
                     case "23andMe":
-                        query = "select ehid as MatchID, name as Name, cast(ifnull(dnashared, \"0 % \") as float) * 7440 as SharedCM, null as TreeURL, null as MatchURL from MeAnd23W_Relatives where psid = ?";
+                        query = "select ehid as MatchID, name as Name, cast(ifnull(dnashared, '0 % ') as float) * 7440 as SharedCM, null as TreeURL, null as MatchURL from MeAnd23W_Relatives where psid = ?";
                         break;
                     case "MyHeritage":
                         query = "select matchid as MatchID, name as Name, totalCM as SharedCM, tree_url as TreeURL, person_url as MatchURL from MH_Match where testid = ?";
@@ -1501,24 +1502,24 @@ namespace DatabaseCore
 
         public async Task MHClearChromosome(string guid)
         {
-            await dbConnection.ExecuteAsync("delete from MH_Chromo where guid in (select matchguid from MH_MATCH where substring(guid,9,38) = ?1) and icwid in (select matchguid from Ancestry_matchGroups where testGuid = ?1)", guid);
-            await dbConnection.ExecuteAsync("update MH_MATCH set chromoRunDate=null where testGuid = ?", guid);
+            await dbConnection.ExecuteAsync("delete from MH_Chromo where guid in (select guid from MH_MATCH where substring(guid,10,38) = ?1)", guid);
+            await dbConnection.ExecuteAsync("update MH_MATCH set chromoRunDate=null where testid = ?", guid);
         }
 
         public async Task MHClearICW(string guid)
         {
-            await dbConnection.ExecuteAsync("update MH_MATCH set icwRunDate=null where testGuid = ?", guid);
+            await dbConnection.ExecuteAsync("update MH_MATCH set icwRunDate=null where testid = ?", guid);
         }
 
         public async Task MHClearTriag(string guid)
         {
-            await dbConnection.ExecuteAsync("update MH_MATCH set triagRunDate=null where testGuid = ?", guid);
+            await dbConnection.ExecuteAsync("update MH_MATCH set triagRunDate=null where testid = ?", guid);
         }
 
         public async Task MHClearTrees(string guid)
         {
-            await dbConnection.ExecuteAsync("delete from Ancestry_matchTrees where matchid in (select matchguid from MH_MATCH where substring(guid,9,38) = ?)", guid);
-            await dbConnection.ExecuteAsync("update MH_MATCH set treeRunDate=null where testGuid = ?", guid);
+            await dbConnection.ExecuteAsync("delete from MH_Ancestors where matchid in (select matchid from MH_MATCH where substring(guid,10,38) = ?)", guid);
+            await dbConnection.ExecuteAsync("update MH_MATCH set treeRunDate=null where testid = ?", guid);
         }
 
         public async Task<List<MH_Match>> GetMHMatchDataForGuid(string guid)
@@ -2017,8 +2018,8 @@ namespace DatabaseCore
             obj.loginUsername = this.Username;
             obj.sync = "0";
 
-            // InsertOrReplace replaces the row when the object's primary key already exists.
-            await dbConnection.InsertOrReplaceAsync(obj);
+            // A plain insert: InsertOrReplace wrote every new pair with Id 0 over the last one.
+            await dbConnection.InsertAsync(obj);
         }
 
 
@@ -2189,6 +2190,62 @@ namespace DatabaseCore
         {
             await dbConnection.ExecuteAsync("update GM_Match set icwdate=date('now') where kita=? and kitb=?", obj.kita, obj.kitb);
 
+        }
+
+        public async Task AddGM_Triag(List<GM_Triag> obj)
+        {
+            await dbConnection.InsertAllAsync(obj, true);
+        }
+
+        public async Task<bool> GM_HasTriag(GM_Match obj)
+        {
+            int r = await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from GM_Triag where kita=? and kitb=?", obj.kita, obj.kitb);
+            return (r > 0);
+        }
+
+        public async Task<List<GM_Triag>> GetGM_Triag(string kit)
+        {
+            return await dbConnection.QueryAsync<GM_Triag>("select * from GM_Triag where kita=? order by kitb, chromosome, p1", kit);
+        }
+
+        /// <summary>
+        /// The kit's matches, segments, ICW pairs, triangulated segments and WikiTree trees, counted.
+        /// </summary>
+        public async Task<List<int>> GM_KitCounts(string kit)
+        {
+            var counts = new List<int>();
+            counts.Add(await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from GM_Match where kita=?", kit));
+            counts.Add(await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from GM_Segment where kita=?", kit));
+            counts.Add(await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from GM_ICW i inner join GM_Match m on m.kitb=i.kita where m.kita=?", kit));
+            counts.Add(await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from GM_Triag where kita=?", kit));
+            counts.Add(await dbConnection.ExecuteScalarAsync<int>("select COUNT(*) from DGTree t inner join GM_Kit k on t.treeid=k.WTNameID inner join GM_Match m on m.kitb=k.kit_num where t.source=? and m.kita=?", "WikiTree", kit));
+            return counts;
+        }
+
+        public async Task GMClearChromosome(string kit)
+        {
+            await dbConnection.ExecuteAsync("delete from GM_Segment where kita=?", kit);
+        }
+
+        /// <summary>
+        /// ICW pairs are kept per match, so the pairs of this kit's matches go, and their ICW is due again.
+        /// </summary>
+        public async Task GMClearICW(string kit)
+        {
+            await dbConnection.ExecuteAsync("delete from GM_ICW where kita in (select kitb from GM_Match where kita=?) or kitb in (select kitb from GM_Match where kita=?)", kit, kit);
+            await dbConnection.ExecuteAsync("update GM_Match set icwdate=0 where kita=?", kit);
+        }
+
+        public async Task GMClearTriag(string kit)
+        {
+            await dbConnection.ExecuteAsync("delete from GM_Triag where kita=?", kit);
+        }
+
+        public async Task GMClearTrees(string kit)
+        {
+            string trees = "select t.Id from DGTree t inner join GM_Kit k on t.treeid=k.WTNameID inner join GM_Match m on m.kitb=k.kit_num where t.source=? and m.kita=?";
+            await dbConnection.ExecuteAsync("delete from DGIndividual where source=? and treeid in (" + trees + ")", "WikiTree", "WikiTree", kit);
+            await dbConnection.ExecuteAsync("delete from DGTree where Id in (" + trees + ")", "WikiTree", kit);
         }
 
         public async Task ResetFTDNA(string kit)
@@ -2525,7 +2582,7 @@ namespace DatabaseCore
         {
             try
             {
-                string query = "select COUNT(fm.*) from FTDNA_Matches2 fm INNER join FTDNA_Chromo2 fc on fm.eKit1 = fc.eKit1 and fm.eKit2 = fc.eKit2 where fm.ekit1=? and fm.ekit2=? limit 1";
+                string query = "select COUNT(*) from FTDNA_Matches2 fm INNER join FTDNA_Chromo2 fc on fm.eKit1 = fc.eKit1 and fm.eKit2 = fc.eKit2 where fm.ekit1=? and fm.ekit2=? limit 1";
                 int r = await dbConnection.ExecuteScalarAsync<int>(query, rl.eKit1, rl.eKit2);
                 return (r > 0);
             }
@@ -2544,7 +2601,7 @@ namespace DatabaseCore
             {
                 // Returns true when ICW is still pending for the pair, meaning the date is null or
                 // 0.
-                string query = "select COUNT(fm.*) from FTDNA_Matches2 fm where (fm.icw_date is null or fm.icw_date=0) and fm.eKit1=? and fm.eKit2=? limit 1";
+                string query = "select COUNT(*) from FTDNA_Matches2 fm where (fm.icw_date is null or fm.icw_date=0) and fm.eKit1=? and fm.eKit2=? limit 1";
                 int r = await dbConnection.ExecuteScalarAsync<int>(query, rl.eKit1, rl.eKit2);
                 return (r > 0);
             }
@@ -2562,7 +2619,7 @@ namespace DatabaseCore
         {
             try
             {
-                string query = "select COUNT(fm.*) from FTDNA_Matches2 fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.eKit1=? and fm.eKit2=? limit 1";
+                string query = "select COUNT(*) from FTDNA_Matches2 fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.eKit1=? and fm.eKit2=? limit 1";
                 int r = await dbConnection.ExecuteScalarAsync<int>(query, rl.eKit1, rl.eKit2);
                 return (r > 0);
             }
@@ -2625,10 +2682,10 @@ namespace DatabaseCore
         public async Task<List<FTDNA_ICW>> GetFTDNAICWDataForGuid(string guid)
         {
             string query = "select distinct i.id, replace(m1.eKit2,'%3D%3D','==') as resultid1, replace(m2.eKit2,'%3D%3D','==') as resultid2 from FTDNA_ICW i\n" +
-                                    "                                join FTDNA_Matches2 m1 on m1.resultid2 = i.resultid2\n" +
-                                    "                                join FTDNA_Matches2 m2 on m2.resultid2 = i.icw_resultid2\n" +
+                                    "                                join FTDNA_Matches2 m1 on m1.eKit2 = i.resultid2\n" +
+                                    "                                join FTDNA_Matches2 m2 on m2.eKit2 = i.icw_resultid2\n" +
                                     "                                join DNA_Kits k on k.id3 = i.resultid1\n" +
-                                    "                                where k.eKit1 = ? and i.GF_Sync is null";
+                                    "                                where k.id2 = ? and i.GF_Sync is null";
             List<FTDNA_ICW> r = await dbConnection.QueryAsync<FTDNA_ICW>(query, guid);
             return r;
         }
@@ -3142,7 +3199,7 @@ namespace DatabaseCore
                                         "group by m2.testguid) i on i.testguid = m.testguid\n" +
                                         "group by m.testguid\n" +
                                         "UNION\n" +
-                                        "select 'FTDNA' as Company, m.name as KitName,  m.resultId1 as kitIdentifier, sum(SurnameCount) as SurnameCount, sum(TreeCount) as TreeCount, count(distinct m.id) as MatchCount, \n" +
+                                        "select 'FTDNA' as Company, k.name as KitName,  m.resultId1 as kitIdentifier, sum(SurnameCount) as SurnameCount, sum(TreeCount) as TreeCount, count(distinct m.id) as MatchCount, \n" +
                                         "0 as ICWCount, sum(ChromosomeCount) as ChromosomeCount\n" +
                                         "from FTDNA_Matches m\n" +
                                         "left join DNA_Kits k on k.id3=m.resultid1\n" +
@@ -3189,7 +3246,7 @@ namespace DatabaseCore
                                 "where ifnull(i.surname, ' ') > ' ' and m.resultId1= ? group by upper(i.surname)";
                         return await dbConnection.QueryAsync<KSSurname>(query, KitIdentifier);
                     case "MyHeritage":
-                        query = "select upper(t.Surname), count(distinct t.TreeId) as TreeCount, count(distinct t.given) as NameCount From MH_Ancestors t join MH_Match m on m.matchid where ifnull(t.Surname, ' ') > ' ' and m.testid = ? group by upper(t.Surname)";
+                        query = "select upper(t.Surname) as Surname, count(distinct t.TreeId) as TreeCount, count(distinct t.given) as NameCount From MH_Ancestors t join MH_Match m on m.matchid = t.matchid where ifnull(t.Surname, ' ') > ' ' and m.testid = ? group by upper(t.Surname)";
                         return await dbConnection.QueryAsync<KSSurname>(query, KitIdentifier);
                 }
             }
@@ -3219,14 +3276,14 @@ namespace DatabaseCore
                             "group by replace(upper(t.Given),'.',''), replace(upper(t.Surname),'''',''), t.BirthDate, t.DeathDate";
                         return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
                     case "FTDNA":
-                        query = "select person_birthYear + '-' + person_birthMonth + '-' + person_birthDay as BirthDate, person_deathYear + '-' + person_deathMonth + '-' + person_deathDay  as DeathDate, t.person_firstname as Name, t.person_lastname as Surname, " +
-                            "count(distinct treeId) as TreeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' + min(personKitNum) as TreeLink from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') = replace(t.personKitNum,'%3D%3D','==') where m.resultId1= ? " +
+                        query = "select person_birthYear || '-' || person_birthMonth || '-' || person_birthDay as BirthDate, person_deathYear || '-' || person_deathMonth || '-' || person_deathDay  as DeathDate, t.person_firstname as Name, t.person_lastname as Surname, " +
+                            "count(distinct treeId) as TreeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' || min(personKitNum) as TreeLink from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') = replace(t.personKitNum,'%3D%3D','==') where m.resultId1= ? " +
                             "and upper(person_lastname) = ?  group by t.person_firstname, t.person_lastname";
                         return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
                     case "MyHeritage":
                         query = "select a.BirthDate, a.DeathDate, a.Given as Name, a.Surname, " +
-                            "count(distinct a.TreeId) as TreeCount, min(t.tree_url) as TreeLink From MH_Ancestors t join MH_Match m on m.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = ? " +
-                            "and upper(t.Surname) = ? group by t.Given";
+                            "count(distinct a.TreeId) as TreeCount, min(t.treeurl) as TreeLink From MH_Ancestors a join MH_Match m on m.matchid = a.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = ? " +
+                            "and upper(a.Surname) = ? group by a.Given";
                         return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
                 }
             }
@@ -3286,21 +3343,21 @@ namespace DatabaseCore
                 {
                     case "Ancestry":
                         // Exact matches on all four fields are required. The birth and death date
-                        // filters must equal the stored text, and an empty string matches only
-                        // empty values.
+                        // filters must equal the stored text, and an empty string matches empty
+                        // or missing values.
                         query = "select printf('%.1f', sharedCentimorgans) as cM, 'Ancestor: ' || ifnull(t.Given, ' ') || ' ' || ifnull(t.Surname, ' ') as TreeName, " +
                                         "'Match: ' || ifnull(matchTestDisplayName, ' ') as MatchName, count(distinct t.Id) as NodeCount, " +
                                         "'https://www.ancestry.com/discoveryui-matches/compare/' || m.testGuid || '/with/' || m.matchGuid as MatchLink, m.matchTreeId as TreeLink from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid " +
-                                        "where m.testguid = ? and t.Surname = ? and t.Given = ? and t.Birthdate = ? and t.Deathdate = ? group by m.matchTreeId, testGuid, matchGuid order by count(distinct t.Id) desc";
+                                        "where m.testguid = ? and t.Surname = ? and t.Given = ? and ifnull(t.Birthdate,'') = ? and ifnull(t.Deathdate,'') = ? group by m.matchTreeId, testGuid, matchGuid order by count(distinct t.Id) desc";
                         return await dbConnection.QueryAsync<KSTree>(query, KitIdentifier, surname, given, birthdate, deathdate);
                     case "FTDNA":
-                        query = "select m.totalCM as SharedCM, 'Ancestor: ' || ifnull(t.person_firstname, ' ') || ' ' || ifnull(t.person_lastname, ' ') as TreeName, 'Match: ' || ifnull(m.name, ' ') as MatchName, count(distinct t.Id) as NodeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' + personKitNum as " +
+                        query = "select m.totalCM as cM, 'Ancestor: ' || ifnull(t.person_firstname, ' ') || ' ' || ifnull(t.person_lastname, ' ') as TreeName, 'Match: ' || ifnull(m.name, ' ') as MatchName, count(distinct t.Id) as NodeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' || personKitNum as " +
                                         "TreeLink, '' as MatchLink from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') = replace(t.personKitNum,'%3D%3D','==') where m.resultId1= ? and person_lastname = ? and person_firstname = ? group by personKitNum order by count(distinct t.Id) desc";
                         return await dbConnection.QueryAsync<KSTree>(query, KitIdentifier, surname, given);
                     case "MyHeritage":
-                        query = "select m.totalCM as SharedCM, 'Ancestor: ' || ifnull(t.Given, ' ') || ' ' || ifnull(t.Surname, ' ') as TreeName, 'Match: ' || ifnull(name, ' ') as MatchName, count(distinct a.Id) as NodeCount, " +
-                            "'https://www.myheritage.com/dna/match/' + replace(guid, 'dnamatch-', ''), t.treeurl as TreeLink From MH_Ancestors t " +
-                            "join MH_Match m on m.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = ? and t.Surname = ? and t.Given = ? group by t.treeurl order by count(distinct a.Id) desc";
+                        query = "select m.totalCM as cM, 'Ancestor: ' || ifnull(a.Given, ' ') || ' ' || ifnull(a.Surname, ' ') as TreeName, 'Match: ' || ifnull(name, ' ') as MatchName, count(distinct a.Id) as NodeCount, " +
+                            "'https://www.myheritage.com/dna/match/' || replace(guid, 'dnamatch-', '') as MatchLink, t.treeurl as TreeLink From MH_Ancestors a " +
+                            "join MH_Match m on m.matchid = a.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = ? and a.Surname = ? and a.Given = ? group by t.treeurl order by count(distinct a.Id) desc";
                         return await dbConnection.QueryAsync<KSTree>(query, KitIdentifier, surname, given);
                 }
             }
@@ -3545,7 +3602,7 @@ namespace DatabaseCore
         }
         public async Task<List<DNA_Kits>> SPGMDNAKit()
         {
-            string query = "select * from DNA_Kits where company = 'Gedmatch'";
+            string query = "select * from DNA_Kits where company = 'GEDmatch'";
             return await dbConnection.QueryAsync<DNA_Kits>(query);
         }
         public async Task<List<GM_Match>> SPGMMatch()

@@ -78,4 +78,21 @@ namespace DatabaseCore
 
     }
 
+    /// <summary>
+    /// Where kitc, a shared match of kita's match kitb, shares the same segment with both.
+    /// </summary>
+    public class GM_Triag
+    {
+
+        [PrimaryKey, AutoIncrement]
+        public int Id { get; set; }
+        public string kita { get; set; }
+        public string kitb { get; set; }
+        public string kitc { get; set; }
+        public int chromosome { get; set; }
+        public long p1 { get; set; }
+        public long p2 { get; set; }
+
+    }
+
 }

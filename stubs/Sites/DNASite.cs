@@ -38,7 +38,8 @@ namespace Stubs.Sites
                     return;
                 }
                 ctx.Response.Cookies.Append("session", Start(a));
-                ctx.Response.Redirect(root + "/");
+                // To the site's home: "home" in its data file, else /HOST/.
+                ctx.Response.Redirect(root + "/" + (string)data["home"]);
                 return;
             }
             if (path == "account/signin" || (path == "" && account == null))
@@ -46,12 +47,16 @@ namespace Stubs.Sites
                 await Page(ctx, "Sign in", "<form action=\"" + root + "/account/signin\"><input name=\"username\"/><input name=\"password\" type=\"password\"/></form>");
                 return;
             }
-            if (path == "account/signout")
+            if (path == "account/signout" || path == (string)data["logout"])
             {
                 lock (sessions)
                     sessions.Remove(ctx.Request.Cookies["session"] ?? "");
                 ctx.Response.Cookies.Delete("session");
-                ctx.Response.Redirect(root + "/account/signin");
+                // A site's own logout address ("logout" in its data file) answers in place.
+                if (path == "account/signout")
+                    ctx.Response.Redirect(root + "/account/signin");
+                else
+                    await Page(ctx, "Signed out", "You are signed out.");
                 return;
             }
             if (path == "api/login")
@@ -61,7 +66,7 @@ namespace Stubs.Sites
                 if (a == null)
                     await Program.Reply(ctx, new JObject { ["ok"] = false, ["error"] = "Invalid username or password" });
                 else if (a["mfa"] != null && (string)body["code"] != (string)a["mfa"])
-                    await Program.Reply(ctx, new JObject { ["ok"] = false, ["error"] = "A verification code is required" });
+                    await Program.Reply(ctx, new JObject { ["ok"] = false, ["error"] = "A verification code is required", ["mfa"] = true });
                 else
                 {
                     var session = Start(a);
@@ -75,7 +80,7 @@ namespace Stubs.Sites
                 ctx.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                 return;
             }
-            if (path == "")
+            if (path == "" || path == (string)data["home"])
             {
                 await Page(ctx, "Home", "Signed in as " + account["name"]);
                 return;

@@ -53,6 +53,7 @@ namespace Stubs.Sites
                 var host = Path.GetFileName(file).Replace(".site.json", "");
                 app.Map("/" + host + "/{*path}", ctx => site.Answer(ctx, "/" + host));
             }
+            app.Map("/api.wikitree.com/api.php", new WikiTree((JObject)Load(data, "api.wikitree.com.json")).Answer);
             return app;
         }
 

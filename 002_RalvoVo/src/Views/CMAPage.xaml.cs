@@ -409,7 +409,7 @@ namespace RalvoVo.Views
                         });
                         return;
                     }
-                    Chromos = await dbM.GetCMAChromo(atID, k.company, minCm, maxCm);
+                    Chromos = await dbM.GetCMAChromo(atID, k.company, 0, 9999);
 
                     lstMatches = null;
                     lstAnc = null;
@@ -426,6 +426,7 @@ namespace RalvoVo.Views
                     Chromos = Chromos,
                     Ancestors = Ancestors
                 };
+                _cancelWork = tool.Cancel;
                 tool.Options.KitID = kit;
                 tool.Options.mincM = minCm;
                 tool.Options.maxcM = maxCm;
@@ -445,7 +446,7 @@ namespace RalvoVo.Views
                 string sourceCompamy = "Ancestry";
                 // File-import mode. The combo label picks the source format. A label not in the
                 // switch keeps the "Ancestry" default.
-                if ((comboKit.SelectedIndex >= dkListFiltered.Count) && AppSettings.UserLevel != "Demo")
+                if (AppSettings.UserLevel != "Demo" && (comboKit.SelectedIndex >= dkListFiltered.Count))
                 {
                     string company = ((string)comboKit.SelectedItem).ToString();
                     switch (company)
@@ -523,7 +524,7 @@ namespace RalvoVo.Views
                     }
 
                     string fileName = Path.GetFileNameWithoutExtension(txtMatch.Text);
-                    string[] parts = fileName.Split(fileName);
+                    string[] parts = fileName.Split("_");
                     switch (sourceCompamy)
                     {
                         case "Ancestry":
@@ -559,7 +560,7 @@ namespace RalvoVo.Views
 
                 // Load the tags
                 if (AppSettings.GFLocal != null && AppSettings.GFLocal.Running)
-                    tool.TagInfo = AppSettings.GFLocal.MatchTags(tool.Options.KitID, tool.Matches.Keys.ToList());
+                    tool.TagInfo = await AppSettings.GFLocal.MatchTags(tool.Options.KitID, tool.Matches.Keys.ToList());
 
                 // Strip out real names
                 if (AppSettings.Anon && (AppSettings.Token != null))
@@ -568,7 +569,7 @@ namespace RalvoVo.Views
                     Dictionary<string, string> xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
                     foreach (KeyValuePair<string,CMA_Match> o in tool.Matches)
                     {
-                        if (xxx.ContainsKey(o.Value.Name))
+                        if (o.Value.Name != null && xxx.ContainsKey(o.Value.Name))
                             o.Value.Name = xxx[o.Value.Name];
                     }
                     // Ancestors
@@ -581,7 +582,7 @@ namespace RalvoVo.Views
                         xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
                         foreach (CL_Ancestor o in tool.Ancestors)
                         {
-                            if (xxx.ContainsKey(o.Given))
+                            if (o.Given != null && xxx.ContainsKey(o.Given))
                             {
                                 string xxNames = xxx[o.Given];
                                 if (xxNames.Contains(" "))
@@ -594,7 +595,7 @@ namespace RalvoVo.Views
                         xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
                         foreach (CL_Ancestor o in tool.Ancestors)
                         {
-                            if (xxx.ContainsKey(o.Surname))
+                            if (o.Surname != null && xxx.ContainsKey(o.Surname))
                             {
                                 string xxNames = xxx[o.Surname];
                                 if (xxNames.Contains(" "))

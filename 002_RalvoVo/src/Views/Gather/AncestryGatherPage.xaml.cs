@@ -95,6 +95,8 @@ namespace RalvoVo.Views.Gather
                 // while the new ones load.
                 ks.Clear();
                 List<KitStat> ksl = await dc.GatherStats(guid);
+                // Cleared again: a selection made while these loaded has added its rows meanwhile.
+                ks.Clear();
                 foreach (KitStat ksi in ksl)
                 {
                     ks.Add(ksi);

@@ -751,7 +751,7 @@ namespace RalvoVo.Views.Gather
 
                                 if (dc.PCValues["ICW"].tot > 0)
                                 {
-                                    DNAProgressChromo.IsVisible = true;
+                                    DNAProgressICW.IsVisible = true;
                                     // Multiplying by 1.0 forces floating division. For example, 25
                                     // of 200 gives 0.125 instead of 0.
                                     DNAProgressICW.Progress = (1.0 * dc.PCValues["ICW"].cnt / dc.PCValues["ICW"].tot);
@@ -760,7 +760,7 @@ namespace RalvoVo.Views.Gather
                             else
                             {
                                 labelStatusICW.IsVisible = false;
-                                DNAProgressChromo.IsVisible = false;
+                                DNAProgressICW.IsVisible = false;
                                 DNAProgressICW.Progress = 0;
                             }
                         });
