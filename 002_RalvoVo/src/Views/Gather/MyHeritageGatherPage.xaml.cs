@@ -38,7 +38,6 @@ namespace RalvoVo.Views.Gather
       this.BindingContext = this;
       Buttons_Off();
       buttonGatherMatches.IsEnabled = false;
-      buttonFile.IsEnabled = false;
       buttonCancel.IsEnabled = false;
       SwitchAutoReport.IsToggled = AppSettings.MAutoReport;
       SwitchChromosome.IsToggled = AppSettings.MGatherChromosome;
@@ -224,7 +223,13 @@ namespace RalvoVo.Views.Gather
       }
       else
       {
-        // user has successfully logged in (earlier web login)
+        // user has successfully logged in (earlier web login); without a session cookie this is
+        // the sign-in page again (a wrong password), so wait for another navigation
+        string myHeritageWeb = GatherUtility.GetCookie(WebPage, "https://www.myheritage.com");
+        if (myHeritageWeb.Length == 0) return;
+        dc.SetCookies(myHeritageWeb);
+        WebPage.webview.Navigated -= WebPage_webviewNavigated;
+        await Application.Current.MainPage.Navigation.PopAsync();
         try
         {
           ProgressStack.IsVisible = true;
@@ -503,7 +508,7 @@ namespace RalvoVo.Views.Gather
     {
       try
       {
-        if (SwitchTriag.IsToggled)
+        if (dc.RunICW)
         {
           // A tot of 0 hides the ICW bar rather than dividing by zero.
           if (dc.PCValues["ICW"].tot >= 0)
@@ -741,13 +746,14 @@ namespace RalvoVo.Views.Gather
         _cancelWork(); // Tell the thread to cancel
     }
 
-    private void Reset_Clicked(object sender, EventArgs args)
+    private async void Reset_Clicked(object sender, EventArgs args)
     {
       Button btn = (Button)sender;
       ProfileItem pi = profileList[comboProfile.SelectedIndex];
       // The pressed button's ClassId is passed as the name of the data set to reset for the
       // selected kit.
-      dc.Reset(pi.guid, btn.ClassId);
+      await dc.Reset(pi.guid, btn.ClassId);
+      await GatherStats(pi.guid);
     }
 
     private void TPSwitchChromosome(object sender, EventArgs e)
@@ -815,6 +821,8 @@ namespace RalvoVo.Views.Gather
         });
 
         var token = cancellationTokenSource.Token;
+        // The files need no web login, only the database.
+        dc = dc ?? new DNAParse.GatherMH(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
         await dc.LoadFiles(textMatch.Text, textChromo.Text, token, progressReport);
         labelStatus.FormattedText = $"Files loaded successfully.";
         labelStatus.TextColor = CommonFields.GreenTextColor;
