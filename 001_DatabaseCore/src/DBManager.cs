@@ -2739,6 +2739,7 @@ namespace DatabaseCore
 
         public async Task FTDNAClearTrees(string guid)
         {
+            await dbConnection.ExecuteAsync("delete from DGIndividual where treeid in (select id from DGTree where treeurl in (select familytreeurl from FTDNA_Matches2 where ekit1 = ?))", guid);
             await dbConnection.ExecuteAsync("delete from DGTree where treeurl in (select familytreeurl from FTDNA_Matches2 where ekit1 = ?)", guid);
         }
 

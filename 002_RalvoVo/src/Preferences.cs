@@ -176,6 +176,9 @@ namespace RalvoVo
                     // ignore
                 }
             }
+
+            // The saved site logins are kept as one JSON list under their own key.
+            AppSettings.Credentials = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<DatabaseCore.DNA_Credential>>(PlatformGet(nameof(AppSettings.Credentials), "[]"));
         }
 
         /// <summary>
@@ -233,6 +236,7 @@ namespace RalvoVo
             PlatformSet(nameof(AppSettings.GUsername), AppSettings.GUsername);
             PlatformSet(nameof(AppSettings.GPassword), AppSettings.GPassword);
             PlatformSet(nameof(AppSettings.GKit), AppSettings.GKit);
+            PlatformSet(nameof(AppSettings.Credentials), Newtonsoft.Json.JsonConvert.SerializeObject(AppSettings.Credentials));
         }
 
         /// <summary>

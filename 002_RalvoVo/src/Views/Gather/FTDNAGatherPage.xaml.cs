@@ -148,7 +148,8 @@ namespace RalvoVo.Views.Gather
 
         async void comboProfile_SelectedIndexChanged(object sender, EventArgs e)
         {
-            await Task.CompletedTask;
+            if (dc != null && comboProfile.SelectedIndex >= 0 && comboProfile.SelectedIndex < profileList.Count)
+                await GatherStats(profileList[comboProfile.SelectedIndex].guid);
         }
 
         private async Task GatherStats(string guid)
@@ -157,8 +158,9 @@ namespace RalvoVo.Views.Gather
             {
                 List<DNAParse.KitStat> ksl = await dc.GatherStats(guid);
 
-                // Stats are appended to ks without clearing it, so each call adds to the earlier
-                // results. Errors are only written to the debug file.
+                // The stats of the kit replace the earlier ones. Errors are only written to the
+                // debug file.
+                ks.Clear();
                 foreach (var ksi in ksl)
                 {
                     ks.Add(ksi);
@@ -226,7 +228,7 @@ namespace RalvoVo.Views.Gather
 
                 if (! await dc.Login(username, password, token, false))
                 {
-                    labelStatus.FormattedText = "Login failed.";
+                    labelStatus.FormattedText = "Login failed. " + dc.ErrorMsg;
                     labelStatus.TextColor = CommonFields.RedTextColor;
                     Buttons_Off();
                     return;
@@ -544,7 +546,7 @@ namespace RalvoVo.Views.Gather
                         gridStatus.IsVisible = true;
                         labelStatus.FormattedText = ex.Message;
                         labelStatus.TextColor = CommonFields.RedTextColor;
-                        await Task.Yield();
+                        throw;
                     }
                 }
             }
@@ -581,6 +583,7 @@ namespace RalvoVo.Views.Gather
             gridStatus.IsVisible = true;
             labelStatus.FormattedText = "Finished gathering FTDNA data.";
             Buttons_On();
+            comboProfile_SelectedIndexChanged(this, EventArgs.Empty);
             await Task.Yield();
 
             // Reached only when gathering was neither canceled nor failed into the outer catch,
@@ -878,7 +881,7 @@ namespace RalvoVo.Views.Gather
 
         private async Task DoGFSyncWork(string guid, string gfToken, CancellationToken token, IProgress<ProgressClass> progressReport, decimal mincM, decimal maxcM, bool includeICW, bool includeChromo)
         {
-            await Task.CompletedTask;
+            await dc.SyncToGF(guid, gfToken, token, progressReport, mincM, maxcM, includeICW, includeChromo);
         }
 
         private void Cancel_Clicked(object sender, EventArgs args)
@@ -887,7 +890,7 @@ namespace RalvoVo.Views.Gather
                 _cancelWork();
         }
 
-        private void Reset_Clicked(object sender, EventArgs args)
+        private async void Reset_Clicked(object sender, EventArgs args)
         {
             try
             {
@@ -897,7 +900,8 @@ namespace RalvoVo.Views.Gather
                 var resetType = button.ClassId;
                 var pi = profileList[comboProfile.SelectedIndex];
 
-                dc.Reset(pi.guid, resetType);
+                await dc.Reset(pi.guid, resetType);
+                await GatherStats(pi.guid);
             }
             catch { }
         }
