@@ -3165,15 +3165,26 @@ namespace DatabaseCore
                 case "FTDNA":
                         break;
                 case "MyHeritage":
-                        break;
+                    query = "select min(cast(totalCM as real)) as metricMinCM, max(cast(totalCM as real)) as metricMaxCM, count(*) as metricMatchCount, " +
+                        "(select count(*) from MH_ICW i join MH_Match g on i.id1 = g.matchid where g.testid = ?1) as metricICWCount, " +
+                        "(select count(*) from MH_Chromo where guid1 = ?1) as metricChromoCount, " +
+                        "(select count(*) from MH_Tree t join MH_Match g on t.treeurl = g.tree_url where g.testid = ?1) as metricTreeCount from MH_Match where testid = ?1";
+                    r = await dbConnection.QueryAsync<Gather_History>(query, obj.kitIdentifier.Replace("dnakit-", "D-"));
+                    obj.metricMinCM = r[0].metricMinCM;
+                    obj.metricMaxCM = r[0].metricMaxCM;
+                    obj.metricMatchCount = r[0].metricMatchCount;
+                    obj.metricICWCount = r[0].metricICWCount;
+                    obj.metricChromoCount = r[0].metricChromoCount;
+                    obj.metricTreeCount = r[0].metricTreeCount;
+                    break;
                 case "GEDmatch":
                         break;
             }
 
 
 
-            // Only Ancestry metrics are computed. For other companies the object is saved as
-            // passed in.
+            // Only Ancestry and MyHeritage metrics are computed. For other companies the object is
+            // saved as passed in.
             await dbConnection.UpdateAsync(obj);
         }
 

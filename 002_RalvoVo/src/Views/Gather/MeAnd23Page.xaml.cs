@@ -94,7 +94,7 @@ namespace RalvoVo.Views.Gather
 
         async void Credentials_Clicked(object sender, EventArgs args)
         {
-            CredentialPage cred = new CredentialPage("Ancestry");
+            CredentialPage cred = new CredentialPage("23andMe");
             // The credential list is rebuilt when the modal page closes, so credentials added or
             // removed there show up in the picker.
             cred.Disappearing += (sender2, e2) =>
@@ -108,7 +108,7 @@ namespace RalvoVo.Views.Gather
         {
             comboCredential.Items.Clear();
             comboCredential.Items.Add("Manual Entry");
-            foreach (var c in AppSettings.Credentials.Where(x => x.Company == "Ancestry").OrderBy(x => x.Username))
+            foreach (var c in AppSettings.Credentials.Where(x => x.Company == "23andMe").OrderBy(x => x.Username))
             {
                 comboCredential.Items.Add(c.Username);
             }
@@ -154,9 +154,9 @@ namespace RalvoVo.Views.Gather
             }
             else
             {
-                // The lookup matches on username within the "Ancestry" credentials; if the same
+                // The lookup matches on username within the "23andMe" credentials; if the same
                 // username appears twice, the first match wins.
-                var creds = AppSettings.Credentials.Where(x => x.Company == "Ancestry" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
+                var creds = AppSettings.Credentials.Where(x => x.Company == "23andMe" && x.Username == comboCredential.SelectedItem.ToString()).FirstOrDefault();
                 if (creds != null)
                 {
                     UserName.Text = creds.Username;
@@ -241,7 +241,7 @@ namespace RalvoVo.Views.Gather
                 labelStatus.FormattedText = "Login successful. Gathering profiles...";
                 await Task.Yield();
 
-                mel.GatherProfiles();
+                await mel.GatherProfiles();
 
                 profileList.Clear();
                 foreach (ProfileItem pi in mel.pil)
@@ -420,6 +420,7 @@ namespace RalvoVo.Views.Gather
         {
             try
             {
+                await mel.GatherShares(token, progressReport);
             }
             catch
             { }
@@ -606,7 +607,7 @@ namespace RalvoVo.Views.Gather
         }
 
         /// <summary>
-        /// This sets shareId, which DoICWWork and RunReport pass on.
+        /// This sets shareId, which DoICWWork passes on.
         /// </summary>
         async Task GatherICW(CancellationToken token)
         {
@@ -634,7 +635,52 @@ namespace RalvoVo.Views.Gather
 
         async void GFSync_Clicked(object sender, EventArgs args)
         {
-            await Task.CompletedTask;
+            labelStatus.TextColor = CommonFields.GreenTextColor;
+            var shouldSync = await DisplayAlert("Sync to GF", "Sync Matches" + (SwitchICW.IsToggled ? "/ICW" : "") + (SwitchChromosome.IsToggled ? "/Chromo" : "") + " for this profile?", "Yes", "No");
+            if (!shouldSync)
+                return;
+
+            Buttons_Off();
+            var cancellationTokenSource = new CancellationTokenSource();
+            _cancelWork = () => cancellationTokenSource.Cancel();
+            var progressReport = new Progress<ProgressClass>(i =>
+            {
+                gridStatus.IsVisible = true;
+                labelStatus.FormattedText = $"Syncing to GF {i.message} — {i.percent:N1}% complete ({i.cnt} of {i.tot})";
+                DNAProgressBar.Progress = i.percent / 100.0f;
+            });
+
+            try
+            {
+                string id = profileList[comboProfile.SelectedIndex].guid;
+                await mel.SyncToGF(id, AppSettings.Token, cancellationTokenSource.Token, progressReport, 0, 99999, SwitchICW.IsToggled, SwitchChromosome.IsToggled);
+            }
+            catch (OperationCanceledException)
+            {
+                labelStatus.FormattedText = "Canceled syncing to GF.";
+                labelStatus.TextColor = CommonFields.RedTextColor;
+                Buttons_On();
+                return;
+            }
+            catch (Exception ex)
+            {
+                using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "23andMeDebug.txt"), true))
+                {
+                    sw.WriteLine("Error syncing to GF — " + ex.Message);
+                }
+                labelStatus.FormattedText = "Error syncing to GF.";
+                labelStatus.TextColor = CommonFields.RedTextColor;
+                Buttons_On();
+                return;
+            }
+            finally
+            {
+                _cancelWork = null;
+            }
+
+            labelStatus.FormattedText = "Finished syncing data to GF.";
+            labelStatus.TextColor = CommonFields.GreenTextColor;
+            Buttons_On();
         }
 
         async void Report_Clicked(object sender, EventArgs e)
@@ -669,7 +715,7 @@ namespace RalvoVo.Views.Gather
                 CancellationToken token = cancellationTokenSource.Token;
 
                 // Reports are requested over the range 0 to 99999.
-                await mel.RunReports(shareId, token, progressReport, 0, 99999, null);
+                await mel.RunReports(id, token, progressReport, 0, 99999, null);
 
                 await Task.Yield();
                 labelStatus.FormattedText = "Finished Creating Reports.";
@@ -723,10 +769,12 @@ namespace RalvoVo.Views.Gather
             }
         }
 
-        void Reset_Clicked(object sender, EventArgs args)
+        async void Reset_Clicked(object sender, EventArgs args)
         {
             Button bt = (Button)sender;
             ProfileItem pi = profileList[comboProfile.SelectedIndex];
+            await mel.Reset(pi.guid, bt.ClassId);
+            labelStatus.FormattedText = bt.Text + ": done.";
         }
 
         /// <summary>
