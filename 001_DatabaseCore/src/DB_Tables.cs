@@ -58,7 +58,7 @@ namespace DatabaseCore
     public class DNA_Schedule
     {
         [PrimaryKey, AutoIncrement]
-        public int Id { get; set; }
+        public int? Id { get; set; }
         public string company { get; set; }
         public string userID { get; set; }
         public string kitIdentifier { get; set; }

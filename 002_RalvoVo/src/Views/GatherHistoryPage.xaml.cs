@@ -188,6 +188,8 @@ namespace RalvoVo.Views
 
         void DisplayDetail(string sortBy, bool newClick)
         {
+            // Only the tapped kit's runs, which DetailCollection holds, are sorted.
+            List<Gather_History> list = DetailCollection.ToList();
             try
             {
                 DetailCollection.Clear();
@@ -196,7 +198,6 @@ namespace RalvoVo.Views
             {
 
             }
-            List<Gather_History> list = detail;
 
             // The case labels must match the detail header button Text in the XAML exactly.
             switch (sortBy)

@@ -156,7 +156,6 @@ namespace RalvoVo.Views
                         if (status == "Angel")
                         {
                             AppSettings.CanSchedule = true;
-                            schedulesWorker.RunWorkerAsync();
 
                             // Angels can have 100 pending
                             AppSettings.MaxQueue = 100;
@@ -171,6 +170,7 @@ namespace RalvoVo.Views
                         DGCQueueing.TFactory = new DGCFactory(AppSettings.MaxQueue);
                         DGCQueueing.FFactory = new DGCFactory(AppSettings.MaxQueue);
                         DGCQueueing.GFactory = new DGCFactory(AppSettings.MaxQueue);
+                        if (status == "Angel") schedulesWorker.RunWorkerAsync();
                         
                         await Application.Current.MainPage.Navigation.PushAsync(new HomePage(), false);
                     }
@@ -264,7 +264,7 @@ namespace RalvoVo.Views
                             h.userID = sched.userID;
                             await dbM.InsertGatherHistory(h);
 
-                            DNA_Credential credential = AppSettings.Credentials.Where(x => x.Company == sched.company && x.Username == sched.userID).First();
+                            DNA_Credential credential = AppSettings.Credentials.Where(x => x.Company == sched.company && x.Username == sched.userID).FirstOrDefault();
                             var progressReport = new Progress<ProgressClass>((i) => { });
                             switch (sched.company)
                             {
@@ -281,7 +281,7 @@ namespace RalvoVo.Views
 
                                             GatherAncestry dc = new GatherAncestry(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
 
-                                            bool valid = await dc.Login(credential.Username, credential.Password, token);
+                                            bool valid = await dc.Login(credential?.Username, credential?.Password, token);
                                             if (valid)
                                             {
                                                 dc.mincM = (decimal)sched.minCM;
@@ -311,7 +311,7 @@ namespace RalvoVo.Views
 
                                             GatherMH dc = new GatherMH(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
 
-                                            bool valid = await dc.Login(credential.Username, credential.Password, token);
+                                            bool valid = await dc.Login(credential?.Username, credential?.Password, token);
                                             if (valid)
                                             {
                                                 dc.mincM = (decimal)sched.minCM;
@@ -346,7 +346,7 @@ namespace RalvoVo.Views
                 if (next30 == curMin)
                     next30 = next30.AddMinutes(30);     // if next30 IS curMin (we were delayed), skip another 30 min
                 double sleepTime = next30.Subtract(DateTime.Now).TotalMilliseconds;
-                await Task.Delay((int)sleepTime);
+                await Task.Delay((int)Math.Max(0, sleepTime));
             }
         }
 

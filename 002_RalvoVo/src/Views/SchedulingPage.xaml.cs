@@ -34,6 +34,7 @@ namespace RalvoVo.Views
 		{
 			comboCompany.Items.Clear();
 			comboCompany.Items.Add("Ancestry");
+			comboCompany.Items.Add("MyHeritage");
 
 			comboRecur.Items.Clear();
 			comboRecur.Items.Add("Daily");
@@ -241,6 +242,7 @@ namespace RalvoVo.Views
 						success = await gedA.Login(cred.Username, cred.Password, token);
 						if (success == true)
 						{
+							await gedA.GatherProfiles(token);
 							comboProfile.IsVisible = true;
 							labelProfile.IsVisible = true;
 
@@ -277,7 +279,21 @@ namespace RalvoVo.Views
 							}
 						}
 						break;
-					case "23 and Me":
+					case "MyHeritage":
+						GatherMH gedM = new GatherMH(AppSettings.DBFolder, AppSettings.DBName, AppSettings.Token);
+						success = await gedM.Login(cred.Username, cred.Password, token);
+						if (success == true)
+						{
+							await gedM.GetKits();
+							await gedM.GatherProfiles();
+							comboProfile.IsVisible = true;
+							labelProfile.IsVisible = true;
+							profileList = gedM.pil.OrderBy(x => x.name).ToList();
+							index = profileList.FindIndex(x => x.guid == currentSchedulingEntry.Schedule.kitIdentifier);
+							comboProfile.ItemsSource = profileList.Select(x => x.name).ToList();
+						}
+						break;
+					case "23andMe":
 						DNAParse.MeAnd23Parse dai = new DNAParse.MeAnd23Parse(cred.Username, cred.Password, AppSettings.DBFolder, AppSettings.DBName);
 
 						await dai.Init();
