@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -279,6 +280,8 @@ namespace RalvoVo.Views
 				// The button stays disabled until the finally block, so a second run cannot start
 				// while this one is awaiting.
 				btnGroup.IsEnabled = false;
+				var cts = new CancellationTokenSource();
+				_cancelWork = cts.Cancel;
 
 				saveFolder = AppSettings.DBFolder;
 
@@ -446,7 +449,7 @@ namespace RalvoVo.Views
 
 						Device.BeginInvokeOnMainThread(() =>
 						{
-							labelStatus.FormattedText = "No ICW found. Did you gather ICW for this kit?";
+							labelStatus.FormattedText = "No ICW found. Check the cM range and try again.";
 							labelStatus.TextColor = CommonFields.RedTextColor;
 						});
 						return;
@@ -467,7 +470,7 @@ namespace RalvoVo.Views
 					labelStatus.TextColor = CommonFields.GreenTextColor;
 				});
 
-				ClusterTool tool = new ClusterTool { ICWs = ICWs, Matches = Matches, Ancestors = Ancestors, Chromos = Chromos};
+				ClusterTool tool = new ClusterTool { ICWs = ICWs, Matches = Matches, Ancestors = Ancestors, Chromos = Chromos, Cancellation = cts.Token };
 
 				tool.Options.KitID = KitID;
 				tool.Options.mincM = mincM;
@@ -589,7 +592,7 @@ namespace RalvoVo.Views
 				{
 					// Tag info is keyed by the kit ID, which stays empty for file and demo
 					// sources.
-					tool.TagInfo = AppSettings.GFLocal.MatchTags(tool.Options.KitID, tool.Matches.Keys.ToList());
+					tool.TagInfo = await AppSettings.GFLocal.MatchTags(tool.Options.KitID, tool.Matches.Keys.ToList());
 				}
 
 				// anonymize names
@@ -602,7 +605,7 @@ namespace RalvoVo.Views
 					// swap names
 					foreach (var m in tool.Matches)
 					{
-						if (map.ContainsKey(m.Value.Name)) m.Value.Name = map[m.Value.Name];
+						if (map.ContainsKey(m.Value.Name ?? "")) m.Value.Name = map[m.Value.Name];
 					}
 					// ancestors
 					if (tool.Ancestors != null && tool.Ancestors.Count > 0)
@@ -613,7 +616,7 @@ namespace RalvoVo.Views
 						// swap given names
 						foreach (var m in tool.Ancestors)
 						{
-							if (map.ContainsKey(m.Given))
+							if (map.ContainsKey(m.Given ?? ""))
 							{
 								var newname = map[m.Given];
 								// An anonymised name may be a full name; only its first word is
@@ -628,7 +631,7 @@ namespace RalvoVo.Views
 						// swap surnames
 						foreach (var m in tool.Ancestors)
 						{
-							if (map.ContainsKey(m.Surname))
+							if (map.ContainsKey(m.Surname ?? ""))
 							{
 								var newname = map[m.Surname];
 								// For surnames only the last word of an anonymised full name is
@@ -654,6 +657,11 @@ namespace RalvoVo.Views
 					// Clustering runs off the UI thread; its failure is logged and reported
 					// without writing a file.
 					await Task.Run(tool.FindClusters);
+				}
+				catch (OperationCanceledException)
+				{
+					labelStatus.FormattedText = "Cancelled.";
+					return;
 				}
 				catch (Exception Ex)
 				{
@@ -684,6 +692,11 @@ namespace RalvoVo.Views
 					// WriteData sets fileName through the ref parameter; it stays empty if no file
 					// was produced, which skips opening it.
 					await Task.Run(() => tool.WriteData(name, saveFolder, ref fileName));
+				}
+				catch (OperationCanceledException)
+				{
+					labelStatus.FormattedText = "Cancelled.";
+					return;
 				}
 				catch (Exception Ex)
 				{
@@ -752,7 +765,7 @@ namespace RalvoVo.Views
 
 		private void Cancel_Clicked(object sender, EventArgs args)
 		{
-			// Does nothing unless _cancelWork has been assigned.
+			// Does nothing unless a run has assigned _cancelWork.
 			if (_cancelWork != null)
 				_cancelWork();
 		}
