@@ -106,7 +106,7 @@ namespace AlnoTro.Tests
             Assert.Equal("Okay", answers[0]);
             Assert.Equal(32, answers[1].Length);
             Assert.Contains("Ada Member", answers[3]);
-            Assert.Contains("Person 1", answers[4]);
+            Assert.Contains("\"Smith\":\"Person ", answers[4]);
             Assert.Contains("Bridge", answers[6]);
             Assert.Contains("M9", answers[7]);
             Assert.DoesNotContain("M9", answers[9]);

@@ -124,12 +124,16 @@ namespace Xamarin.Forms.Platform.MacOS
             return Chain().LastOrDefault();
         }
 
-        // The visible elements of a page in tree order; lists, grids and pickers are not entered.
+        // The visible elements of a page in tree order; lists, grids and pickers are not entered, but a grid's selected row
+        // shows its template cells.
         IEnumerable<Element> Walk(Element e)
         {
             if (e is VisualElement ve && !ve.IsVisible)
                 yield break;
             yield return e;
+            if (e is SfDataGrid grid)
+                foreach (var d in grid.SelectedCells.SelectMany(Walk).ToList())
+                    yield return d;
             if (e is ItemsView<Cell> || e is ItemsView || e is SfDataGrid || e is Picker)
                 yield break;
             foreach (var child in ((IElementController)e).LogicalChildren.ToList())

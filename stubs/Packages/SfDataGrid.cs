@@ -37,6 +37,8 @@ namespace Syncfusion.SfDataGrid.XForms
             BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SfDataGrid), null, BindingMode.TwoWay);
 
         bool loaded;
+        object cellsRow;
+        List<View> cells = new List<View>();
 
         public event EventHandler<GridSelectionChangedEventArgs> SelectionChanged;
         public event EventHandler<GridLoadedEventArgs> GridLoaded;
@@ -68,6 +70,29 @@ namespace Syncfusion.SfDataGrid.XForms
         public IList<object> VisibleRows
         {
             get { return View == null ? new List<object>() : View.Records; }
+        }
+
+        /// <summary>
+        /// The selected row's template cells (GridTemplateColumn.CellTemplate, bound to the row), for the console to show
+        /// and work; the real grid builds the cells of every row it draws.
+        /// </summary>
+        public IList<View> SelectedCells
+        {
+            get
+            {
+                if (SelectedItem != cellsRow)
+                {
+                    cellsRow = SelectedItem;
+                    cells = cellsRow == null ? new List<View>() : Columns.OfType<GridTemplateColumn>().Where(c => c.CellTemplate != null)
+                        .Select(c => (View)c.CellTemplate.CreateContent()).ToList();
+                    foreach (var cell in cells)
+                    {
+                        cell.Parent = this;
+                        cell.BindingContext = cellsRow;
+                    }
+                }
+                return cells;
+            }
         }
 
         /// <summary>

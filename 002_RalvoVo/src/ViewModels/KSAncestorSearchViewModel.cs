@@ -46,13 +46,13 @@ namespace RalvoVo.ViewModels
         }
 
         /// <summary>
-        /// An ancestor leads to the match trees that hold that person.
+        /// An ancestor leads to the matches whose trees hold that person.
         /// </summary>
         public async void DataGrid_SelectionChanged()
         {
             if (_selectedAncestor != null)
             {
-                var page = new KSTreeSearchPage(_company, _kitIdentifier, _selectedAncestor);
+                var page = new KSMatchSearchPage(_company, _kitIdentifier, _selectedAncestor.Surname, _selectedAncestor.Name);
                 await Application.Current.MainPage.Navigation.PushModalAsync(page);
             }
         }

@@ -9,16 +9,19 @@ namespace RalvoVo.ViewModels
     public class KSKitSearchViewModel : ViewModelBase
     {
         bool _fromMatch;
+        bool _ancestors;
         KSKit _selectedKit;
 
         public ObservableCollection<KSKit> KitCollection { get; set; }
 
         /// <summary>
-        /// Opened from People, a kit leads to its surnames; opened from Matches, to its matches.
+        /// Opened from People, a kit leads to its surnames (or, from Ancestors, to its common ancestors);
+        /// opened from Matches, to its matches.
         /// </summary>
-        public KSKitSearchViewModel(bool fromMatch)
+        public KSKitSearchViewModel(bool fromMatch, bool ancestors = false)
         {
             _fromMatch = fromMatch;
+            _ancestors = ancestors;
             KitCollection = new ObservableCollection<KSKit>();
         }
 
@@ -54,6 +57,8 @@ namespace RalvoVo.ViewModels
             Page page;
             if (_fromMatch)
                 page = new KSMatchSearchPage(_selectedKit.Company, _selectedKit.KitIdentifier);
+            else if (_ancestors)
+                page = new KSAncestorSearchPage(_selectedKit.Company, _selectedKit.KitIdentifier);
             else
                 page = new KSSurnameSearchPage(_selectedKit.Company, _selectedKit.KitIdentifier);
             await Application.Current.MainPage.Navigation.PushModalAsync(page);

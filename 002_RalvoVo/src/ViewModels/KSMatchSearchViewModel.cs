@@ -16,6 +16,7 @@ namespace RalvoVo.ViewModels
         string _surname;
         string _given;
         KSMatch _selectedMatch;
+        DBManager _dbM;
 
         public ObservableCollection<KSMatch> MatchCollection { get; set; }
         public ICommand AddGroupCommand { get; set; }
@@ -36,7 +37,7 @@ namespace RalvoVo.ViewModels
 
         public async Task Load()
         {
-            var dbM = new DBManager();
+            var dbM = _dbM = new DBManager();
             dbM.ExportDir = AppSettings.DBFolder;
             await dbM.InitDB(AppSettings.DBName, false);
 
@@ -72,6 +73,17 @@ namespace RalvoVo.ViewModels
                 _selectedMatch = value;
                 OnPropertyChanged();
             }
+        }
+
+        /// <summary>
+        /// An edited note is saved at once; notes are stored for Ancestry matches.
+        /// </summary>
+        public async void NotesChanged(KSMatch match, string notes)
+        {
+            if (match == null || (match.Notes ?? "") == (notes ?? ""))
+                return;
+            match.Notes = notes;
+            await _dbM.UpdateKSMatchNotes(match);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using DatabaseCore;
@@ -9,6 +10,7 @@ namespace RalvoVo.ViewModels
         string _company;
         string _kitIdentifier;
         KSSurname _selectedSurname;
+        Dictionary<KSSurname, string> _realSurnames = new Dictionary<KSSurname, string>();
 
         public ObservableCollection<KSSurname> SurnameCollection { get; set; }
         public ICommand SurnameTappedCommand { get; set; }

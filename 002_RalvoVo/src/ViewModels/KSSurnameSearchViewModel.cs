@@ -50,7 +50,11 @@ namespace RalvoVo.ViewModels
                     {
                         // Surnames with no entry in the returned map keep their real value.
                         if (anonNames.ContainsKey(name.Surname))
+                        {
+                            // The real surname is kept for the next page's query.
+                            _realSurnames[name] = name.Surname;
                             name.Surname = anonNames[name.Surname];
+                        }
                         
                     }
         }
@@ -98,7 +102,7 @@ namespace RalvoVo.ViewModels
             {
 
                
-                var page = new KSNameSearchPage(_company, _kitIdentifier,  _selectedSurname.Surname) ;
+                var page = new KSNameSearchPage(_company, _kitIdentifier,  _realSurnames.TryGetValue(_selectedSurname, out var surname) ? surname : _selectedSurname.Surname) ;
                 await Application.Current.MainPage.Navigation.PushModalAsync(page);
 
             }

@@ -41,8 +41,8 @@ namespace RalvoVo.ViewModels
                 {
                     // Each name is sent to the service once, even when several trees share one
                     // match.
-                    if (!nameList.Contains(st.MatchName))
-                        nameList.Add(st.MatchName);
+                    if (!nameList.Contains(st.MatchName.Replace("Match: ", "")))
+                        nameList.Add(st.MatchName.Replace("Match: ", ""));
                 }
 
                 // Any failure of the anonymising service is swallowed, so the list still loads
@@ -53,8 +53,8 @@ namespace RalvoVo.ViewModels
                     foreach (KSTree st in trees)
                     {
                         // A name the service did not return keeps its real value.
-                        if (anonNames.ContainsKey(st.MatchName) == true)
-                            st.MatchName = anonNames[st.MatchName];
+                        if (anonNames.ContainsKey(st.MatchName.Replace("Match: ", "")) == true)
+                            st.MatchName = "Match: " + anonNames[st.MatchName.Replace("Match: ", "")];
                     }
                 }
                 catch
@@ -92,7 +92,7 @@ namespace RalvoVo.ViewModels
                 try
                 {
                     // A missing or malformed link just does nothing for the user.
-                    Process.Start(tree.MatchLink);
+                    Device.OpenUri(new Uri(tree.MatchLink));
                 }
                 catch
                 {
@@ -110,7 +110,7 @@ namespace RalvoVo.ViewModels
             {
                 try
                 {
-                    Process.Start(tree.TreeLink);
+                    Device.OpenUri(new Uri(tree.TreeLink));
                 }
                 catch
                 {

@@ -44,7 +44,7 @@ namespace RalvoVo.ViewModels
         private bool MakeStringFilter<T>(T o, string option, string condition)
         {
             PropertyInfo type = o.GetType().GetProperty(option);
-            var property = type.GetValue(o, null);
+            var property = type.GetValue(o, null) ?? "";
             property = property.ToString().ToLower();
 
             var mstring = FilterText.ToLower();
@@ -89,7 +89,7 @@ namespace RalvoVo.ViewModels
             var result = type.GetValue(o, null);
             // A row value that does not parse as a double is never kept in numeric mode, whatever
             // the condition.
-            bool parsed = double.TryParse(result.ToString(), out double tResult);
+            bool parsed = double.TryParse(result?.ToString(), out double tResult);
             if (parsed)
             switch (condition)
             {
@@ -447,8 +447,8 @@ namespace RalvoVo.ViewModels
                         bool lcmt = string.IsNullOrEmpty(largestTo);
                         int lfrom = lcmf ? 0 : TextToInt(largestFrom);
                         int lto = lcmt ? int.MaxValue : TextToInt(largestTo);
-                        string segmentFrom = GetFilter("NumberofSegmentsFrom");
-                        string segmentTo = GetFilter("NumberofSegmentsTo");
+                        string segmentFrom = GetFilter("NumberOfSegmentsFrom");
+                        string segmentTo = GetFilter("NumberOfSegmentsTo");
                         bool sf = string.IsNullOrEmpty(segmentFrom);
                         bool st = string.IsNullOrEmpty(segmentTo);
                         int segfrom = sf ? 0 : TextToInt(segmentFrom);
@@ -593,9 +593,8 @@ namespace RalvoVo.ViewModels
         {
             if (DataGrid.View != null)
             {
-                // Assigning the predicate replaces the per-field one. The grid filters by
-                // whichever mode changed last.
-                DataGrid.View.Filter = FilerRecords;
+                // The search text and the per-field filters both apply.
+                DataGrid.View.Filter = o => FilerRecords(o) && FilersRecords(o);
                 DataGrid.View.RefreshFilter();
             }
         }
@@ -603,9 +602,9 @@ namespace RalvoVo.ViewModels
         {
             if (DataGrid.View != null)
             {
-                // Assigning the predicate replaces the single-text one. RefreshFilter re-evaluates
+                // The per-field filters and the search text both apply. RefreshFilter re-evaluates
                 // every row against the predicate just assigned.
-                DataGrid.View.Filter = FilersRecords;
+                DataGrid.View.Filter = o => FilerRecords(o) && FilersRecords(o);
                 DataGrid.View.RefreshFilter();
             }
         }

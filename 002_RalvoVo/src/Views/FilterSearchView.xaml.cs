@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 using Syncfusion.SfDataGrid.XForms;
 using RalvoVo.ViewModels;
@@ -32,12 +33,15 @@ namespace RalvoVo.Views
             InitializeComponent();
             ViewModelBase = viewModel;
             BindingContext = new FilterSearchViewModel(this);
+            SearchColumn.Items.Add("All Columns");
+            SearchCondition.ItemsSource = new List<string> { "Contains", "Equals", "NotEquals" };
 
             foreach (GridColumn column in viewModel.DataGrid.Columns)
             {
                 if (viewModel.HiddenSearchField != null && viewModel.HiddenSearchField.Contains(column)) continue;
 
                 string name = column.MappingName;
+                SearchColumn.Items.Add(name);
                 FilterFields.Children.Add(new Label { Text = string.IsNullOrEmpty(column.HeaderText) ? name : column.HeaderText });
 
                 if (column is GridNumericColumn || column is GridDateTimeColumn)
@@ -45,6 +49,9 @@ namespace RalvoVo.Views
                     Grid grid = GetColumnGrid(2);
                     Entry fromEntry = new Entry { Placeholder = "From" };
                     Entry toEntry = new Entry { Placeholder = "To" };
+                    // Named by their filter keys, as FindByName finds them.
+                    NameScope.GetNameScope(this).RegisterName(name + "From", fromEntry);
+                    NameScope.GetNameScope(this).RegisterName(name + "To", toEntry);
                     fromEntry.TextChanged += (s, e) => { NumberChanged(fromEntry, e); viewModel.OnFiltersRangeChanged(name, fromEntry.Text, true); };
                     toEntry.TextChanged += (s, e) => { NumberChanged(toEntry, e); viewModel.OnFiltersRangeChanged(name, toEntry.Text, false); };
                     grid.Children.Add(fromEntry, 0, 0);
@@ -63,6 +70,7 @@ namespace RalvoVo.Views
                 else
                 {
                     Entry entry = new Entry();
+                    NameScope.GetNameScope(this).RegisterName(name, entry);
                     entry.TextChanged += (s, e) => viewModel.OnFiltersTextChanged(name, entry.Text);
                     FilterFields.Children.Add(entry);
 
@@ -70,6 +78,19 @@ namespace RalvoVo.Views
                     if (search != null) entry.Text = search.Text;
                 }
             }
+            SearchColumn.SelectedItem = viewModel.SelectedColumn;
+            SearchCondition.SelectedItem = viewModel.SelectedCondition;
+        }
+
+        /// <summary>
+        /// The search bar's column and condition; the search text is applied again with them.
+        /// </summary>
+        void SearchOption_Changed(object sender, EventArgs e)
+        {
+            if (SearchColumn.SelectedItem == null || SearchCondition.SelectedItem == null) return;
+            ViewModelBase.SelectedColumn = (string)SearchColumn.SelectedItem;
+            ViewModelBase.SelectedCondition = (string)SearchCondition.SelectedItem;
+            if (ViewModelBase.DataGrid.View != null) ViewModelBase.FilterText = ViewModelBase.FilterText;
         }
 
         private Grid GetColumnGrid(int columnCnt)

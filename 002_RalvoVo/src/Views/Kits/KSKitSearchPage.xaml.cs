@@ -12,13 +12,13 @@ namespace RalvoVo.Views.Kits
     {
         KSKitSearchViewModel ViewModel;
 
-        public KSKitSearchPage (bool fromMatch)
+        public KSKitSearchPage (bool fromMatch, bool ancestors = false)
         {
             InitializeComponent ();
 
-            // fromMatch is passed only to the view model, so any difference between opening on its
-            // own and opening from a match view is decided there.
-            ViewModel = new KSKitSearchViewModel(fromMatch);
+            // fromMatch and ancestors are passed only to the view model, which decides the page a kit
+            // leads to.
+            ViewModel = new KSKitSearchViewModel(fromMatch, ancestors);
             ViewModel.DataGrid = DataGrid;
             ViewModel.SetDataGrid(DataGrid);
             ViewModel.SetSearchBar(filterText);

@@ -144,7 +144,7 @@ namespace RalvoVo.Views.Kits
 			}
 		}
 
-		void comboProfile_SelectedIndexChanged(object sender, EventArgs e)
+		async void comboProfile_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			// dc exists only after a login, and the index must be checked against profileList
 			// because ItemsSource can change while this fires.
@@ -155,7 +155,7 @@ namespace RalvoVo.Views.Kits
 				// chosen profile.
 				ProfileItem pi2 = dc.pil.Find(obj => obj.guid == pi.guid);
 
-				dc.GatherStats(pi.guid);
+				await dc.GatherStats(pi.guid);
 				List<String> theList = new List<string>();
 				if (dc.Tags != null)
 				{
@@ -180,7 +180,7 @@ namespace RalvoVo.Views.Kits
 
 			WebPage = new WebViewPage(new Uri(@"https://www.ancestry.com/account/signin?signUpReturnUrl=https%3A%2F%2Fwww.ancestry.com"));
 			WebPage.webview.Navigated += WebPage_webviewNavigated;
-			await Application.Current.MainPage.Navigation.PushAsync(WebPage, false);
+			await Application.Current.MainPage.Navigation.PushModalAsync(WebPage, false);
 		}
 
 		async void WebLogout_Clicked(object sender, EventArgs args)
@@ -189,7 +189,7 @@ namespace RalvoVo.Views.Kits
 
 			WebPage = new WebViewPage(new Uri(@"https://www.ancestry.com/account/signout?returnUrl="));
 			WebPage.webview.Navigated += WebPage_webviewNavigated;
-			await Application.Current.MainPage.Navigation.PushAsync(WebPage, false);
+			await Application.Current.MainPage.Navigation.PushModalAsync(WebPage, false);
 		}
 
 		async void WebPage_webviewNavigated(object sender, WebNavigatedEventArgs e)
@@ -205,7 +205,7 @@ namespace RalvoVo.Views.Kits
 			{
 				var theCookie = GatherUtility.GetCookie(WebPage, "https://www.ancestry.com");
 				dc.SetCookies(theCookie);
-				await Application.Current.MainPage.Navigation.PopAsync();
+				await Application.Current.MainPage.Navigation.PopModalAsync();
 				try
 				{
 					this.gridStatus.IsVisible = true;
@@ -337,12 +337,10 @@ namespace RalvoVo.Views.Kits
 							}
 							// Update profile list on Profile manager
 							UpdateProfiles();
+							Buttons_On();
+							await ToggleLogin();
 						}
 					}
-					// This runs after a failed login as well, so the Tag button is enabled and the
-					// login area is toggled whatever the result.
-					Buttons_On();
-					await ToggleLogin();
 				}
 			}
 			catch (OperationCanceledException)

@@ -41,5 +41,10 @@ namespace RalvoVo.Views.Kits
         {
             this.ViewModel.OnFilterTextChanged(e.NewTextValue);
         }
+
+        void Notes_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            this.ViewModel.NotesChanged(((Entry)sender).BindingContext as DatabaseCore.KSMatch, e.NewTextValue);
+        }
     }
 }

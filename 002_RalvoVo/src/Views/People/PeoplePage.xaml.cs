@@ -66,7 +66,8 @@ namespace RalvoVo.Views.People
         {
             try
             {
-                await Task.CompletedTask;
+                // The kits come first; a kit then leads to the ancestors common to its match trees.
+                await Application.Current.MainPage.Navigation.PushAsync(new KSKitSearchPage(false, true), false);
             }
             catch (Exception ex)
             {
