@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using DNAParse;
 using Foundation;
 using Genetic.Family.CLM3D;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.Gather;
 using SQLite;
 using Xamarin.Forms;
@@ -27,24 +25,20 @@ namespace AlnoTro.Tests
 
         // From Home behind the subscription check to the Ancestry tile, which shows a new page (GatherPage keeps the
         // one it made in a static field); setup gets that page and the status texts it shows.
-        private static string Run(string script, Action<AncestryGatherPage, List<string>> setup = null, string gfToken = null)
+        private static string Run(string script, Action<AncestryGatherPage, List<string>> setup = null, string gfToken = "")
         {
-            TestSites.Start();
             TestSites.NewHome();
             var texts = new List<string>();
-            return TestSites.Run("wait 2\nclick Gather\nclick Ancestry\n" + script, () =>
+            return TestSites.Licensed("wait 2\nclick Gather\nclick Ancestry\n" + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
-                AppSettings.Token = gfToken;
                 var page = new AncestryGatherPage();
-                typeof(GatherPage).GetField("ancgPage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, page);
+                TestSites.GatherPage("ancgPage", page);
                 var status = page.FindByName<Label>("labelStatus");
                 var remaining = page.FindByName<Label>("labelRemaining");
                 status.PropertyChanged += (s, e) => texts.Add(status.FormattedText?.ToString());
                 remaining.PropertyChanged += (s, e) => texts.Add(remaining.FormattedText?.ToString());
                 setup?.Invoke(page, texts);
-                TestSites.Open(new HomePage());
-            });
+            }, gfToken);
         }
 
         private static int Count(string sql)

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DatabaseCore;
@@ -44,17 +42,14 @@ namespace AlnoTro.Tests
 
         private static string Licensed(string script, Action<CLM3DPage> onPage = null, Action setup = null)
         {
-            TestSites.Start();
-            return TestSites.Run(Open + script, () =>
+            return TestSites.Licensed(Open + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
                 setup?.Invoke();
                 Application.Current.PageAppearing += (s, p) =>
                 {
                     if (p is CLM3DPage c && onPage != null)
                         onPage(c);
                 };
-                TestSites.Open(new HomePage());
             });
         }
 
@@ -137,12 +132,7 @@ namespace AlnoTro.Tests
         {
             await Kit();
             var token = await GFServiceTests.GFToken();
-            var port = TestSites.FreePort().ToString();
-            var bridge = new GFLocal(port);
-            await bridge.Start(token, port);
-            foreach (var (match, tag) in new[] { ("M4", "Paternal"), ("M3", "Maternal") })
-                await new HttpClient().PostAsync("http://localhost:" + port + "/Match/AssociateTag",
-                    new StringContent("{\"Kit1Identifier\":\"T1\",\"Kit2Identifier\":\"" + match + "\",\"TagText\":\"" + tag + "\"}", Encoding.UTF8, "application/json"));
+            var bridge = await TestSites.Bridge(token, "T1", ("M4", "Paternal"), ("M3", "Maternal"));
             try
             {
                 var t = Licensed("show\npick comboTagWeight Heavy\nclick Run\nshow\n", page => page.ViewModel.TagCollection.CollectionChanged += (s, e) =>

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using DatabaseCore;
 using Genetic.Family.CLM3D;
@@ -23,12 +21,9 @@ namespace AlnoTro.Tests
         // and onPage runs when the CMA page appears.
         private static string Run(string script, List<string> reports, Action<CMAPage> onPage = null, bool anon = false, string token = "")
         {
-            TestSites.Start();
-            return TestSites.Run(script, () =>
+            return TestSites.Licensed(script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
                 AppSettings.Anon = anon;
-                AppSettings.Token = token;
                 Application.Current.PageAppearing += (s, p) =>
                 {
                     if (p is CMAPage cma && cma.BindingContext != null && !(cma.ClassId == "seen"))
@@ -43,8 +38,7 @@ namespace AlnoTro.Tests
                         onPage?.Invoke(cma);
                     }
                 };
-                TestSites.Open(new HomePage());
-            });
+            }, token);
         }
 
         // A new user's database with one gathered kit per company: matches A (120 cM) and B (60 cM) are in common
@@ -138,12 +132,7 @@ namespace AlnoTro.Tests
         {
             await Gathered();
             var token = await GFServiceTests.GFToken();
-            var port = TestSites.FreePort().ToString();
-            AppSettings.GFLocal = new GFLocal(port);
-            await AppSettings.GFLocal.Start(token, port);
-            foreach (var (match, tag) in new[] { ("FA", "Paternal"), ("FB", "Paternal"), ("FC", "Maternal") })
-                await new HttpClient().PostAsync("http://localhost:" + port + "/Match/AssociateTag", new StringContent(
-                    "{\"Kit1Identifier\":\"F1\",\"Kit2Identifier\":\"" + match + "\",\"TagText\":\"" + tag + "\"}", Encoding.UTF8, "application/json"));
+            AppSettings.GFLocal = await TestSites.Bridge(token, "F1", ("FA", "Paternal"), ("FB", "Paternal"), ("FC", "Maternal"));
             var reports = new List<string>();
             try
             {

@@ -5,7 +5,6 @@ using System.Reflection;
 using DNAParse;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.Gather;
 using Xamarin.Forms;
 using Xunit;
@@ -24,12 +23,10 @@ namespace AlnoTro.Tests
         // page is dropped first. onPage sees the FTDNA page when it is pushed.
         private static string Run(string script, Action<FTDNAGatherPage> onPage = null)
         {
-            typeof(GatherPage).GetField("fPage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            TestSites.GatherPage("fPage", null);
             var token = GFServiceTests.GFToken().Result;
-            return TestSites.Run("wait 2\nclick Gather\nclick FTDNA\n" + script, () =>
+            return TestSites.Licensed("wait 2\nclick Gather\nclick FTDNA\n" + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
-                AppSettings.Token = token;
                 ((NavigationPage)Application.Current.MainPage).Pushed += (s, e) =>
                 {
                     if (e.Page is FTDNAGatherPage p)
@@ -38,8 +35,7 @@ namespace AlnoTro.Tests
                         onPage?.Invoke(p);
                     }
                 };
-                TestSites.Open(new HomePage());
-            });
+            }, token);
         }
 
         private static int Count(string sql)

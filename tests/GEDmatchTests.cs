@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.Gather;
 using SQLite;
 using Xamarin.Forms;
@@ -27,16 +25,12 @@ namespace AlnoTro.Tests
         // The page is the program's one GEDmatch page (GatherPage keeps it), made new for each run.
         private string Run(string script, string token = "", bool newHome = true)
         {
-            TestSites.Start();
             if (newHome)
                 TestSites.NewHome();
-            return TestSites.Run("wait 2\nclick Gather\nclick GEDmatch\n" + script, () =>
+            return TestSites.Licensed("wait 2\nclick Gather\nclick GEDmatch\n" + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
-                AppSettings.Token = token;
-                TestSites.Open(new HomePage());
                 page = new GEDmatchGatherPage();
-                typeof(GatherPage).GetField("gPage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, page);
+                TestSites.GatherPage("gPage", page);
                 foreach (var name in new[] { "labelStatus", "labelStatusICW", "labelStatusChromo", "labelStatusTree" })
                 {
                     var label = page.FindByName<Label>(name);
@@ -50,7 +44,7 @@ namespace AlnoTro.Tests
                         }
                     };
                 }
-            });
+            }, token);
         }
 
         private static long Count(string table, string where = "1=1")
@@ -167,15 +161,10 @@ namespace AlnoTro.Tests
         [Fact]
         public void WikiTreeTileStoresTheAncestors()
         {
-            TestSites.Start();
             TestSites.NewHome();
-            var t = TestSites.Run("wait 2\nclick People\nclick WikiTree\nclick Gather\nshow\n" +
-                                  "type WikiTreeID Quinn-40\ntype UserName wt@example.org\ntype Password nope\nclick Gather\nshow\n" +
-                                  "type Password tree99\nclick Gather\nshow\n", () =>
-            {
-                AppSettings.UserLevel = "Subscriber";
-                TestSites.Open(new HomePage());
-            });
+            var t = TestSites.Licensed("wait 2\nclick People\nclick WikiTree\nclick Gather\nshow\n" +
+                                       "type WikiTreeID Quinn-40\ntype UserName wt@example.org\ntype Password nope\nclick Gather\nshow\n" +
+                                       "type Password tree99\nclick Gather\nshow\n");
             var shown = t.Split("> show\n");
             Assert.Contains("Label [Status] \"Please enter a WikiTree ID.\"", shown[1]);
             Assert.Contains("Label [Status] \"WikiTree login failed.\"", shown[2]);

@@ -7,7 +7,6 @@ using DatabaseCore;
 using Genetic.Family.CLM3D;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
-using RalvoVo.Views;
 using Xunit;
 
 namespace AlnoTro.Tests
@@ -20,15 +19,12 @@ namespace AlnoTro.Tests
         // (four matches, three with trees) and one MyHeritage kit; setup runs first on the UI thread.
         private static string Run(string script, Action setup = null)
         {
-            TestSites.Start();
             TestSites.NewHome();
-            return TestSites.Run("wait 2\n" + script, () =>
+            return TestSites.Licensed("wait 2\n" + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
                 setup?.Invoke();
                 System.IO.Directory.CreateDirectory(AppSettings.DBFolder);
                 Task.Run(Fill).Wait();
-                TestSites.Open(new HomePage());
             });
         }
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DatabaseCore;
 using Genetic.Family.CLM3D;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.Gather;
 using SQLite;
 using Xamarin.Forms;
@@ -24,13 +22,10 @@ namespace AlnoTro.Tests
         // onPage runs when the 23andMe page appears.
         private static string Run(string script, Action<MeAnd23GatherPage> onPage = null, string gfToken = "")
         {
-            TestSites.Start();
             TestSites.NewHome();
-            return TestSites.Run("wait 2\nclick Gather\nclick 23andMe\n" + script, () =>
+            return TestSites.Licensed("wait 2\nclick Gather\nclick 23andMe\n" + script, () =>
             {
-                typeof(GatherPage).GetField("mePage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-                AppSettings.UserLevel = "Subscriber";
-                AppSettings.Token = gfToken;
+                TestSites.GatherPage("mePage", null);
                 AppSettings.Credentials.Clear();
                 AppSettings.TAutoReport = false;
                 AppSettings.TGatherChromosome = AppSettings.TGatherICW = AppSettings.TGatherTriag = true;
@@ -39,8 +34,7 @@ namespace AlnoTro.Tests
                     if (p is MeAnd23GatherPage me && onPage != null)
                         onPage(me);
                 };
-                TestSites.Open(new HomePage());
-            });
+            }, gfToken);
         }
 
         private static int Count(string sql, params object[] args)

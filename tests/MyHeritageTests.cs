@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using DatabaseCore;
 using DNAParse;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.Gather;
 using SQLite;
 using Xamarin.Forms;
@@ -31,18 +29,14 @@ namespace AlnoTro.Tests
         private static string Run(string script, string token = "", Action<MyHeritageGatherPage> setup = null)
         {
             TestSites.NewHome();
-            TestSites.Start();
-            return TestSites.Run(script, () =>
+            return TestSites.Licensed(script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
-                AppSettings.Token = token;
                 AppSettings.MAutoReport = false;
                 AppSettings.MGatherChromosome = AppSettings.MGatherICW = AppSettings.MGatherTriag = AppSettings.MGatherTree = true;
                 page = new MyHeritageGatherPage();
-                typeof(GatherPage).GetField("mhPage", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, page);
+                TestSites.GatherPage("mhPage", page);
                 setup?.Invoke(page);
-                TestSites.Open(new HomePage());
-            });
+            }, token);
         }
 
         private static int Count(string sql)

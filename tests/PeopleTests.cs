@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using DatabaseCore;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
-using RalvoVo.Views;
 using RalvoVo.Views.People;
 using Xamarin.Forms;
 using Xunit;
@@ -26,11 +25,9 @@ namespace AlnoTro.Tests
         // From the program's start behind the subscription check; trees (if any) are stored before Home opens.
         private static string Run(string script, Action<DBManager> trees = null, Action<Page> onPage = null)
         {
-            TestSites.Start();
             TestSites.NewHome();
-            return TestSites.Run("wait 2\n" + script, () =>
+            return TestSites.Licensed("wait 2\n" + script, () =>
             {
-                AppSettings.UserLevel = "Subscriber";
                 if (trees != null)
                 {
                     Directory.CreateDirectory(AppSettings.DBFolder);
@@ -43,7 +40,6 @@ namespace AlnoTro.Tests
                 }
                 if (onPage != null)
                     Application.Current.PageAppearing += (s, p) => onPage(p);
-                TestSites.Open(new HomePage());
             });
         }
 

@@ -29,12 +29,9 @@ namespace AlnoTro.Tests
         private static string Run(string script, bool angel = true, Action<SQLiteConnection> setup = null)
         {
             TestSites.NewHome();
-            TestSites.Start();
-            return TestSites.Run(script, () =>
+            return TestSites.Licensed(script, () =>
             {
-                AppSettings.UserLevel = angel ? "Angel" : "Subscriber";
                 AppSettings.CanSchedule = angel;
-                AppSettings.Token = string.Empty;
                 DGCQueueing.AFactory = new DGCFactory(100);
                 DGCQueueing.MFactory = new DGCFactory(100);
                 AppSettings.Credentials = new List<DNA_Credential>
@@ -46,8 +43,7 @@ namespace AlnoTro.Tests
                 Task.Run(() => new DBManager { ExportDir = AppSettings.DBFolder }.InitDB(AppSettings.DBName, true)).Wait();
                 using (var db = Db())
                     setup?.Invoke(db);
-                TestSites.Open(new HomePage());
-            });
+            }, string.Empty, angel ? "Angel" : "Subscriber");
         }
 
         private static SQLiteConnection Db()

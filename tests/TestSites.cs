@@ -2,7 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Genetic.Family.CLM3D;
+using RalvoVo;
 using Xamarin.Forms.Platform.MacOS;
 
 namespace AlnoTro.Tests
@@ -62,6 +68,39 @@ namespace AlnoTro.Tests
         public static void Open(Xamarin.Forms.Page page)
         {
             Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(page);
+        }
+
+        // Runs the script behind the subscription check: a user of that level (a subscriber unless told) with
+        // the GF token (if given); setup runs on the UI thread before Home opens on top of the login page.
+        public static string Licensed(string script, Action setup = null, string token = null, string level = "Subscriber")
+        {
+            Start();
+            return Run(script, () =>
+            {
+                AppSettings.UserLevel = level;
+                if (token != null)
+                    AppSettings.Token = token;
+                setup?.Invoke();
+                Open(new RalvoVo.Views.HomePage());
+            });
+        }
+
+        // Sets the page the Gather menu keeps in a static field (ancgPage, fPage, gPage, mePage, mhPage).
+        public static void GatherPage(string field, Xamarin.Forms.Page page)
+        {
+            typeof(RalvoVo.Views.GatherPage).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, page);
+        }
+
+        // A GF bridge on a free port with the token; through it the kit's matches get the tags given as (match, tag).
+        public static async Task<GFLocal> Bridge(string token, string kit, params (string match, string tag)[] tags)
+        {
+            var port = FreePort().ToString();
+            var bridge = new GFLocal(port);
+            await bridge.Start(token, port);
+            foreach (var (match, tag) in tags)
+                await new HttpClient().PostAsync("http://localhost:" + port + "/Match/AssociateTag", new StringContent(
+                    "{\"Kit1Identifier\":\"" + kit + "\",\"Kit2Identifier\":\"" + match + "\",\"TagText\":\"" + tag + "\"}", Encoding.UTF8, "application/json"));
+            return bridge;
         }
 
         // Another stubs/Sites on its own port, with a copy of the data that edit changes; returns its address.

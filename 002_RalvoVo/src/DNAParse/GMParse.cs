@@ -269,27 +269,17 @@ namespace DNAParse
         {
             var matches = (await db.GetCMAMatch(kit, "GEDmatch")).Where(m => m.SharedCM >= mincM && m.SharedCM <= maxcM).ToList();
             var inRange = new HashSet<string>(matches.Select(m => m.MatchID));
-            await Upload(gfToken, "Match", kit, matches.Cast<object>().ToList(), token, progress);
+            await Send("Match", matches);
             if (includeICW)
-                await Upload(gfToken, "ICW", kit, (await db.GetCMAICW(kit, mincM, maxcM, "GEDmatch")).Cast<object>().ToList(), token, progress);
+                await Send("ICW", await db.GetCMAICW(kit, mincM, maxcM, "GEDmatch"));
             if (includeChromo)
-                await Upload(gfToken, "Chromo", kit, (await db.GetCMAChromo(kit, "GEDmatch", 0, 99999)).Where(s => inRange.Contains(s.KitID)).Cast<object>().ToList(), token, progress);
-        }
+                await Send("Chromo", (await db.GetCMAChromo(kit, "GEDmatch", 0, 99999)).Where(s => inRange.Contains(s.KitID)).ToList());
 
-        async Task Upload(string gfToken, string type, string kit, List<object> rows, CancellationToken token, IProgress<ProgressClass> progress)
-        {
-            token.ThrowIfCancellationRequested();
-            var upload = await GFDirect.BeginSynctoGF(gfToken, type, kit);
-            if (string.IsNullOrEmpty(upload))
-                throw new Exception("GF did not open an upload.");
-            for (int i = 0; i < rows.Count; i += 500)
+            async Task Send<T>(string type, List<T> rows)
             {
-                token.ThrowIfCancellationRequested();
-                await GFDirect.SyncToGF(gfToken, upload, rows.Skip(i).Take(500).ToList());
-                Report(progress, type, Math.Min(i + 500, rows.Count), rows.Count);
+                var stored = await Upload(gfToken, type, kit, rows, token, progress);
+                Report(progress, $"{type}: {stored} stored", rows.Count, rows.Count);
             }
-            var stored = await GFDirect.EndSynctoGF(gfToken, upload);
-            Report(progress, $"{type}: {stored} stored", rows.Count, rows.Count);
         }
 
         /// <summary>

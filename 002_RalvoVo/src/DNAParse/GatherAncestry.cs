@@ -310,13 +310,13 @@ namespace DNAParse
             gfToken = string.IsNullOrEmpty(gfToken) ? this.gfToken : gfToken;
 
             List<Ancestry_matchGroups> matches = (await db.GetAncestryMatchDataForGuid(testGuid)).Where(x => x.sharedCentimorgans >= mincM && x.sharedCentimorgans <= maxcM).ToList();
-            await Upload(gfToken, "AncestryMatch", testGuid, matches, x => db.AncestryMatchGF_Sync(x.Id), token, progress);
+            await Upload(gfToken, "AncestryMatch", testGuid, matches, token, progress, x => db.AncestryMatchGF_Sync(x.Id));
 
             if (includeICW)
             {
                 HashSet<string> ids = new HashSet<string>((await Matches(testGuid, mincM, maxcM)).Select(x => x.matchGuid));
                 List<Ancestry_ICW> icw = (await db.GetAncestryICWDataForGuid(testGuid)).Where(x => ids.Contains(x.matchid) && ids.Contains(x.icwid)).ToList();
-                await Upload(gfToken, "AncestryICW", testGuid, icw, x => db.AncestryICWGF_Sync(x.Id), token, progress);
+                await Upload(gfToken, "AncestryICW", testGuid, icw, token, progress, x => db.AncestryICWGF_Sync(x.Id));
             }
         }
 
@@ -410,24 +410,6 @@ namespace DNAParse
                     created_date = Today()
                 };
             }
-        }
-
-        private async Task Upload<T>(string gfToken, string uploadType, string testGuid, List<T> rows, Func<T, Task> markSynced, CancellationToken token, IProgress<ProgressClass> progress)
-        {
-            Report(progress, uploadType, 0, rows.Count);
-            if (rows.Count == 0) return;
-            string upload = await GFDirect.BeginSynctoGF(gfToken, uploadType, testGuid);
-            if (upload == null) throw new Exception("The GF service did not start the upload.");
-            for (int i = 0; i < rows.Count; i += 100)
-            {
-                token.ThrowIfCancellationRequested();
-                List<T> batch = rows.Skip(i).Take(100).ToList();
-                if (await GFDirect.SyncToGF(gfToken, upload, batch.Cast<object>().ToList()) == null) throw new Exception("The GF service refused the upload.");
-                foreach (T row in batch)
-                    await markSynced(row);
-                Report(progress, uploadType, i + batch.Count, rows.Count);
-            }
-            await GFDirect.EndSynctoGF(gfToken, upload);
         }
 
         private async Task<JToken> Send(HttpMethod method, string path, JToken body, CancellationToken token)

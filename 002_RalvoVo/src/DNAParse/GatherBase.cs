@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DatabaseCore;
+using Genetic.Family.CLM3D;
 
 namespace DNAParse
 {
@@ -73,6 +77,39 @@ namespace DNAParse
         {
             cookieHeader = string.Empty;
             return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Sends the rows to GF as one upload of uploadType for the kit, in batches of 500 (each row as shape
+        /// gives it, or as it is), and after each batch marks its rows synced with markSynced. Returns the
+        /// number of rows GF stored.
+        /// </summary>
+        protected static async Task<string> Upload<T>(string gfToken, string uploadType, string kit, List<T> rows, CancellationToken token, IProgress<ProgressClass> progress, Func<T, Task> markSynced = null, Func<T, object> shape = null)
+        {
+            Report(progress, uploadType, 0, rows.Count);
+            if (rows.Count == 0)
+                return "0";
+            token.ThrowIfCancellationRequested();
+            string upload = await GFDirect.BeginSynctoGF(gfToken, uploadType, kit);
+            if (string.IsNullOrEmpty(upload))
+                throw new Exception("The GF service did not start the " + uploadType + " upload.");
+            for (int i = 0; i < rows.Count; i += 500)
+            {
+                token.ThrowIfCancellationRequested();
+                List<T> batch = rows.Skip(i).Take(500).ToList();
+                if (await GFDirect.SyncToGF(gfToken, upload, batch.Select(shape ?? (x => x)).ToList()) == null)
+                    throw new Exception("The GF service refused the upload.");
+                if (markSynced != null)
+                    foreach (T row in batch)
+                        await markSynced(row);
+                Report(progress, uploadType, i + batch.Count, rows.Count);
+            }
+            return await GFDirect.EndSynctoGF(gfToken, upload);
+        }
+
+        private static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
+        {
+            progress?.Report(new ProgressClass { message = message, cnt = cnt, tot = tot, percent = tot == 0 ? 100 : 100f * cnt / tot });
         }
     }
 }

@@ -262,24 +262,18 @@ namespace DNAParse
             string kit = await db.GetFTDNAeKitForGuid(guid);
 
             var matches = (await db.GetFTDNAMatchDataForGuid(guid)).Where(m => m.totalCMf >= mincM && m.totalCMf <= maxcM).ToList();
-            await Upload(gfToken, "Match", kit, matches.Cast<object>().ToList(), token, progress);
-            foreach (var m in matches)
-                await db.FTDNAMatchGF_Sync(m.Id);
+            await Upload(gfToken, "Match", kit, matches, token, progress, m => db.FTDNAMatchGF_Sync(m.Id));
 
             if (includeICW)
             {
                 var icw = await db.GetFTDNAICWDataForGuid(guid);
-                await Upload(gfToken, "ICW", kit, icw.Cast<object>().ToList(), token, progress);
-                foreach (var i in icw)
-                    await db.FTDNAICWGF_Sync(i.Id);
+                await Upload(gfToken, "ICW", kit, icw, token, progress, i => db.FTDNAICWGF_Sync(i.Id));
             }
 
             if (includeChromo)
             {
                 var chromo = await db.GetFTDNAChromoDataForGuid(guid);
-                await Upload(gfToken, "Chromo", kit, chromo.Cast<object>().ToList(), token, progress);
-                foreach (var c in chromo)
-                    await db.FTDNAChromoGF_Sync(c.Id);
+                await Upload(gfToken, "Chromo", kit, chromo, token, progress, c => db.FTDNAChromoGF_Sync(c.Id));
             }
         }
 
@@ -310,21 +304,6 @@ namespace DNAParse
             var res = await client.SendAsync(request, token);
             res.EnsureSuccessStatusCode();
             return await res.Content.ReadAsStringAsync();
-        }
-
-        private async Task Upload(string gfToken, string uploadType, string kit, List<object> rows, CancellationToken token, IProgress<ProgressClass> progress)
-        {
-            if (rows.Count == 0)
-                return;
-            string upload = await GFDirect.BeginSynctoGF(gfToken, uploadType, kit);
-            for (int i = 0; i < rows.Count; i += 500)
-            {
-                token.ThrowIfCancellationRequested();
-                await GFDirect.SyncToGF(gfToken, upload, rows.Skip(i).Take(500).ToList());
-                int done = Math.Min(i + 500, rows.Count);
-                progress?.Report(new ProgressClass { message = uploadType, cnt = done, tot = rows.Count, percent = 100f * done / rows.Count });
-            }
-            await GFDirect.EndSynctoGF(gfToken, upload);
         }
 
         private static async Task WriteCsv(string file, string header, IEnumerable<object[]> rows, CancellationToken token)

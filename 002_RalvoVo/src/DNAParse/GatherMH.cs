@@ -201,16 +201,16 @@ namespace DNAParse
             await OpenDB();
             var inRange = new HashSet<string>((await db.MH_GetMatches(kit)).Where(m => InRange(m.totalCM, mincM, maxcM)).Select(m => m.matchid));
             var matches = (await db.GetMHMatchDataForGuid(kit)).Where(m => inRange.Contains(m.matchid)).ToList();
-            await Upload(gfToken, "Match", kit, matches, m => m.Id, m => new { MatchID = m.matchid, Name = m.name, SharedCM = m.totalCM, Relationship = m.estimated_relationship, TreeURL = m.tree_url, MatchURL = m.person_url }, db.MHMatchGF_Sync, progress, token);
+            await Upload(gfToken, "Match", kit, matches, token, progress, m => db.MHMatchGF_Sync(m.Id), m => new { MatchID = m.matchid, Name = m.name, SharedCM = m.totalCM, Relationship = m.estimated_relationship, TreeURL = m.tree_url, MatchURL = m.person_url });
             if (includeICW)
             {
                 var icw = (await db.GetMHICWDataForGuid(kit)).Where(i => inRange.Contains(i.id1) && inRange.Contains(i.id2)).ToList();
-                await Upload(gfToken, "ICW", kit, icw, i => i.Id, i => new { MatchID = i.id1, ICWID = i.id2 }, db.MHICWGF_Sync, progress, token);
+                await Upload(gfToken, "ICW", kit, icw, token, progress, i => db.MHICWGF_Sync(i.Id), i => new { MatchID = i.id1, ICWID = i.id2 });
             }
             if (includeChromo)
             {
                 var chromo = (await db.GetMHChromoDataForGuid(kit)).Where(c => inRange.Contains(c.guid2)).ToList();
-                await Upload(gfToken, "Chromosome", kit, chromo, c => c.Id, c => new { MatchID = c.guid2, Chromosome = c.chromosome, Start = c.start, End = c.end, cM = c.cm, SNPs = c.snps }, db.MHChromoGF_Sync, progress, token);
+                await Upload(gfToken, "Chromosome", kit, chromo, token, progress, c => db.MHChromoGF_Sync(c.Id), c => new { MatchID = c.guid2, Chromosome = c.chromosome, Start = c.start, End = c.end, cM = c.cm, SNPs = c.snps });
             }
             await Task.Yield();
         }
@@ -309,23 +309,6 @@ namespace DNAParse
                 new KeyValuePair<string, IEnumerable<object>>("Triangulations", (await db.SPMHTriangulate()).Where(t => t.kitid == testid && ids.Contains(t.guid1)).ToList()),
                 new KeyValuePair<string, IEnumerable<object>>("Trees", (await db.GetCLAncestor(testid, "MyHeritage", mincM, maxcM, null)).Where(a => ids.Contains(a.MatchID)).ToList())
             };
-        }
-
-        private async Task Upload<T>(string gfToken, string type, string kit, List<T> rows, Func<T, int> id, Func<T, object> shape, Func<int, Task> synced, IProgress<ProgressClass> progress, CancellationToken token)
-        {
-            if (rows.Count == 0)
-                return;
-            string upload = await GFDirect.BeginSynctoGF(gfToken, type, kit);
-            for (int i = 0; i < rows.Count; i += 100)
-            {
-                token.ThrowIfCancellationRequested();
-                var part = rows.Skip(i).Take(100).ToList();
-                await GFDirect.SyncToGF(gfToken, upload, part.Select(shape).ToList());
-                foreach (var row in part)
-                    await synced(id(row));
-                Report(progress, type, i + part.Count, rows.Count);
-            }
-            await GFDirect.EndSynctoGF(gfToken, upload);
         }
 
         private void SetProgress(string key, string message, int cnt, int tot)

@@ -252,12 +252,12 @@ namespace DNAParse
         /// </summary>
         public async Task SyncToGF(string guid, string gfToken, CancellationToken token, IProgress<ProgressClass> progress, decimal mincM, decimal maxcM, bool includeICW, bool includeChromo)
         {
-            List<object> rows = (await db.GetCLMatch(guid, "23andMe", mincM, maxcM, string.Empty)).Where(m => m.SharedCM >= mincM && m.SharedCM <= maxcM).Cast<object>().ToList();
-            await Upload(gfToken, "Match", guid, rows, progress, token);
+            var rows = (await db.GetCLMatch(guid, "23andMe", mincM, maxcM, string.Empty)).Where(m => m.SharedCM >= mincM && m.SharedCM <= maxcM).ToList();
+            await Upload(gfToken, "Match", guid, rows, token, progress);
             if (includeICW)
-                await Upload(gfToken, "ICW", guid, (await db.GetCLICW(guid, mincM, maxcM, "23andMe")).Cast<object>().ToList(), progress, token);
+                await Upload(gfToken, "ICW", guid, await db.GetCLICW(guid, mincM, maxcM, "23andMe"), token, progress);
             if (includeChromo)
-                await Upload(gfToken, "Chromosome", guid, (await db.GetCMAChromo(guid, "23andMe", mincM, maxcM)).Cast<object>().ToList(), progress, token);
+                await Upload(gfToken, "Chromosome", guid, await db.GetCMAChromo(guid, "23andMe", mincM, maxcM), token, progress);
         }
 
         /// <summary>
@@ -293,21 +293,6 @@ namespace DNAParse
             }
             if (markRelative)
                 await db.Update_MEICW(psid, ehid);
-        }
-
-        private async Task Upload(string gfToken, string uploadType, string guid, List<object> rows, IProgress<ProgressClass> progress, CancellationToken token)
-        {
-            token.ThrowIfCancellationRequested();
-            string id = await GFDirect.BeginSynctoGF(gfToken, uploadType, guid);
-            if (id == null)
-                throw new Exception("GF did not start the " + uploadType + " upload.");
-            for (int i = 0; i < rows.Count; i += 500)
-            {
-                token.ThrowIfCancellationRequested();
-                await GFDirect.SyncToGF(gfToken, id, rows.Skip(i).Take(500).ToList());
-                Report(progress, Math.Min(i + 500, rows.Count), rows.Count, uploadType);
-            }
-            await GFDirect.EndSynctoGF(gfToken, id);
         }
 
         /// <summary>
