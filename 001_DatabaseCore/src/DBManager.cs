@@ -2774,6 +2774,27 @@ namespace DatabaseCore
             }
         }
 
+        public async Task<List<MeAnd23W_Triag>> GetM23Triag(string psid)
+        {
+            return await dbConnection.QueryAsync<MeAnd23W_Triag>("select * from MeAnd23W_Triag where psid = ?", psid);
+        }
+
+        public async Task M23ClearChromosome(string psid)
+        {
+            await dbConnection.ExecuteAsync("delete from MeAnd23W_FIANew where ShareID1 = ?", psid);
+        }
+
+        public async Task M23ClearICW(string psid)
+        {
+            await dbConnection.ExecuteAsync("delete from MeAnd23W_ICW where id1 in (select ehid from MeAnd23W_Relatives where psid = ?)", psid);
+            await dbConnection.ExecuteAsync("update MeAnd23W_Relatives set icw_date = null where psid = ?", psid);
+        }
+
+        public async Task M23ClearTriag(string psid)
+        {
+            await dbConnection.ExecuteAsync("delete from MeAnd23W_Triag where psid = ?", psid);
+        }
+
         public async Task AddKit(MeAnd23W_Kit obj)
         {
             string strPassword = obj.password.Replace("\"", string.Empty);

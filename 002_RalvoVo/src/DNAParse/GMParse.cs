@@ -191,11 +191,6 @@ namespace DNAParse
             }
         }
 
-        static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
-        {
-            progress?.Report(new ProgressClass { message = message, cnt = cnt, tot = tot, percent = tot == 0 ? 100 : 100.0f * cnt / tot });
-        }
-
         /// <summary>
         /// Writes the kit's report files into the database folder, named NAME_KIT_GEDmatch_KIND.csv as
         /// FTDNA's (NAME the kit name with its spaces as "_", so that the CLM3D and CMA pages find the

@@ -442,11 +442,6 @@ namespace DNAParse
             }
         }
 
-        private static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
-        {
-            progress?.Report(new ProgressClass { message = message, cnt = cnt, tot = tot, percent = tot == 0 ? 100 : 100f * cnt / tot });
-        }
-
         private static string Number(decimal d)
         {
             return d.ToString(CultureInfo.InvariantCulture);

@@ -107,7 +107,7 @@ namespace DNAParse
             return await GFDirect.EndSynctoGF(gfToken, upload);
         }
 
-        private static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
+        protected static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
         {
             progress?.Report(new ProgressClass { message = message, cnt = cnt, tot = tot, percent = tot == 0 ? 100 : 100f * cnt / tot });
         }

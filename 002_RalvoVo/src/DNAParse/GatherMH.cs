@@ -318,11 +318,6 @@ namespace DNAParse
             PCValues[key].tot = tot;
         }
 
-        private static void Report(IProgress<ProgressClass> progress, string message, int cnt, int tot)
-        {
-            progress?.Report(new ProgressClass { message = message, cnt = cnt, tot = tot, percent = tot == 0 ? 100 : 100f * cnt / tot });
-        }
-
         private static bool InRange(string cm, decimal mincM, decimal maxcM)
         {
             decimal.TryParse(cm, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal value);

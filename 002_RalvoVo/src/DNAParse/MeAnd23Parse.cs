@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using DatabaseCore;
 using Genetic.Family.CLM3D;
 using Newtonsoft.Json.Linq;
-using SQLite;
 
 namespace DNAParse
 {
@@ -242,7 +241,7 @@ namespace DNAParse
             Report(progress, 3, 4, "Segments");
             token.ThrowIfCancellationRequested();
 
-            WriteCSV(file + "Triangulation.csv", await Connection().QueryAsync<MeAnd23W_Triag>("select * from MeAnd23W_Triag where psid = ?", shareId));
+            WriteCSV(file + "Triangulation.csv", await db.GetM23Triag(shareId));
             Report(progress, 4, 4, "Triangulation");
         }
 
@@ -265,18 +264,16 @@ namespace DNAParse
         /// </summary>
         public async Task Reset(string guid, string resetType)
         {
-            SQLiteAsyncConnection con = Connection();
             switch (resetType)
             {
                 case "Chromosome":
-                    await con.ExecuteAsync("delete from MeAnd23W_FIANew where ShareID1 = ?", guid);
+                    await db.M23ClearChromosome(guid);
                     break;
                 case "ICW":
-                    await con.ExecuteAsync("delete from MeAnd23W_ICW where id1 in (select ehid from MeAnd23W_Relatives where psid = ?)", guid);
-                    await con.ExecuteAsync("update MeAnd23W_Relatives set icw_date = null where psid = ?", guid);
+                    await db.M23ClearICW(guid);
                     break;
                 case "Triag":
-                    await con.ExecuteAsync("delete from MeAnd23W_Triag where psid = ?", guid);
+                    await db.M23ClearTriag(guid);
                     break;
             }
         }
@@ -323,11 +320,6 @@ namespace DNAParse
             o["ehid"] = m["id"];
             o["created_date"] = Today();
             return o.ToObject<T>();
-        }
-
-        private SQLiteAsyncConnection Connection()
-        {
-            return new SQLiteAsyncConnection(Path.Combine(dbFolder, dbName), SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true);
         }
 
         /// <summary>
