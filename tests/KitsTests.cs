@@ -39,7 +39,7 @@ namespace AlnoTro.Tests
             {
                 var w = m.Split(' ');
                 await db.AddGroupItem(new Ancestry_matchGroups { testGuid = Kit, matchGuid = w[0], matchTestDisplayName = w[1], matchTestAdminDisplayName = w[1],
-                    sharedCentimorgans = decimal.Parse(w[2]), groupName = "Cousin", matchTreeId = w[3] == "" ? "" : "http://trees.ancestry.com/pt/pedigree.aspx?tid=" + w[3] });
+                    sharedCentimorgans = decimal.Parse(w[2]), groupName = "Cousin", matchTreeId = w[3] == "" ? null : "http://trees.ancestry.com/pt/pedigree.aspx?tid=" + w[3] });
             }
             // Match number, given, surname; John Smith (born 1850) is in all three trees, Ann Brown in two.
             var people = new[] { "0 John Smith", "0 Mary Smith", "0 Ann Brown", "1 John Smith", "1 Kate Jones", "2 John Smith", "2 Ann Brown" };
@@ -75,7 +75,7 @@ namespace AlnoTro.Tests
         public void KitsOverviewLeadsToSurnamesOrMatches()
         {
             var shows = Shows(Run("click People\nclick Kits\nshow\nselect DataGrid 0\nshow\nback\nclick Autosomal\nclick Kit Matches\nselect DataGrid 1\nshow\n"));
-            Assert.Contains("0: Ancestry | Ruth Ellis | " + Kit + " | 3 | 0 | 4 | 4 | 1 | 0\n    1: MyHeritage | Ruth on MyHeritage | D-AB12 | 1 | 0 | 1 | 1 | 0 | 0\n", shows[1]);
+            Assert.Contains("0: Ancestry | Ruth Ellis | " + Kit + " | 3 | 0 | 3 | 4 | 1 | 0\n    1: MyHeritage | Ruth on MyHeritage | D-AB12 | 1 | 0 | 1 | 1 | 0 | 0\n", shows[1]);
             Assert.StartsWith("KSSurnameSearchPage", shows[2]);
             Assert.StartsWith("KSMatchSearchPage", shows[3]);
             Assert.Contains("1 rows: Name | SharedCM", shows[3]);

@@ -166,7 +166,7 @@ namespace DNAParse
                         matchTestAdminDisplayName = (string)m["adminName"] ?? (string)m["name"] ?? string.Empty,
                         sharedCentimorgans = (decimal)m["cm"],
                         groupName = (string)m["group"],
-                        matchTreeId = m["treeId"].Type == JTokenType.Null ? string.Empty : TreeLink + (string)m["treeId"],
+                        matchTreeId = m["treeId"].Type == JTokenType.Null ? null : TreeLink + (string)m["treeId"],
                         matchTreeNodeCount = (int)m["treeSize"],
                         matchTreeIsPrivate = (bool?)m["treePrivate"] == true ? "True" : "False",
                         note = (string)m["note"],
