@@ -92,6 +92,12 @@ namespace AlnoTro.Tests
             Assert.Contains("3 rows: TreeName | MatchName | NodeCount | cM | TreeLink | MatchLink\n    0: Ancestor: John Smith | Match: Ada | 1 | 3475 |", shows[3]);
             Assert.Contains("open http://trees.ancestry.com/pt/pedigree.aspx?tid=2\n", t);
             Assert.Contains("open https://www.ancestry.com/discoveryui-matches/compare/" + Kit + "/with/D1B569FE-D54A-5644-9B63-D552DB5C3207\n", t);
+
+            // An FTDNA kit gathered on its page reaches its names and trees the same way.
+            shows = Shows(Run("click Gather\nclick FTDNA\ntype UserName B100001\ntype Password ftdna-one\nclick Login\nclick Gather Matches\nback\n"
+                + "click People\nclick Kits\nselect DataGrid 1\nselect DataGrid 0\nshow\nselect DataGrid 0\nshow\n", () => TestSites.GatherPage("fPage", null)));
+            Assert.Contains("4 rows: Name | Surname | BirthDate | DeathDate | BirthPlace | DeathPlace | TreeCount\n    0: Nora | Brennan |", shows[1]);
+            Assert.Contains("0: Ancestor: Nora Brennan | Match: Lorne Marsh | 1 | 96.2 | https://www.familytreedna.com/my/family-tree/Share?k=KG2X2Sg8xLkBPk== |", shows[2]);
         }
 
         [Fact]

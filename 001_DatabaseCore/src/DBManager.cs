@@ -2741,6 +2741,7 @@ namespace DatabaseCore
         {
             await dbConnection.ExecuteAsync("delete from DGIndividual where treeid in (select id from DGTree where treeurl in (select familytreeurl from FTDNA_Matches2 where ekit1 = ?))", guid);
             await dbConnection.ExecuteAsync("delete from DGTree where treeurl in (select familytreeurl from FTDNA_Matches2 where ekit1 = ?)", guid);
+            await dbConnection.ExecuteAsync("delete from FTDNA_Tree where personKitNum in (select ekit2 from FTDNA_Matches2 where ekit1 = ?)", guid);
         }
 
 

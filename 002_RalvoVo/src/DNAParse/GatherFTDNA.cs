@@ -209,6 +209,17 @@ namespace DNAParse
                             surname = (string)p["surname"], given = (string)p["given"], sex = (string)p["sex"], birthdate = (string)p["birthdate"], birthplace = (string)p["birthplace"],
                             deathdate = (string)p["deathdate"], deathplace = (string)p["deathplace"], created_date = created
                         });
+                        // The Kit pages read the tree people here, one row a person of the match's kit; a date
+                        // such as "12 Mar 1921" is split into its day, month and year.
+                        var birth = ((string)p["birthdate"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Reverse().ToArray();
+                        var death = ((string)p["deathdate"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Reverse().ToArray();
+                        await db.AddFTDNA_Tree(new FTDNA_Tree
+                        {
+                            treeId = (string)p["id"], personKitNum = fm.eKit2, fatherId = (string)p["father"], motherId = (string)p["mother"], person_firstName = (string)p["given"],
+                            person_lastName = (string)p["surname"], person_gender = (string)p["sex"], person_birthPlace = (string)p["birthplace"], person_deathPlace = (string)p["deathplace"],
+                            person_birthYear = birth.ElementAtOrDefault(0), person_birthMonth = birth.ElementAtOrDefault(1), person_birthDay = birth.ElementAtOrDefault(2),
+                            person_deathYear = death.ElementAtOrDefault(0), person_deathMonth = death.ElementAtOrDefault(1), person_deathDay = death.ElementAtOrDefault(2)
+                        });
                         people++;
                     }
                     PCValues["Tree"].message = string.Format("Trees: {0} people from match {1} of {2}", people, i + 1, matches.Count);
