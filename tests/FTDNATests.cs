@@ -156,7 +156,7 @@ namespace AlnoTro.Tests
             var folder = AppSettings.DBFolder;
             Assert.Equal(new[] { "Ann_Lee_B100001_FTDNA_ICW.csv" }, Directory.GetFiles(folder, "*.csv").Select(Path.GetFileName));
 
-            var t = Run(Login + "click Run Report\nshow\n");
+            var t = Run(Login + "type txtMin 99999\ntype txtMax 1\nclick Run Report\nshow\n");
             Assert.Contains("Finished creating FTDNA reports.", t);
             var m = File.ReadAllLines(Path.Combine(folder, "Ann_Lee_B100001_FTDNA_m.csv"));
             var icw = File.ReadAllLines(Path.Combine(folder, "Ann_Lee_B100001_FTDNA_ICW.csv"));

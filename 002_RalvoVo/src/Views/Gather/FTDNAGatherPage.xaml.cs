@@ -830,7 +830,7 @@ namespace RalvoVo.Views.Gather
 
                 // pi is null when no profile is selected, so pi.name throws here and the catch
                 // below shows that message.
-                await DoReportWork(guid, token, progressReport, pi.name, mincM, maxcM, filter);
+                await DoReportWork(guid, token, progressReport, pi.name, dc.mincM, dc.maxcM, filter);
                 await Task.Yield();
             }
             catch (OperationCanceledException)

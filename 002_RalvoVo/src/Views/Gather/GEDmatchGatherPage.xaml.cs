@@ -952,7 +952,7 @@ namespace RalvoVo.Views.Gather
                 });
 
                 // Work here.
-                await DoReportWork(KitNumber, token, progressReport, KitName, mincM, maxcM, filter);
+                await DoReportWork(KitNumber, token, progressReport, KitName, dc.mincM, dc.maxcM, filter);
                 await Task.Yield();
             }
             catch (OperationCanceledException)

@@ -686,7 +686,7 @@ namespace RalvoVo.Views.Gather
         });
         // filter is empty for a full report. ReportCommand sets it to one stat row's name for the
         // length of a single run.
-        await DoReportWork(pi.guid, token, progressReport, pi.name, mincM, maxcM, filter);
+        await DoReportWork(pi.guid, token, progressReport, pi.name, dc.mincM, dc.maxcM, filter);
         await Task.Yield();
       }
       catch (OperationCanceledException)
