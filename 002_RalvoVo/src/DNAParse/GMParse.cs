@@ -269,6 +269,8 @@ namespace DNAParse
                 await Send("ICW", await db.GetCMAICW(kit, mincM, maxcM, "GEDmatch"));
             if (includeChromo)
                 await Send("Chromo", (await db.GetCMAChromo(kit, "GEDmatch", 0, 99999)).Where(s => inRange.Contains(s.KitID)).ToList());
+            // The reports still queued on the caller's context show before its own final message.
+            await Task.Yield();
 
             async Task Send<T>(string type, List<T> rows)
             {

@@ -318,6 +318,8 @@ namespace DNAParse
                 List<Ancestry_ICW> icw = (await db.GetAncestryICWDataForGuid(testGuid)).Where(x => ids.Contains(x.matchid) && ids.Contains(x.icwid)).ToList();
                 await Upload(gfToken, "AncestryICW", testGuid, icw, token, progress, x => db.AncestryICWGF_Sync(x.Id));
             }
+            // The reports still queued on the caller's context show before its own final message.
+            await Task.Yield();
         }
 
         /// <summary>

@@ -286,6 +286,8 @@ namespace DNAParse
                 var chromo = await db.GetFTDNAChromoDataForGuid(guid);
                 await Upload(gfToken, "Chromo", kit, chromo, token, progress, c => db.FTDNAChromoGF_Sync(c.Id));
             }
+            // The reports still queued on the caller's context show before its own final message.
+            await Task.Yield();
         }
 
         /// <summary>

@@ -257,6 +257,8 @@ namespace DNAParse
                 await Upload(gfToken, "ICW", guid, await db.GetCLICW(guid, mincM, maxcM, "23andMe"), token, progress);
             if (includeChromo)
                 await Upload(gfToken, "Chromosome", guid, await db.GetCMAChromo(guid, "23andMe", mincM, maxcM), token, progress);
+            // The reports still queued on the caller's context show before its own final message.
+            await Task.Yield();
         }
 
         /// <summary>
