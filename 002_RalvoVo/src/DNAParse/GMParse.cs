@@ -91,7 +91,6 @@ namespace DNAParse
             if (string.IsNullOrEmpty(kit))
                 throw new Exception("Please choose a kit.");
             var created = DateTime.Now.ToString("yyyy-MM-dd");
-            await db.Add_DNAKit(new DNA_Kits { company = "GEDmatch", guid = kit, name = pil.FirstOrDefault(p => p.guid == kit)?.name ?? kit, created_date = created });
 
             var matches = new List<JToken>();
             var total = 1;
@@ -100,6 +99,9 @@ namespace DNAParse
                 token.ThrowIfCancellationRequested();
                 var list = await Get($"kits/{kit}/matches?page={page}&pageSize={PageSize}&mincm={mincM.ToString(CultureInfo.InvariantCulture)}&maxcm={maxcM.ToString(CultureInfo.InvariantCulture)}", token);
                 total = (int)list["total"];
+                // Stored once the site has answered for the kit, so that a mistyped kit is not.
+                if (page == 1)
+                    await db.Add_DNAKit(new DNA_Kits { company = "GEDmatch", guid = kit, name = pil.FirstOrDefault(p => p.guid == kit)?.name ?? kit, created_date = created });
                 if (!list["matches"].Any())
                     break;
                 foreach (var m in list["matches"])
