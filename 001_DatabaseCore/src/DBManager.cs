@@ -36,7 +36,8 @@ namespace DatabaseCore
                 // writable_schema and VACUUM rebuild the database file. The connection is reset
                 // before so that no other statement holds the file, and after so that later calls
                 // get a normal connection.
-                await dbConnection.ExecuteAsync("PRAGMA writable_schema=ON; VACUUM;");
+                await dbConnection.ExecuteAsync("PRAGMA writable_schema=ON;");
+                await dbConnection.ExecuteAsync("VACUUM;");
                 await ResetDB();
             }
             catch (System.OperationCanceledException)
