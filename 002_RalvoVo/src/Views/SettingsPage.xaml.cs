@@ -44,6 +44,8 @@ namespace RalvoVo.Views
                     if (AppSettings.GFLocal != null && AppSettings.GFLocal.Running)
                     {
                         labelWebStatus.Text = "Click 'Stop' to stop website.";
+                        btnStartServer.IsEnabled = false;
+                        btnStopServer.IsEnabled = true;
                     }
                     else
                     {
