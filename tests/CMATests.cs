@@ -136,11 +136,7 @@ namespace AlnoTro.Tests
             var reports = new List<string>();
             try
             {
-                var t = Run(Open + "pick comboKit 1\ntoggle SwitchNonICW\nclick Run\n", reports, cma => cma.ViewModel.TagCollection.CollectionChanged += (s, e) =>
-                {
-                    foreach (TagSelection tag in e.NewItems ?? new List<TagSelection>())
-                        tag.Include = tag.Name == "Paternal";
-                }, true, token);
+                Run(Open + "pick comboKit 1\ntoggle SwitchNonICW\nselect DataGrid 0\ntoggle Include\nclick Run\n", reports, null, true, token);
             }
             finally
             {

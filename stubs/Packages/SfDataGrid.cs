@@ -73,8 +73,8 @@ namespace Syncfusion.SfDataGrid.XForms
         }
 
         /// <summary>
-        /// The selected row's template cells (GridTemplateColumn.CellTemplate, bound to the row), for the console to show
-        /// and work; the real grid builds the cells of every row it draws.
+        /// The selected row's template and switch cells (GridTemplateColumn.CellTemplate, GridSwitchColumn's switch), bound
+        /// to the row, for the console to show and work; the real grid builds the cells of every row it draws.
         /// </summary>
         public IList<View> SelectedCells
         {
@@ -83,8 +83,7 @@ namespace Syncfusion.SfDataGrid.XForms
                 if (SelectedItem != cellsRow)
                 {
                     cellsRow = SelectedItem;
-                    cells = cellsRow == null ? new List<View>() : Columns.OfType<GridTemplateColumn>().Where(c => c.CellTemplate != null)
-                        .Select(c => (View)c.CellTemplate.CreateContent()).ToList();
+                    cells = cellsRow == null ? new List<View>() : Columns.Select(c => c.CreateCell()).Where(c => c != null).ToList();
                     foreach (var cell in cells)
                     {
                         cell.Parent = this;
