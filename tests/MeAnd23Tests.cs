@@ -69,6 +69,23 @@ namespace AlnoTro.Tests
         }
 
         [Fact]
+        public void CancelStopsTheLogin()
+        {
+            // A failed login leaves Cancel on; it is pressed while the next login is under way, then a third login runs.
+            int logins = 0;
+            var t = Run("type UserName ada@example.com\ntype Password wrong\nclick Login\n" + Login + "show\n" + Login + "show\n", me =>
+                me.FindByName<Label>("labelStatus").PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == "FormattedText" && ((Label)s).FormattedText?.ToString().StartsWith("Logging into") == true && ++logins == 2)
+                        Device.BeginInvokeOnMainThread(() => Device.BeginInvokeOnMainThread(() => me.FindByName<Button>("buttonCancel").SendClicked()));
+                });
+            var shows = t.Split("> show\n");
+            Assert.DoesNotContain("error:", t);
+            Assert.Contains("[labelStatus] \"Canceled logging into 23andMe.\"", shows[1]);
+            Assert.Contains("[textGMP] \"" + Ada + "\"", shows[2]);
+        }
+
+        [Fact]
         public void ChoosingAProfileGathersItsShares()
         {
             var t = Run(Login + "pick comboProfile 1\nshow\n");

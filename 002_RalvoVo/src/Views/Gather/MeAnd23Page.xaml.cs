@@ -266,8 +266,8 @@ namespace RalvoVo.Views.Gather
             }
             catch (OperationCanceledException)
             {
-                // Cancellation is rethrown rather than shown as status text.
-                throw;
+                labelStatus.FormattedText = "Canceled logging into 23andMe.";
+                labelStatus.TextColor = CommonFields.RedTextColor;
             }
             catch (Exception ex1)
             {
@@ -341,16 +341,19 @@ namespace RalvoVo.Views.Gather
 
                 await Task.Yield();
 
-                // A guid of "0" skips ChangeProfile, but share gathering still proceeds.
-                if (id != "0")
-                    await mel.ChangeProfile(id, token);
-
-                // With Version "Original", share gathering is skipped entirely.
-                if (mel.Version == "Original")
-                    return;
-
                 try
                 {
+                    // A guid of "0" skips ChangeProfile, but share gathering still proceeds.
+                    if (id != "0")
+                        await mel.ChangeProfile(id, token);
+
+                    // With Version "Original", share gathering is skipped entirely.
+                    if (mel.Version == "Original")
+                    {
+                        Buttons_On();
+                        return;
+                    }
+
                     Progress<ProgressClass> progressReport = new Progress<ProgressClass>(i =>
                     {
                         float percent2 = i.percent;
