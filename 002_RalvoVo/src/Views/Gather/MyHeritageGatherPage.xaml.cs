@@ -363,7 +363,7 @@ namespace RalvoVo.Views.Gather
             }
             if (p > 10)
             {
-              if ((int)p + 9 > prevTen)
+              if ((int)p / 10 > prevTen / 10)
               {
                 timeSpentTen = DateTime.UtcNow - lastTimeTen;
                 lastTimeTen = DateTime.UtcNow;
@@ -608,6 +608,12 @@ namespace RalvoVo.Views.Gather
           decimal.TryParse(txtMax.Text, out maxcM);
           // A max of 0 means no upper limit, as when gathering.
           if (maxcM == 0) maxcM = 99999;
+          if (mincM > maxcM)
+          {
+            decimal tmp = mincM;
+            mincM = maxcM;
+            maxcM = tmp;
+          }
           await DoGFSyncWork(pi.guid, AppSettings.Token, token, progressReportGF, mincM, maxcM, SwitchICW.IsToggled, SwitchChromosome.IsToggled);
         }
         catch (OperationCanceledException)
