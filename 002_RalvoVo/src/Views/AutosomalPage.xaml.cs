@@ -57,8 +57,8 @@ namespace RalvoVo.Views
                 if (cPage == null)
                 {
                     cPage = new CLM3DPage();
-                    // The page is pushed only after Init completes. If Init throws, the field
-                    // stays set, so the next tap pushes a page that was never fully initialised.
+                    // The page is pushed only after Init completes. If Init throws, the catch
+                    // clears the field, so the next tap builds and initialises the page again.
                     await cPage.Init();
                 }
                 // Pushes go through the application's main page navigation, with animation turned
@@ -67,6 +67,7 @@ namespace RalvoVo.Views
             }
             catch (Exception ex)
             {
+                cPage = null;
                 //Error Message
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "CLMError.txt"), true))
                 {
@@ -90,12 +91,11 @@ namespace RalvoVo.Views
             }
             catch (Exception ex)
             {
+                matchPage = null;
                 //Error Message
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "KitSearchError.txt"), true))
                 {
-                    // Write adds no line break, so repeated kit search failures run together on
-                    // one line in the file.
-                    sw.Write("Error Starting KitSearch- " + ex.Message + " / " + ex.StackTrace);
+                    sw.WriteLine("Error Starting KitSearch- " + ex.Message + " / " + ex.StackTrace);
                 }
             }
         } //end Matches_Tapped()
@@ -115,6 +115,7 @@ namespace RalvoVo.Views
              }
             catch (Exception ex)
             {
+                watoPage = null;
 
                 //Error Message
                 using (var sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "WATOError.txt"), true))
@@ -137,6 +138,7 @@ namespace RalvoVo.Views
             }
             catch (Exception ex)
             {
+                mPage = null;
                 //Error Message
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "CMAError.txt"), true))
                 {

@@ -142,6 +142,7 @@ namespace RalvoVo.Views
 			// Get saved information
 			if (AppSettings.UserLevel == "Demo")
 			{
+				comboKit.Items.Clear();
 				comboKit.Items.Add("Demo Data");
 				comboKit.SelectedIndex = 0;
 			}

@@ -138,6 +138,7 @@ namespace RalvoVo.Views
 
             if (AppSettings.UserLevel == "Demo")
             {
+                comboKit.Items.Clear();
                 comboKit.Items.Add("Demo Data");
                 comboKit.SelectedIndex = 0;
             }

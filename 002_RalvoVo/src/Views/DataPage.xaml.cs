@@ -41,8 +41,8 @@ namespace RalvoVo.Views
             try
             {
                 // Each page is built and initialised only on the first tap, then reused, so it
-                // keeps its state across visits. If Init throws, the page stays assigned and is
-                // not initialised again on the next tap.
+                // keeps its state across visits. If Init throws, the catch clears the page, so
+                // the next tap builds and initialises it again.
                 if (sPage == null)
                 {
                     sPage = new SchedulingPage();
@@ -53,6 +53,7 @@ namespace RalvoVo.Views
             }
             catch (Exception ex)
             {
+                sPage = null;
                 // Append mode adds each failure to the log in the database folder instead of
                 // replacing earlier entries.
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "SchedulingError.txt"), true))
@@ -76,6 +77,7 @@ namespace RalvoVo.Views
             }
             catch (Exception ex)
             {
+                hPage = null;
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "GatherHistory.txt"), true))
                 {
                     sw.WriteLine("Error starting gather history — " + ex.Message + " / " + ex.StackTrace);

@@ -39,7 +39,7 @@ namespace RalvoVo.Views
         /// <summary>
         /// The page is created and Init is awaited only on the first tap, before the first push;
         /// later taps push the cached instance. Any failure is swallowed, so the tap then does
-        /// nothing.
+        /// nothing, and the cached page is cleared so the next tap builds it again.
         /// </summary>
         private async void TpAncestry_Tapped(object sender, EventArgs e)
         {
@@ -55,6 +55,7 @@ namespace RalvoVo.Views
             }
             catch
             {
+                ancgPage = null;
             }
 
         }
@@ -71,6 +72,7 @@ namespace RalvoVo.Views
             }
             catch
             {
+                mePage = null;
             }
 
 
@@ -80,30 +82,51 @@ namespace RalvoVo.Views
         /// </summary>
         private async void TpFtdna_Tapped(object sender, EventArgs e)
         {
-            if (fPage == null)
+            try
             {
-                fPage = new Gather.FTDNAGatherPage();
-                await fPage.Init();
-            }       
-            await Application.Current.MainPage.Navigation.PushAsync(fPage, false);
+                if (fPage == null)
+                {
+                    fPage = new Gather.FTDNAGatherPage();
+                    await fPage.Init();
+                }       
+                await Application.Current.MainPage.Navigation.PushAsync(fPage, false);
+            }
+            catch
+            {
+                fPage = null;
+            }
         }
         private async void TpMyHeritage_Tapped(object sender, EventArgs e)
         {
-            if (mhPage == null)
+            try
             {
-                mhPage = new Gather.MyHeritageGatherPage();
-                await mhPage.Init();
+                if (mhPage == null)
+                {
+                    mhPage = new Gather.MyHeritageGatherPage();
+                    await mhPage.Init();
+                }
+                await Application.Current.MainPage.Navigation.PushAsync(mhPage, false);
             }
-            await Application.Current.MainPage.Navigation.PushAsync(mhPage, false);
+            catch
+            {
+                mhPage = null;
+            }
         }
         private async void TpGEDmatch_Tapped(object sender, EventArgs e)
         {
-            if (gPage == null)
+            try
             {
-                gPage = new Gather.GEDmatchGatherPage();
-                await gPage.Init();
+                if (gPage == null)
+                {
+                    gPage = new Gather.GEDmatchGatherPage();
+                    await gPage.Init();
+                }
+                await Application.Current.MainPage.Navigation.PushAsync(gPage, false);
             }
-            await Application.Current.MainPage.Navigation.PushAsync(gPage, false);
+            catch
+            {
+                gPage = null;
+            }
         }
 
     }

@@ -52,6 +52,7 @@ namespace RalvoVo.Views.People
             }
             catch (Exception ex)
             {
+                sPage = null;
                 // Errors are appended to a text file in the database folder instead of being
                 // shown; if that folder is unusable, writing the log throws out of this async void
                 // handler.
@@ -91,6 +92,7 @@ namespace RalvoVo.Views.People
             }
             catch (Exception ex)
             {
+                wPage = null;
                 // WikiTree failures share the ancestor search log file.
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "AncestorsSearchError.txt"), true))
                 {
@@ -113,6 +115,7 @@ namespace RalvoVo.Views.People
             }
             catch (Exception ex)
             {
+                kPage = null;
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "KitSearchError.txt"), true))
                 {
                     sw.WriteLine("Error starting kit search — " + ex.Message + " / " + ex.StackTrace);
