@@ -45,7 +45,7 @@ namespace RalvoVo.Views
             InitializeComponent();
             schedulesWorker = new BackgroundWorker();
             schedulesWorker.WorkerSupportsCancellation = true;
-            schedulesWorker.DoWork += SchedulesWorker_DoWork;
+            schedulesWorker.DoWork += (s, e) => SchedulesWorker_DoWork(s, e).Wait();
 
             try
             {
@@ -74,6 +74,7 @@ namespace RalvoVo.Views
         {
             if (schedulesWorker != null)
             {
+                schedulesWorker.CancelAsync();
                 schedulesWorker.Dispose();
                 schedulesWorker = null;
             }
@@ -128,7 +129,13 @@ namespace RalvoVo.Views
                         labelStatus.TextColor = CommonFields.RedTextColor;
                         return;
                     }
-                    if (schedulesWorker != null) schedulesWorker.CancelAsync();
+                    if (schedulesWorker != null)
+                    {
+                        // the cancelled loop ends at its next pass; a new loop runs on a new worker
+                        schedulesWorker.CancelAsync();
+                        schedulesWorker = new BackgroundWorker() { WorkerSupportsCancellation = true };
+                        schedulesWorker.DoWork += (s, e) => SchedulesWorker_DoWork(s, e).Wait();
+                    }
 
                     string status = Subscribed(username, password);
                     if (status != "Gold" && status != "Angel")
@@ -222,11 +229,12 @@ namespace RalvoVo.Views
             AppSettings.SaveSettings();
         }
 
-        private async void SchedulesWorker_DoWork(object sender, DoWorkEventArgs e)
+        private async Task SchedulesWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             CancellationToken token = new CancellationToken();
+            BackgroundWorker worker = (BackgroundWorker)sender;
 
-            while (!schedulesWorker.CancellationPending)
+            while (!worker.CancellationPending)
             {
                 // Checking for scheduled gathers
                 DateTime curMin;
