@@ -67,7 +67,8 @@ namespace AlnoTro.Tests
             var t = Run("wait 2\nclick Data\nclick ImgScheduling\nclick New\npick comboCredential ruth@example.com\nwait 2\nshow\n"
                 + "pick comboProfile Ruth Ellis\npick comboRecur Weekly\npick comboDay Monday\npick comboTime 9:30 PM\ntoggle switchICW\ntype txtMin 20\ntype txtMax 300\nclick Save\n"
                 + "click New\npick comboCompany MyHeritage\npick comboCredential helen@example.com\nwait 2\npick comboProfile Walter Carter\npick comboRecur Monthly\npick comboDay 15\nclick Save\n"
-                + "select listSchedules 0\nwait 2\nshow\npick comboTime 6:00 AM\nclick Save\nshow\n");
+                + "select listSchedules 0\nwait 2\nshow\npick comboTime 6:00 AM\nclick Save\nshow\n"
+                + "select listSchedules 0\nwait 2\npick comboRecur Daily\nclick Close\nselect listSchedules 0\nwait 2\nshow\n");
             var shows = t.Split("> show\n");
             Assert.Contains("0: Ruth Ellis", shows[1]);
             Assert.Contains("1: Walter Ellis", shows[1]);
@@ -75,6 +76,8 @@ namespace AlnoTro.Tests
             Assert.Contains("[comboDay] \"Monday\"", shows[2]);
             Assert.Contains("0: Ancestry | Ruth Ellis | Weekly Monday 6:00 AM", shows[3]);
             Assert.Contains("1: MyHeritage | Walter Carter | Monthly 15 9:30 PM", shows[3]);
+            // Closing the editor unsaved leaves the schedule as it was.
+            Assert.Contains("[comboRecur] \"Weekly\"", shows[4]);
             using (var db = Db())
             {
                 var s = db.Table<DNA_Schedule>().OrderBy(x => x.Id).ToList();
@@ -98,8 +101,11 @@ namespace AlnoTro.Tests
                 db.Insert(new DNA_Schedule { company = "Ancestry", userID = "ruth@example.com", kitIdentifier = Ruth, kitDescription = "Later", recurType = "Daily", runTime = later });
                 var op = ((TabbedPage)((NavigationPage)Application.Current.MainPage).RootPage).Children.OfType<OptionPage>().Single();
                 worker = (BackgroundWorker)typeof(OptionPage).GetField("schedulesWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(op);
-                worker.RunWorkerAsync();
+                // Started off the UI thread, whose console would otherwise wait on the running worker after each command.
+                Task.Run(() => worker.RunWorkerAsync()).Wait();
             });
+            // The worker runs for as long as its loop does, so a new login can't start a second loop beside it.
+            Assert.True(worker.IsBusy);
             worker.CancelAsync();
             Assert.Contains("| Gone |", t);
             var mh = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "www.myheritage.com.site.json")))["kits"]

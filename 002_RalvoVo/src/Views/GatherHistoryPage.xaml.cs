@@ -220,7 +220,7 @@ namespace RalvoVo.Views
                     break;
                 case "Final cM Range":
                     if (curOrderDetail == sortBy & newClick == true) DetailCollection = new ObservableCollection<Gather_History>(list.OrderByDescending(x => x.metricMinCM));
-                    else DetailCollection = new ObservableCollection<Gather_History>(list.OrderBy(x => x.metricMaxCM));
+                    else DetailCollection = new ObservableCollection<Gather_History>(list.OrderBy(x => x.metricMinCM));
                     break;
                 case "Matches":
                     if (curOrderDetail == sortBy & newClick == true) DetailCollection = new ObservableCollection<Gather_History>(list.OrderByDescending(x => x.metricMatchCount));

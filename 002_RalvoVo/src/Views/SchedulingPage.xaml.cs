@@ -191,7 +191,6 @@ namespace RalvoVo.Views
 
 		private void Close_Clicked(object sender, EventArgs args)
 		{
-			currentSchedulingEntry.Schedule.recurType = comboRecur.SelectedItem.ToString();
 			gridOptions.IsVisible = false;
 		}
 
@@ -228,10 +227,10 @@ namespace RalvoVo.Views
 
 			try
 			{
-				DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == comboCompany.SelectedItem.ToString() && x.Username == comboCredential.SelectedItem.ToString()).First();
-
 				if (comboCompany.SelectedItem == null) return;
 				if (comboCredential.SelectedItem == null) return;
+
+				DNA_Credential cred = AppSettings.Credentials.Where(x => x.Company == comboCompany.SelectedItem.ToString() && x.Username == comboCredential.SelectedItem.ToString()).First();
 
 				string source = comboCompany.SelectedItem.ToString();
 
@@ -340,8 +339,9 @@ namespace RalvoVo.Views
 			catch (OperationCanceledException)
 			{
 			}
-			catch
+			catch (Exception ex)
 			{
+				await DisplayAlert("Error", ex.Message, "OK");
 			}
 
 			// index stays -1 when login fails, the site has no profile list here, or no profile's
