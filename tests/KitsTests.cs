@@ -149,11 +149,14 @@ namespace AlnoTro.Tests
         public async Task WebSignInAddsTheChosenGroupToTheChosenMatches()
         {
             var t = Run("click Autosomal\nclick Kit Matches\nselect DataGrid 0\nselect DataGrid 2\nselect DataGrid 3\nclick Add Group\nclick Web Login\n"
-                + "browse https://www.ancestry.com/account/signin?username=ruth@example.com&password=ancestry1\nwait 1\nshow\npick comboTag Paternal side\nclick btnTag\nwait 1\nshow\n");
+                + "browse https://www.ancestry.com/account/signin?username=ruth@example.com&password=ancestry1\nwait 1\nshow\nclick btnTag\nshow\npick comboTag Paternal side\nclick btnTag\nwait 1\nshow\n");
             var shows = Shows(t);
             Assert.Contains("Picker [comboProfile] \"Ruth Ellis\"", shows[1]);
             Assert.Contains("Button [btnTag] \"Add Group to 2 Matches\"\n", shows[1]);
-            Assert.StartsWith("KSMatchSearchPage", shows[2]);
+            // Add Group with no group chosen says why and leaves the button ready for a second try.
+            Assert.Contains("Label [labelStatus] \"Specified argument was out of the range", shows[2]);
+            Assert.Contains("Button [btnTag] \"Add Group to 2 Matches\"\n", shows[2]);
+            Assert.StartsWith("KSMatchSearchPage", shows[3]);
             var paternal = JArray.Parse(await SiteTags()).First(g => (string)g["name"] == "Paternal side")["members"].Values<string>();
             Assert.Contains("E9871540-D18E-5948-BDB6-C29B9930B9CE", paternal);
             Assert.Contains("FC4DF8C7-BE36-5BB1-BCE1-9860BEF128C2", paternal);
@@ -162,14 +165,33 @@ namespace AlnoTro.Tests
         [Fact]
         public void PasswordLoginAsksForTheCodeWhenTheAccountNeedsOne()
         {
-            var shows = Shows(Run("click Autosomal\nclick Kit Matches\nselect DataGrid 0\nselect DataGrid 0\nclick Add Group\ntype UserName owen@example.com\ntype Password ancestry2\n"
-                + "click Login\nwait 1\nshow\ntype mfaInfo 731904\nclick Login\nwait 1\nshow\n"));
-            Assert.Contains("Label [labelStatus] \"MFA code needed", shows[1]);
-            Assert.Contains("CustomEntry [mfaInfo] \"\"", shows[1]);
-            Assert.Contains("Button [btnTag] \"Add Group to 1 Matches\" (disabled)", shows[1]);
-            Assert.Contains("Picker [comboProfile] \"Owen Price\"", shows[2]);
-            Assert.Contains("1: Brick wall\n", shows[2]);
-            Assert.Contains("Label [labelStatus] \"You are logged into Ancestry.\"", shows[2]);
+            // The first login is cancelled as it starts, as a user pressing Cancel while it runs.
+            var cancelled = false;
+            var t = Run("click Autosomal\nclick Kit Matches\nselect DataGrid 0\nselect DataGrid 0\nclick Add Group\ntype UserName owen@example.com\ntype Password ancestry2\n"
+                + "click Login\nshow\nclick Login\nwait 1\nshow\ntype mfaInfo 731904\nclick Login\nwait 1\nshow\n", () =>
+                Xamarin.Forms.Application.Current.ModalPushed += (s, e) =>
+                {
+                    if (!(e.Modal is RalvoVo.Views.Kits.KSMatchSearchAddGroupPage))
+                        return;
+                    var status = (Xamarin.Forms.Label)e.Modal.FindByName("labelStatus");
+                    status.PropertyChanged += (s2, e2) =>
+                    {
+                        if (!cancelled && status.FormattedText?.ToString() == "Logging in... (Please be patient.)")
+                        {
+                            cancelled = true;
+                            ((Xamarin.Forms.IButtonController)e.Modal.FindByName("btnCancel")).SendClicked();
+                        }
+                    };
+                });
+            var shows = Shows(t);
+            Assert.DoesNotContain("error:", t);
+            Assert.Contains("Label [labelStatus] \"Canceled logging into Ancestry.\"", shows[1]);
+            Assert.Contains("Label [labelStatus] \"MFA code needed", shows[2]);
+            Assert.Contains("CustomEntry [mfaInfo] \"\"", shows[2]);
+            Assert.Contains("Button [btnTag] \"Add Group to 1 Matches\" (disabled)", shows[2]);
+            Assert.Contains("Picker [comboProfile] \"Owen Price\"", shows[3]);
+            Assert.Contains("1: Brick wall\n", shows[3]);
+            Assert.Contains("Label [labelStatus] \"You are logged into Ancestry.\"", shows[3]);
         }
 
         [Fact]

@@ -134,13 +134,13 @@ namespace RalvoVo.Views
             // The slash is added only when text grows, so deleting a slash doesn't bring it
             // straight back. OldTextValue is null on the first change. For example, "12" becomes
             // "12/" and "12/34" becomes "12/34/".
-            if (oldText != null && newText.Length > oldText.Length)
+            if (oldText != null && cleanText.Length > oldText.Length)
             {
-                if (newText.Length == 2 && !newText.EndsWith("/"))
+                if (cleanText.Length == 2 && !cleanText.EndsWith("/"))
                 {
                     entry.Text += "/";
                 }
-                else if (newText.Length == 5 && !newText.EndsWith("/"))
+                else if (cleanText.Length == 5 && !cleanText.EndsWith("/"))
                 {
                     entry.Text += "/";
                 }

@@ -75,12 +75,18 @@ namespace RalvoVo.Views.Kits
 				var token = source.Token;
 				// The tag key is looked up by position, so comboTag's items must stay in the same
 				// order as dc.Tags. comboProfile_SelectedIndexChanged builds them from the same
-				// enumeration. If nothing is selected, SelectedIndex is -1 and ElementAt throws.
+				// enumeration. If nothing is selected, SelectedIndex is -1 and ElementAt throws,
+				// which the catch shows.
 				await dc.AddExistingTag(_kitIdentifier, _matches.Select(x => x.MatchId).ToList(), dc.Tags.ElementAt(comboTag.SelectedIndex).Key, token, progressReport);
 
 				await Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync();
 			}
-			catch { }
+			catch (Exception ex)
+			{
+				labelStatus.FormattedText = ex.Message;
+				labelStatus.TextColor = CommonFields.RedTextColor;
+				Buttons_On();
+			}
 		}
 
 		async void Credentials_Clicked(object sender, EventArgs args)
@@ -345,9 +351,9 @@ namespace RalvoVo.Views.Kits
 			}
 			catch (OperationCanceledException)
 			{
-				// Cancellation is rethrown out of an async void handler, so it is not turned into
-				// a status message. The finally block still clears _cancelWork.
-				throw;
+				// The finally block still clears _cancelWork.
+				labelStatus.FormattedText = "Canceled logging into Ancestry.";
+				labelStatus.TextColor = CommonFields.RedTextColor;
 			}
 			catch (Exception ex)
 			{
