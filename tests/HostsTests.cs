@@ -55,10 +55,12 @@ namespace AlnoTro.Tests
             var home = TestSites.NewHome();
             var folder = Directory.CreateDirectory(Path.Combine(home, "dna")).FullName;
             var t = TestSites.Run("type UserName demo\ntype Password demo\nclick Login\nclick Settings\n" +
-                "type Folder " + Path.Combine(home, "missing") + "\nclick Save\n" +
+                "type Folder " + Path.Combine(home, "missing") + "\nclick Save\nshow\n" +
                 "file " + folder + "\nclick Choose folder\ntype DBName dna.txt\nclick Save\n" +
-                "type DBName dna.db\nclick Save\nclick Fix database\nclick Open folder\ntoggle switchAnon\n");
+                "type DBName dna.db\nclick Save\nclick Fix database\nclick Open folder\ntoggle switchAnon\n",
+                () => { AppSettings.MGatherICW = AppSettings.TGatherICW = true; AppSettings.MGatherTree = false; });
             Assert.Contains("The database folder does not exist.", t);
+            Assert.DoesNotContain("[Folder] \"" + Path.Combine(home, "missing"), t);
             Assert.Contains("The database name is invalid.", t);
             Assert.Contains("The database folder and name have been updated.", t);
             Assert.Contains("The database has been successfully fixed.", t);
@@ -68,6 +70,8 @@ namespace AlnoTro.Tests
             Assert.Contains("[Folder] \"" + folder + "\"", t);
             Assert.Contains("[DBName] \"dna.db\"", t);
             Assert.Contains("[switchAnon] on", t);
+            Assert.True(AppSettings.MGatherICW && AppSettings.TGatherICW && !AppSettings.MGatherTree);
+            Assert.True(new RalvoVo.ViewModels.NavigationViewModel { HideBackButton = true }.HideBackButton);
         }
 
         [Fact]

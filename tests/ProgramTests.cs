@@ -59,6 +59,10 @@ namespace AlnoTro.Tests
             var t = TestSites.Run("click Recover password\nclick Change password\nshow\n");
             Assert.Contains("recover-password.aspx", t);
             Assert.Contains("ChangePassword.aspx", t);
+
+            // A page given several addresses shows each in its own web view.
+            var web = new WebViewPage(new System.Collections.Generic.List<System.Uri> { new System.Uri("https://www.alnotro.example/a"), new System.Uri("https://www.alnotro.example/b") });
+            Assert.Equal(2, ((StackLayout)web.Content).Children.Count);
         }
 
         [Fact]
@@ -70,6 +74,10 @@ namespace AlnoTro.Tests
             var t = TestSites.Run("show\n");
             Assert.Contains("[UserName] \"member\"", t);
             Assert.Contains("[SwitchRemember] on", t);
+
+            // A demo login is not remembered, so the next save drops the stored password.
+            TestSites.Run("type UserName demo\ntype Password demo\nclick Login\nclick Settings\ntoggle switchAnon\n");
+            Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(home, ".alnotro", "defaults.json")));
         }
 
         [Fact]

@@ -182,8 +182,8 @@ namespace RalvoVo
         }
 
         /// <summary>
-        /// Writes every setting back under the same keys LoadSettings reads. Credentials are
-        /// written whatever the remember flag, and LoadSettings just declines to read them back.
+        /// Writes every setting back under the same keys LoadSettings reads. A password is
+        /// written only with its remember flag set; otherwise it is stored empty.
         /// </summary>
         public static void SaveSettings()
         {
@@ -193,7 +193,7 @@ namespace RalvoVo
             PlatformSet("DGRemember", AppSettings.RememberMe);
             PlatformSet(nameof(AppSettings.Anon), AppSettings.Anon);
             PlatformSet("DGUsername", AppSettings.DGUser);
-            PlatformSet("DGPassword", AppSettings.DGPass);
+            PlatformSet("DGPassword", AppSettings.RememberMe ? AppSettings.DGPass : "");
 
             PlatformSet(nameof(AppSettings.ARememberMe), AppSettings.ARememberMe);
             PlatformSet(nameof(AppSettings.AAutoReport), AppSettings.AAutoReport);
@@ -202,22 +202,24 @@ namespace RalvoVo
             PlatformSet(nameof(AppSettings.AGatherTree), AppSettings.AGatherTree);
             PlatformSet(nameof(AppSettings.AGatherEthnicity), AppSettings.AGatherEthnicity);
             PlatformSet(nameof(AppSettings.AUsername), AppSettings.AUsername);
-            PlatformSet(nameof(AppSettings.APassword), AppSettings.APassword);
+            PlatformSet(nameof(AppSettings.APassword), AppSettings.ARememberMe ? AppSettings.APassword : "");
 
-            // Only the remember flag, auto-report and credentials are saved for this service. Its
-            // gather options are read in LoadSettings but never written here, so changes to them
-            // do not persist.
             PlatformSet(nameof(AppSettings.MRememberMe), AppSettings.MRememberMe);
             PlatformSet(nameof(AppSettings.MAutoReport), AppSettings.MAutoReport);
+            PlatformSet(nameof(AppSettings.MGatherChromosome), AppSettings.MGatherChromosome);
+            PlatformSet(nameof(AppSettings.MGatherICW), AppSettings.MGatherICW);
+            PlatformSet(nameof(AppSettings.MGatherTriag), AppSettings.MGatherTriag);
+            PlatformSet(nameof(AppSettings.MGatherTree), AppSettings.MGatherTree);
             PlatformSet(nameof(AppSettings.MUsername), AppSettings.MUsername);
-            PlatformSet(nameof(AppSettings.MPassword), AppSettings.MPassword);
+            PlatformSet(nameof(AppSettings.MPassword), AppSettings.MRememberMe ? AppSettings.MPassword : "");
 
-            // The gather options for this service are not saved either, so they come back at their
-            // defaults on the next start.
             PlatformSet(nameof(AppSettings.TRememberMe), AppSettings.TRememberMe);
             PlatformSet(nameof(AppSettings.TAutoReport), AppSettings.TAutoReport);
+            PlatformSet(nameof(AppSettings.TGatherChromosome), AppSettings.TGatherChromosome);
+            PlatformSet(nameof(AppSettings.TGatherICW), AppSettings.TGatherICW);
+            PlatformSet(nameof(AppSettings.TGatherTriag), AppSettings.TGatherTriag);
             PlatformSet(nameof(AppSettings.TUsername), AppSettings.TUsername);
-            PlatformSet(nameof(AppSettings.TPassword), AppSettings.TPassword);
+            PlatformSet(nameof(AppSettings.TPassword), AppSettings.TRememberMe ? AppSettings.TPassword : "");
 
             PlatformSet(nameof(AppSettings.FRememberMe), AppSettings.FRememberMe);
             PlatformSet(nameof(AppSettings.FAutoReport), AppSettings.FAutoReport);
@@ -225,7 +227,7 @@ namespace RalvoVo
             PlatformSet(nameof(AppSettings.FGatherICW), AppSettings.FGatherICW);
             PlatformSet(nameof(AppSettings.FGatherTree), AppSettings.FGatherTree);
             PlatformSet(nameof(AppSettings.FUsername), AppSettings.FUsername);
-            PlatformSet(nameof(AppSettings.FPassword), AppSettings.FPassword);
+            PlatformSet(nameof(AppSettings.FPassword), AppSettings.FRememberMe ? AppSettings.FPassword : "");
 
             PlatformSet(nameof(AppSettings.GRememberMe), AppSettings.GRememberMe);
             PlatformSet(nameof(AppSettings.GAutoReport), AppSettings.GAutoReport);
@@ -234,7 +236,7 @@ namespace RalvoVo
             PlatformSet(nameof(AppSettings.GGatherTriag), AppSettings.GGatherTriag);
             PlatformSet(nameof(AppSettings.GGatherTree), AppSettings.GGatherTree);
             PlatformSet(nameof(AppSettings.GUsername), AppSettings.GUsername);
-            PlatformSet(nameof(AppSettings.GPassword), AppSettings.GPassword);
+            PlatformSet(nameof(AppSettings.GPassword), AppSettings.GRememberMe ? AppSettings.GPassword : "");
             PlatformSet(nameof(AppSettings.GKit), AppSettings.GKit);
             PlatformSet(nameof(AppSettings.Credentials), Newtonsoft.Json.JsonConvert.SerializeObject(AppSettings.Credentials));
         }

@@ -36,7 +36,7 @@ namespace RalvoVo.ViewModels
         }
         public bool HideBackButton
         {
-            get { return !_hideBackButton; }
+            get { return _hideBackButton; }
             set
             {
                 _hideBackButton = value;

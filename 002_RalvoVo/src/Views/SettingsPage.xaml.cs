@@ -103,22 +103,16 @@ namespace RalvoVo.Views
 
 
         /// <summary>
-        /// Fires on every keystroke, so each partial path is saved and forces a database re-init.
+        /// Fires on every keystroke and forces a database re-init; the path is kept only by Save.
         /// </summary>
         private void Folder_Changed(object sender, TextChangedEventArgs e)
         {
-            AppSettings.DBFolder = e.NewTextValue;
-            Preferences.SaveSettings();
-
             // Ensure the page initDBnow gets the new database.
             AppSettings.initDB = true;
         }
 
         private void DB_Changed(object sender, TextChangedEventArgs e)
         {
-            AppSettings.DBName = e.NewTextValue;
-            Preferences.SaveSettings();
-
             // Ensure the page initDBnow gets the new database.
             AppSettings.initDB = true;
         }
@@ -177,9 +171,11 @@ namespace RalvoVo.Views
                     var path = url.Path;
                 }
 
-                // Setting Folder.Text raises Folder_Changed, which saves the chosen path and flags
-                // re-init.
+                // Setting Folder.Text raises Folder_Changed, which flags re-init; the chosen path
+                // is saved here.
                 Folder.Text = openPanel.Filenames[0];
+                AppSettings.DBFolder = Folder.Text;
+                Preferences.SaveSettings();
 
                 await App.Current.SavePropertiesAsync();
             }
@@ -204,11 +200,10 @@ namespace RalvoVo.Views
                 btnStartServer.IsEnabled = false;
                 btnStopServer.IsEnabled = true;
             }
-            catch
+            catch (Exception ex)
             {
-                // A failed start disables Start without enabling Stop, so the user cannot retry
-                // from this page instance.
-                btnStartServer.IsEnabled = false;
+                // A failed start leaves Start enabled, so the user can retry.
+                labelWebStatus.Text = "Error starting website: " + ex.Message;
             }
         }
 
@@ -234,8 +229,7 @@ namespace RalvoVo.Views
                     "The database folder does not exist.",
                     "OK");
 
-                // Restoring the saved values raises the Changed handlers again, which re-save them
-                // and set initDB.
+                // Restoring the saved values raises the Changed handlers again, which set initDB.
                 Revert();
 
                 Folder.Focus();

@@ -28,11 +28,12 @@ namespace RalvoVo.Views
         }
 
         /// <summary>
-        /// This overload only builds the page; the passed addresses are never loaded.
+        /// Each passed address is loaded in its own WebView.
         /// </summary>
         public WebViewPage(List<Uri> sources)
         {
             InitializeComponent();
+            LoadSources(sources);
         }
 
         /// <summary>
