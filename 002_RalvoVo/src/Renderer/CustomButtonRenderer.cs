@@ -83,7 +83,7 @@ namespace RalvoVo.Renderer
             // Draw border as specified
             else if (e.PropertyName == CustomButton.CustomBorderWidthProperty.PropertyName ||
                  e.PropertyName == CustomButton.CustomBorderColorProperty.PropertyName ||
-                 e.PropertyName == CustomButton.CustomBorderColorProperty.PropertyName)
+                 e.PropertyName == CustomButton.CustomBorderRadiusProperty.PropertyName)
             {
                 UpdateBorder();
             }
@@ -104,9 +104,9 @@ namespace RalvoVo.Renderer
             {
                 nsButton.Layer.BorderColor = buttonView.CustomBorderColor.ToCGColor();
                 nsButton.Layer.BorderWidth = (float)buttonView.CustomBorderWidth;
-                // This overwrites the border colour set two lines above, so the border is drawn
-                // clear whatever CustomBorderColor holds.
-                nsButton.Layer.BorderColor = NSColor.Clear.CGColor;
+                // Without a CustomBorderColor the border is drawn clear.
+                if (buttonView.CustomBorderColor == Color.Default)
+                    nsButton.Layer.BorderColor = NSColor.Clear.CGColor;
                 // draw nsbutton rounded
                 nsButton.Layer.CornerRadius = (nfloat)buttonView.CustomBorderRadius;                
                 nsButton.Bordered = false;
@@ -126,13 +126,13 @@ namespace RalvoVo.Renderer
         {
             // Change the button texct, color and size
             var v = Element as CustomButton;
-            var xamColor = v.TextColor;
+            var xamColor = v.CustomTextColor;
             if (xamColor == Color.Default)
                 Control.Title = Element.Text ?? string.Empty;
             else
             {
                 var title = Element.Text ?? string.Empty;
-                var nsFont = Element.Font.ToNSFont();
+                var nsFont = Element.Font.WithSize(v.CustomTextSize).ToNSFont();
                 var nsColor = xamColor.ToNSColor();
                 
                 // Both underline values are zero, meaning no underline or strikethrough.

@@ -53,9 +53,9 @@ namespace RalvoVo.ViewModels
 
             if (methods.Length > 0)
             {
-                // "Contains" is looked up by name on string and invoked through reflection with
+                // "Contains" is looked up by name and string argument and invoked through reflection with
                 // the lowercased search text.
-                var stringMethods = typeof(string).GetMethods().FirstOrDefault(method => method.Name == condition);
+                var stringMethods = typeof(string).GetMethod(condition, new[] { typeof(string) });
                 if (condition == "Contains")
                 {
                     var result = (bool)(stringMethods.Invoke(property, new object[] { mstring}));
@@ -402,8 +402,7 @@ namespace RalvoVo.ViewModels
                         string cmTo = GetFilter("cMTo");
                         bool cmf = string.IsNullOrEmpty(cmFrom);
                         bool cmt = string.IsNullOrEmpty(cmTo);
-                        // cM bounds are decimal, so "7.5" keeps its fraction here. The match
-                        // ranges below use TextToInt, which turns "7.5" into 0.
+                        // cM bounds are decimal, so "7.5" keeps its fraction here.
                         decimal cfrom = cmf ? 0 : TextToDecimal(cmFrom);
                         decimal cto = cmt ? decimal.MaxValue : TextToDecimal(cmTo);
 
@@ -437,16 +436,16 @@ namespace RalvoVo.ViewModels
                         string sharedCmTo = GetFilter("SharedCMTo");
                         bool scmf = string.IsNullOrEmpty(sharedCmFrom);
                         bool scmt = string.IsNullOrEmpty(sharedCmTo);
-                        // SharedCM, LargestCM and segment bounds go through TextToInt. Text with a
-                        // fraction or a non-digit reads as 0.
-                        int sfrom = scmf ? 0 : TextToInt(sharedCmFrom);
-                        int sto = scmt ? int.MaxValue : TextToInt(sharedCmTo);
+                        // SharedCM and LargestCM bounds are decimal; segment bounds go through
+                        // TextToInt, where text with a fraction or a non-digit reads as 0.
+                        decimal sfrom = scmf ? 0 : TextToDecimal(sharedCmFrom);
+                        decimal sto = scmt ? decimal.MaxValue : TextToDecimal(sharedCmTo);
                         string largestFrom = GetFilter("LargestCMFrom");
                         string largestTo = GetFilter("LargestCMTo");
                         bool lcmf = string.IsNullOrEmpty(largestFrom);
                         bool lcmt = string.IsNullOrEmpty(largestTo);
-                        int lfrom = lcmf ? 0 : TextToInt(largestFrom);
-                        int lto = lcmt ? int.MaxValue : TextToInt(largestTo);
+                        decimal lfrom = lcmf ? 0 : TextToDecimal(largestFrom);
+                        decimal lto = lcmt ? decimal.MaxValue : TextToDecimal(largestTo);
                         string segmentFrom = GetFilter("NumberOfSegmentsFrom");
                         string segmentTo = GetFilter("NumberOfSegmentsTo");
                         bool sf = string.IsNullOrEmpty(segmentFrom);
