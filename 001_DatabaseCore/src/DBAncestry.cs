@@ -35,10 +35,8 @@ namespace DatabaseCore
                 _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchGroups4", "Ancestry_matchGroups", new[] { "testGuid", "matchGuid", "sharedCentimorgans" }, true);
                 _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchGroups5", "Ancestry_matchGroups", new[] { "matchGuid", "testGuid", "sharedCentimorgans", "groupName" }, true);
                 _ = await dbConnection.CreateTableAsync<Ancestry_matchTrees>();
-                // This name is reused by the next call, so only whichever index already exists
-                // under the name is kept.
                 _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchTrees", "Ancestry_matchTrees", new[] { "matchid", "relid" }, false);
-                _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchTrees", "Ancestry_matchTrees", new[] { "matchid", "personid" }, true);
+                _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchTrees2", "Ancestry_matchTrees", new[] { "matchid", "personid" }, true);
                 _ = await dbConnection.CreateTableAsync<Ancestry_matchEthnicity>();
                 _ = await dbConnection.CreateIndexAsync("IDX_Ancestry_matchEthnicity", "Ancestry_matchEthnicity", new[] { "matchGuid" }, true);
                 _ = await dbConnection.CreateTableAsync<Ancestry_matchDetail>();

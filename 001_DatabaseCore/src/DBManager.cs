@@ -9,6 +9,7 @@ using static SQLite.SQLite3;
 using Microsoft.Win32.SafeHandles;
 using System.Text;
 using System.Reflection;
+using System.Globalization;
 
 namespace DatabaseCore
 {
@@ -662,7 +663,7 @@ namespace DatabaseCore
 						// one-row-per-tree-person fan-out of the join.
 						if (surname.Length > 0)
 						{
-							List<string> surnames = ParseSqlStringList(surname);
+							List<string> surnames = ParseSqlStringList(surname.ToLowerInvariant());
 							// Each surname becomes its own "?" placeholder, so the IN list is as
 							// long as the parsed list. For example, 'smith','jones' gives "in
 							// (?,?)".
@@ -761,11 +762,11 @@ namespace DatabaseCore
                                         "case when t.surname is null and relid=1 then matchTestDisplayName when t.surname is null then 'Unknown' else t.surname end as Surname, " +
                                         "ifnull(t.given, ' ') as Given, " +
                                         "birthdate as BirthDate, deathdate as DeathDate, birthplace as BirthPlace, deathplace as DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId, relid as RelId from Ancestry_matchTrees t " +
-                                        "join ancestry_matchgroups m on m.matchGuid = t.matchid where m.testguid=? and sharedCentimorgans >= " + minCm.ToString() + " and sharedCentimorgans < " + maxCm.ToString();
+                                        "join ancestry_matchgroups m on m.matchGuid = t.matchid where m.testguid=? and sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and sharedCentimorgans < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "FTDNA":
                         query = "select t.matchid as MatchID, surname as Surname, ifnull(given, ' ') as Given, BirthDate, DeathDate, BirthPlace, DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId" +
-                                        " from DGIndividual i inner join dgtree t on i.treeid=t.id inner join FTDNA_Matches2 m on m.ekit2 = t.matchid where ifnull(surname, ' ') > ' ' and m.ekit1=? and totalCMf >= " + minCm.ToString() + " and totalCMf < " + maxCm.ToString();
+                                        " from DGIndividual i inner join dgtree t on i.treeid=t.id inner join FTDNA_Matches2 m on m.ekit2 = t.matchid where ifnull(surname, ' ') > ' ' and m.ekit1=? and totalCMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and totalCMf < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "GEDmatch":
                     case "Genesis":
@@ -774,7 +775,7 @@ namespace DatabaseCore
                                         "                            inner join gm_kit k on k.kit_num=m.kitb\n" +
                                         "                            inner join dgtree t on t.source='WikiTree' and t.treeid=k.WTNameID\n" +
                                         "                            inner join DGIndividual i on t.id = i.treeid\n" +
-                                        "                            where m.kita=? and shared >= " + minCm.ToString() + " and shared < " + maxCm.ToString();
+                                        "                            where m.kita=? and shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and shared < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "MyHeritage":
                         query = "select m.matchid as MatchID, a.surname as Surname, ifnull(a.given, ' ') as Given, birthdate as BirthDate, deathdate as DeathDate, birthplace as BirthPlace, deathplace as DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId " +
@@ -816,14 +817,14 @@ namespace DatabaseCore
                                         "                                            from Ancestry_ICW a2\n" +
                                         "                                            left join Ancestry_ICW a3 on a2.matchid = a3.icwid and a2.icwid = a3.matchid\n" +
                                         "                                            where a3.matchid is null) icw on mgm.matchguid = icw.matchid\n" +
-                                        "                                            INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid  and mgi.testguid = mgm.testguid and mgi.sharedCentimorgans >= " + minCm.ToString() + " and mgi.sharedCentimorgans <= " + maxCm.ToString();
-                        query += " where mgm.testguid = ?1 and mgm.sharedCentimorgans >= " + minCm.ToString() + " and mgm.sharedCentimorgans <= " + maxCm.ToString();
+                                        "                                            INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid  and mgi.testguid = mgm.testguid and mgi.sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mgi.sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture);
+                        query += " where mgm.testguid = ?1 and mgm.sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mgm.sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "FTDNA":
                         query = "select distinct m1.ekit2 as MatchID, m2.eKit2 as ICWID from FTDNA_ICW2 i\n" +
                                         "                                               join FTDNA_Matches2 m1 on m1.ekit2 = i.eKitMatch1\n" +
                                         "                                               join FTDNA_Matches2 m2 on m2.ekit2 = i.eKitMatch2\n" +
-                                        "                                               where i.ekitkit = ?1 and m1.totalcMf >= " + minCm.ToString() + " and m1.totalcMf <= " + maxCm.ToString() + " and m2.totalcMf >= " + minCm.ToString() + " and m2.totalcMf <= " + maxCm.ToString();
+                                        "                                               where i.ekitkit = ?1 and m1.totalcMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and m1.totalcMf <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " and m2.totalcMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and m2.totalcMf <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "GEDmatch":
                     case "Genesis":
@@ -832,7 +833,7 @@ namespace DatabaseCore
                         // kit is also such a match.
                         query = "select distinct i.kita as MatchID, i.kitb as ICWID\n" +
                                         "                                            from (select distinct i.kita, i.kitb from GM_Match ma INNER JOIN GM_ICW i on ma.kitb=i.kita\n" +
-                                        "                                                and ma.shared >= " + minCm.ToString() + " and ma.shared <= " + maxCm.ToString() + " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString() + " and mb.shared <=" + maxCm.ToString();
+                                        "                                                and ma.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and ma.shared <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mb.shared <=" + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "23andMe":
                         query = "select distinct i.id1 as MatchID, i.id2 as ICWID\n" +
@@ -847,8 +848,8 @@ namespace DatabaseCore
                                         "                                               from MH_ICW i\n" +
                                         "                                               join MH_Match m1 on m1.matchid = i.id1\n" +
                                         "                                               join MH_Match m2 on m2.matchid = i.id2\n" +
-                                        "                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() +
-                                        "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                        "                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                        "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
                 List<CL_ICW> r = await dbConnection.QueryAsync<CL_ICW>(query, guid);
@@ -950,13 +951,13 @@ namespace DatabaseCore
                                         "                                               from FTDNA_ICW2 i\n" +
                                         "                                               join FTDNA_Matches2 m1 on m1.eKit2 = i.eKitMatch1\n" +
                                         "                                               join FTDNA_Matches2 m2 on m2.eKit2 = i.eKitMatch2\n" +
-                                        "                                               where i.eKitKit = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() + " and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                        "                                               where i.eKitKit = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "GEDmatch":
                     case "Genesis":
                         query = "select distinct i.kita as MatchID, i.kitb as ICWID\n" +
                                         "                                            from (select distinct i.kita, i.kitb from GM_Match ma INNER JOIN GM_ICW i on ma.kitb=i.kita\n" +
-                                        "                                                and ma.shared >= " + minCm.ToString() + " and ma.shared <= " + maxCm.ToString() + " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString() + " and mb.shared <=" + maxCm.ToString();
+                                        "                                                and ma.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and ma.shared <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mb.shared <=" + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "23andMe":
                         query = "select distinct i.id1 as MatchID, i.id2 as ICWID\n" +
@@ -972,8 +973,8 @@ namespace DatabaseCore
                                         "                                               from MH_ICW i\n" +
                                         "                                               join MH_Match m1 on m1.matchid = i.id1\n" +
                                         "                                               join MH_Match m2 on m2.matchid = i.id2\n" +
-                                        "                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() +
-                                        "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                        "                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                        "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
                 List<CMA_ICW> r = await dbConnection.QueryAsync<CMA_ICW>(query, guid);
@@ -1011,8 +1012,8 @@ namespace DatabaseCore
                         // Segments are stored once per pair, with the kit on either side. The
                         // union returns the other kit as KitID whichever column the requested kit
                         // sits in.
-                        query = "select eKit2 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit1 = ?1  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString() +
-                                        " union select eKit1 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit2 = ?1  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString();
+                        query = "select eKit2 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit1 = ?1  and cmfloat >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cmfloat <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                        " union select eKit1 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit2 = ?1  and cmfloat >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cmfloat <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                     case "GEDmatch":
                     case "Genesis":
@@ -1021,8 +1022,8 @@ namespace DatabaseCore
                         query = "select distinct KitID, chromosome, start, end,cm, snps\n" +
                                         "                            from(\n" +
                                         "                            select kitb as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS\n" +
-                                        "                            from GM_Segment where kita = ?1 and cm >= " + minCm.ToString() + " and cm <= " + maxCm.ToString() +
-                                        "  UNION select kita as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS from GM_Segment where kitb = ?1 and cm >= " + minCm.ToString() + " and cm <= " + maxCm.ToString() + ")";
+                                        "                            from GM_Segment where kita = ?1 and cm >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cm <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                        "  UNION select kita as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS from GM_Segment where kitb = ?1 and cm >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cm <= " + maxCm.ToString(CultureInfo.InvariantCulture) + ")";
                         break;
                     case "23andMe":
                         query = "select distinct KitID, chromosome, start, end,cm, snps\n" +
@@ -1032,8 +1033,8 @@ namespace DatabaseCore
                                         "                            where r.psid=?1 and ifnull(ehid,'') <> '') a";
                         break;
                     case "MyHeritage":
-                        query = "select guid2 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid1 = ?1  and cast(cm as float) >= " + minCm.ToString() + " and cast(cm as float) <= " + maxCm.ToString() +
-                                        " union select guid1 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid2 = ?1  and cast(cm as float) >= " + minCm.ToString() + " and cast(cm as float) <= " + maxCm.ToString();
+                        query = "select guid2 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid1 = ?1  and cast(cm as float) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(cm as float) <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                        " union select guid1 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid2 = ?1  and cast(cm as float) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(cm as float) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
                 List<CMA_Chromo> r = await dbConnection.QueryAsync<CMA_Chromo>(query, guid);
@@ -1387,14 +1388,12 @@ namespace DatabaseCore
 
         public async Task MH_UpdateICW(string guid, decimal cmLow)
         {
-            // The cM threshold is formatted with the current culture's decimal separator and
-            // placed directly into the SQL.
-            await dbConnection.ExecuteAsync("update MH_Match set icwRunDate=date('now'), icwcMlow = " + cmLow.ToString() + " where guid=?", guid);
+            await dbConnection.ExecuteAsync("update MH_Match set icwRunDate=date('now'), icwcMlow = " + cmLow.ToString(CultureInfo.InvariantCulture) + " where guid=?", guid);
         }
 
         public async Task MH_UpdateICWcM(string guid, decimal cmLow)
         {
-            await dbConnection.ExecuteAsync("update MH_Match set icwcMlow = " + cmLow.ToString() + " where guid=?", guid);
+            await dbConnection.ExecuteAsync("update MH_Match set icwcMlow = " + cmLow.ToString(CultureInfo.InvariantCulture) + " where guid=?", guid);
         }
 
         public async Task MH_UpdateTriangulate(string guid)
@@ -1597,7 +1596,7 @@ namespace DatabaseCore
         {
             // Rows are returned when never synced or when synced before the row's created_date,
             // which a re-gather keeps. This picks up re-gathered matches.
-            string query = "select * from Ancestry_matchGroups where testGuid = ? and (GF_Sync is null or cast(GF_Sync as date) < cast(created_date as date)) order by sharedCentimorgans desc";
+            string query = "select * from Ancestry_matchGroups where testGuid = ? and (GF_Sync is null or date(GF_Sync) < date(created_date)) order by sharedCentimorgans desc";
             List<Ancestry_matchGroups> r = await dbConnection.QueryAsync<Ancestry_matchGroups>(query, guid);
             return r;
         }
@@ -1612,7 +1611,7 @@ namespace DatabaseCore
                 // the stored surname and dots from the stored given name, but not from the
                 // arguments.
                 cmd = "join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = ? and replace(upper(t.Surname),'''','') = ? and replace(upper(t.Given),'.','') = ? group by m.matchTreeId, testGuid, matchGuid order by count(distinct t.Id) desc";
-                args = new object[] { guid, surname.ToUpper(), given.ToUpper() };
+                args = new object[] { guid, surname?.ToUpper(), given?.ToUpper() };
             }
             else
             {
@@ -1645,7 +1644,7 @@ namespace DatabaseCore
                                     "                                    where a3.matchid is null)\n" +
                                     "                                    icw on mgm.matchguid = icw.matchid\n" +
                                     "                                    INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid  and mgi.testguid = mgm.testguid\n" +
-                                    "                                    where mgm.testguid = ? and (icw.GF_Sync is null or cast(icw.GF_Sync as date) < cast(icw.created_date as date))";
+                                    "                                    where mgm.testguid = ? and (icw.GF_Sync is null or date(icw.GF_Sync) < date(icw.created_date))";
             List<Ancestry_ICW> r = await dbConnection.QueryAsync<Ancestry_ICW>(query, guid);
             return r;
         }
@@ -1660,7 +1659,7 @@ namespace DatabaseCore
         {
             // Selects matches in range that have a public tree, no stored tree people and no tree
             // run yet, largest cM first.
-            string query = "select * from Ancestry_matchGroups mg where testGuid = ? and (treeRunDate is null) and not exists (select * from Ancestry_matchTrees mt where mt.matchid=mg.matchguid) and ifnull(matchTreeId,'') <> ''  and matchtreeisprivate<>'True' and sharedCentimorgans >= " + minCm.ToString() + " and sharedCentimorgans <= " + maxCm.ToString() + " order by sharedCentimorgans desc";
+            string query = "select * from Ancestry_matchGroups mg where testGuid = ? and (treeRunDate is null) and not exists (select * from Ancestry_matchTrees mt where mt.matchid=mg.matchguid) and ifnull(matchTreeId,'') <> ''  and matchtreeisprivate<>'True' and sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " order by sharedCentimorgans desc";
             List<Ancestry_matchGroups> r = await dbConnection.QueryAsync<Ancestry_matchGroups>(query, guid);
             return r;
         }
@@ -1880,7 +1879,7 @@ namespace DatabaseCore
 
         public async Task UpdateGroupItem(string testGuid, string matchGuid, decimal totalSharedCentimorgans, decimal longestSegmentCentimorgans)
         {
-            string query = "update Ancestry_matchGroups set fetchedSegmentInfo=true, totalSharedCentimorgans=" + totalSharedCentimorgans.ToString() + ", longestSegmentCentimorgans=" + longestSegmentCentimorgans.ToString() + " where testGuid=? and matchGuid=?";
+            string query = "update Ancestry_matchGroups set fetchedSegmentInfo=true, totalSharedCentimorgans=" + totalSharedCentimorgans.ToString(CultureInfo.InvariantCulture) + ", longestSegmentCentimorgans=" + longestSegmentCentimorgans.ToString(CultureInfo.InvariantCulture) + " where testGuid=? and matchGuid=?";
             await dbConnection.ExecuteAsync(query, testGuid, matchGuid);
         }
 
@@ -1983,7 +1982,7 @@ namespace DatabaseCore
         {
             // Treats run dates on or before the default date as not run, so old placeholder dates
             // are included in the to-do list.
-            string query = "select * from Ancestry_matchGroups mg where testGuid = ? and ifnull(icwRunDate,'2018-01-01') <= '2018-01-01' and sharedCentimorgans >= " + minCm.ToString() + " and sharedCentimorgans <= " + maxCm.ToString() + " order by sharedCentimorgans desc";
+            string query = "select * from Ancestry_matchGroups mg where testGuid = ? and ifnull(icwRunDate,'2018-01-01') <= '2018-01-01' and sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " order by sharedCentimorgans desc";
             List<Ancestry_matchGroups> r = await dbConnection.QueryAsync<Ancestry_matchGroups>(query, guid);
             return r;
         }
@@ -2129,9 +2128,9 @@ namespace DatabaseCore
         {
             // Each ICW pair is written in both directions. "or ignore" skips rows that a unique
             // constraint would reject, if one exists.
-            string query = "insert or ignore into GM_ICW (kita, kitb, totalCM) VALUES(?, ?, " + obj.totalCM.ToString() + ")";
+            string query = "insert or ignore into GM_ICW (kita, kitb, totalCM) VALUES(?, ?, " + obj.totalCM.ToString(CultureInfo.InvariantCulture) + ")";
             await dbConnection.ExecuteAsync(query, obj.kita, obj.kitb);
-            query = "insert or ignore into GM_ICW (kita, kitb, totalCM) VALUES(?, ?, " + obj.totalCM.ToString() + ")";
+            query = "insert or ignore into GM_ICW (kita, kitb, totalCM) VALUES(?, ?, " + obj.totalCM.ToString(CultureInfo.InvariantCulture) + ")";
             await dbConnection.ExecuteAsync(query, obj.kitb, obj.kita);
         }
 

@@ -51,7 +51,7 @@ namespace DatabaseCore
                 dbConnection.Open();
 
                 sqlCmd2.CommandText = sqlQuery;
-                var dr2 = sqlCmd2.ExecuteReader();
+                using var dr2 = sqlCmd2.ExecuteReader();
                 DataTable schemaTable = dr2.GetSchemaTable();
 
                 Encoding utf8 = Encoding.UTF8;
