@@ -37,6 +37,10 @@ namespace AlnoTro.Tests
             dynamic tags = await GFDirect.MatchTags(token, "K1", new List<string> { "M7" });
             Assert.Equal("Brick wall", (string)tags.Data[0].TagText);
             Assert.Contains("Person", (await bridge.AnonNames(new List<string> { "Smith" }))["Smith"]);
+            var renew = "http://localhost:" + port + "/GF/RenewToken";
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await new HttpClient().PostAsync(renew, new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+            token = await (await new HttpClient().PostAsync(renew, new StringContent("{\"Token\":\"" + token + "\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+            Assert.Contains("Brick wall", await bridge.MyTags());
             await bridge.Stop();
 
             var upload = await GFDirect.BeginSynctoGF(token, "Match", "K1");

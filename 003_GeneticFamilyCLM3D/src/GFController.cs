@@ -32,9 +32,11 @@ namespace Genetic.Family.CLM3D
             return v;
         }
 
-        // Renew Token
-        public async Task<IActionResult> RenewToken()
+        // Renew Token, for a caller that presents the token the bridge holds
+        public async Task<IActionResult> RenewToken([FromBody]JObject m)
         {
+            if ((string)m?["Token"] != Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN"))
+                return Unauthorized();
             dynamic x = new System.Dynamic.ExpandoObject();
             x.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
             var resp = await PostAsJsonAsync(baseUrl + "Auth/Renew", x);
@@ -46,10 +48,10 @@ namespace Genetic.Family.CLM3D
         // Posts the data as JSON and returns the deserialized response
         protected static async Task<Object> PostAsJsonAsync(string url, object data)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var content = new StringContent(JsonConvert.SerializeObject(data));
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            var res = await httpClient.PostAsync(Sites.Url(url), content);
+            using var res = await httpClient.PostAsync(Sites.Url(url), content);
             string s = res.Content.ReadAsStringAsync().Result;
             return JsonConvert.DeserializeObject<Object>(s);
         }
