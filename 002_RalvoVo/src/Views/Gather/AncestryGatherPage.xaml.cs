@@ -371,7 +371,7 @@ namespace RalvoVo.Views.Gather
 
                         if (percComplete > 10)
                         {
-                            if ((int)percComplete >= prevTen + 10)
+                            if ((int)percComplete / 10 > prevTen / 10)
                             {
                                 timeSpentTen = DateTime.UtcNow - lastTimeTen;
                                 lastTimeTen = DateTime.UtcNow;

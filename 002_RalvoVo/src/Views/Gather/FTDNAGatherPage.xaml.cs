@@ -438,7 +438,7 @@ namespace RalvoVo.Views.Gather
                         // seconds.
                         if (percent > 10)
                         {
-                            if ((int)percent + 9 > prevTen)
+                            if ((int)percent / 10 > prevTen / 10)
                             {
                                 timeSpentTen = DateTime.UtcNow - lastTimeTen;
                                 lastTimeTen = DateTime.UtcNow;

@@ -570,7 +570,7 @@ namespace RalvoVo.Views.Gather
 
                         if (percent > 10.0)
                         {
-                            if ((int)percent + 9 > prevTen)
+                            if ((int)percent / 10 > prevTen / 10)
                             {
                                 timeSpentTen = DateTime.UtcNow - lastTimeTen;
                                 lastTimeTen = DateTime.UtcNow;
