@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using DNAParse;
 using Newtonsoft.Json.Linq;
 using RalvoVo;
@@ -73,8 +74,21 @@ namespace AlnoTro.Tests
         public void LoginByKitNumberFillsTheKitAndItsStats()
         {
             TestSites.NewHome();
-            var t = Run("type UserName B100001\ntype Password wrong\nclick Login\nshow\ntype Password ftdna-one\nclick Login\nshow\n");
+            // The failed login leaves Cancel on; the next login is canceled as it starts, the one after goes through.
+            var canceled = false;
+            var t = Run("type UserName B100001\ntype Password wrong\nclick Login\nshow\ntype Password ftdna-one\nclick Login\nshow\nclick Login\nshow\n", p =>
+                p.FindByName<Label>("labelStatus").PropertyChanged += (s, e) =>
+                {
+                    if (!canceled && p.FindByName<Button>("buttonCancel").IsEnabled && ((Label)s).FormattedText?.ToString().StartsWith("Logging into") == true)
+                    {
+                        canceled = true;
+                        var ui = SynchronizationContext.Current;
+                        ui.Post(_ => ui.Post(_ => Click("buttonCancel"), null), null);
+                    }
+                });
             Assert.Contains("Login failed. Invalid username or password", t);
+            Assert.Contains("[labelStatus] \"Canceled logging into FTDNA.\"", t.Split("> show\n")[2]);
+            Assert.DoesNotContain("error:", t);
             Assert.Contains("[comboProfile] \"Ann Lee\"", t);
             Assert.Contains("[textGMP] \"WKbuDE7mGZqDjP==\"", t);
             Assert.Contains("0: Matches: 0 (0 with trees)", t);

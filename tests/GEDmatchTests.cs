@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using RalvoVo;
 using RalvoVo.Views.Gather;
@@ -61,9 +62,22 @@ namespace AlnoTro.Tests
         [Fact]
         public void LoginSavesTheCredentialAndShowsKitsAndStats()
         {
-            var t = Run("type UserName alice@example.org\ntype Password wrong\nclick Login\nshow\n" +
-                        "type Password helix42\ntoggle SwitchRemember\nclick Login\nshow\ntype entryProfile T100002\nshow\nclick Credentials\nshow\n");
+            // The failed login leaves Cancel on; the next login is canceled as it starts, the one after goes through.
+            var canceled = false;
+            onStatus = s =>
+            {
+                if (!canceled && page.FindByName<Button>("buttonCancel").IsEnabled && s.StartsWith("Logging into"))
+                {
+                    canceled = true;
+                    var ui = SynchronizationContext.Current;
+                    ui.Post(_ => ui.Post(_ => ((IButtonController)page.FindByName<Button>("buttonCancel")).SendClicked(), null), null);
+                }
+            };
+            var t = Run("type UserName alice@example.org\ntype Password wrong\nclick Login\nshow\ntype Password helix42\nclick Login\n" +
+                        "toggle SwitchRemember\nclick Login\nshow\ntype entryProfile T100002\nshow\nclick Credentials\nshow\n");
             Assert.Contains("labelStatus: Login failed.", said);
+            Assert.Contains("labelStatus: Canceled logging into GEDmatch.", said);
+            Assert.DoesNotContain("error:", t);
             var shown = t.Split("> show\n");
             Assert.Contains("0: Alice Baker *", shown[2]);
             Assert.Contains("1: Robert Baker", shown[2]);

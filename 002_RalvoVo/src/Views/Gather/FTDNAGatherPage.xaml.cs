@@ -313,7 +313,8 @@ namespace RalvoVo.Views.Gather
             }
             catch (OperationCanceledException)
             {
-                throw;
+                labelStatus.FormattedText = "Canceled logging into FTDNA.";
+                labelStatus.TextColor = CommonFields.RedTextColor;
             }
             catch (Exception ex)
             {

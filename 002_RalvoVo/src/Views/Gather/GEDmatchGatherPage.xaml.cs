@@ -436,7 +436,8 @@ namespace RalvoVo.Views.Gather
             }
             catch (OperationCanceledException)
             {
-                throw;
+                labelStatus.FormattedText = "Canceled logging into GEDmatch.";
+                labelStatus.TextColor = CommonFields.RedTextColor;
             }
             catch (Exception ex)
             {
