@@ -195,6 +195,28 @@ namespace AlnoTro.Tests
             Assert.Equal(Matches(0, 99999).Length, Count("select count(*) from FTDNA_Matches where GF_Sync is not null"));
             Assert.Equal(0, Count("select count(*) from FTDNA_ICW where GF_Sync is null"));
             Assert.Equal(0, Count("select count(*) from FTDNA_Chromo where GF_Sync is null"));
+
+            // A login whose account has no kits leaves no kit chosen: the sync says it failed.
+            TestSites.NewHome();
+            var site = TestSites.StartWith(data =>
+            {
+                var file = Path.Combine(data, "www.familytreedna.com.site.json");
+                var json = JObject.Parse(File.ReadAllText(file));
+                ((JArray)json["accounts"][0]["kits"]).Clear();
+                File.WriteAllText(file, json.ToString());
+            });
+            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
+            Environment.SetEnvironmentVariable("ALNOTRO_SITES", site);
+            try
+            {
+                t = Run(Login + "click Sync to GF\nshow\n");
+                Assert.Contains("[labelStatus] \"Error syncing to GF\"", t);
+                Assert.DoesNotContain("error:", t);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
+            }
         }
 
         [Fact]

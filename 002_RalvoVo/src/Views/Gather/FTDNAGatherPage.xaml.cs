@@ -701,8 +701,6 @@ namespace RalvoVo.Views.Gather
                     cancellationTokenSource.Cancel();
                 };
 
-                var pi = profileList[comboProfile.SelectedIndex];
-
                 var progressReportGF = new Progress<ProgressClass>(i =>
                 {
                     float percent = (float)i.percent;
@@ -714,6 +712,7 @@ namespace RalvoVo.Views.Gather
                 try
                 {
                     var token = cancellationTokenSource.Token;
+                    var pi = profileList[comboProfile.SelectedIndex];
 
                     decimal mincM = 0;
                     decimal.TryParse(txtMin.Text, out mincM);
