@@ -662,12 +662,21 @@ namespace RalvoVo.Views.Gather
 
         private async void Reset_Clicked(object sender, EventArgs args)
         {
-            Button button = (Button)sender;
-            ProfileItem pi = profileList[comboProfile.SelectedIndex];
+            try
+            {
+                Button button = (Button)sender;
+                ProfileItem pi = profileList[comboProfile.SelectedIndex];
 
-            // The reset buttons share this handler, and each button's ClassId tells Reset which
-            // data to clear for the selected profile.
-            await dc.Reset(pi.guid, button.ClassId);
+                // The reset buttons share this handler, and each button's ClassId tells Reset which
+                // data to clear for the selected profile.
+                await dc.Reset(pi.guid, button.ClassId);
+            }
+            catch (Exception ex)
+            {
+                gridStatus.IsVisible = true;
+                labelStatus.FormattedText = ex.Message;
+                labelStatus.TextColor = CommonFields.RedTextColor;
+            }
         }
 
         private async void CollapseBtn_Clicked(object sender, EventArgs e)
