@@ -176,25 +176,10 @@ namespace AlnoTro.Tests
             Assert.Equal(14, Count("select count(*) from Ancestry_matchDetail where testGuid = ?"));
 
             // An account without tests leaves no test chosen: Reset says what went wrong.
-            var site = TestSites.StartWith(data =>
-            {
-                var file = Path.Combine(data, "www.ancestry.com.site.json");
-                var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
-                ((Newtonsoft.Json.Linq.JArray)json["accounts"][0]["kits"]).Clear();
-                File.WriteAllText(file, json.ToString());
-            });
-            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
-            Environment.SetEnvironmentVariable("ALNOTRO_SITES", site);
-            try
-            {
-                var t = Run(Login + "click Reset Trees\nshow\n");
-                Assert.Contains("[labelStatus] \"Index was out of range.", t);
-                Assert.DoesNotContain("error:", t);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
-            }
+            var site = TestSites.StartWith("www.ancestry.com.site.json", json => ((Newtonsoft.Json.Linq.JArray)json["accounts"][0]["kits"]).Clear());
+            var t = TestSites.Against(site, () => Run(Login + "click Reset Trees\nshow\n"));
+            Assert.Contains("[labelStatus] \"Index was out of range.", t);
+            Assert.DoesNotContain("error:", t);
         }
 
         [Fact]

@@ -123,26 +123,11 @@ namespace AlnoTro.Tests
         {
             TestSites.NewHome();
             TestSites.Start();
-            var site = TestSites.StartWith(data =>
-            {
-                var file = Path.Combine(data, "www.familytreedna.com.site.json");
-                var json = JObject.Parse(File.ReadAllText(file));
-                ((JObject)json["kits"][0]["matches"][0]["tree"]).Remove("people");
-                File.WriteAllText(file, json.ToString());
-            });
-            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
-            Environment.SetEnvironmentVariable("ALNOTRO_SITES", site);
-            try
-            {
-                var t = Run(Login + "click Gather Matches\nshow\n");
-                Assert.Contains("[labelStatus] \"Error gathering FTDNA data.\"", t);
-                Assert.DoesNotContain("Finished", t);
-                Assert.Contains("Error gathering FTDNA data — ", File.ReadAllText(Path.Combine(AppSettings.DBFolder, "FTDNADebug.txt")));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
-            }
+            var site = TestSites.StartWith("www.familytreedna.com.site.json", json => ((JObject)json["kits"][0]["matches"][0]["tree"]).Remove("people"));
+            var t = TestSites.Against(site, () => Run(Login + "click Gather Matches\nshow\n"));
+            Assert.Contains("[labelStatus] \"Error gathering FTDNA data.\"", t);
+            Assert.DoesNotContain("Finished", t);
+            Assert.Contains("Error gathering FTDNA data — ", File.ReadAllText(Path.Combine(AppSettings.DBFolder, "FTDNADebug.txt")));
         }
 
         [Fact]
@@ -198,25 +183,10 @@ namespace AlnoTro.Tests
 
             // A login whose account has no kits leaves no kit chosen: the sync says it failed.
             TestSites.NewHome();
-            var site = TestSites.StartWith(data =>
-            {
-                var file = Path.Combine(data, "www.familytreedna.com.site.json");
-                var json = JObject.Parse(File.ReadAllText(file));
-                ((JArray)json["accounts"][0]["kits"]).Clear();
-                File.WriteAllText(file, json.ToString());
-            });
-            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
-            Environment.SetEnvironmentVariable("ALNOTRO_SITES", site);
-            try
-            {
-                t = Run(Login + "click Sync to GF\nshow\n");
-                Assert.Contains("[labelStatus] \"Error syncing to GF\"", t);
-                Assert.DoesNotContain("error:", t);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
-            }
+            var site = TestSites.StartWith("www.familytreedna.com.site.json", json => ((JArray)json["accounts"][0]["kits"]).Clear());
+            t = TestSites.Against(site, () => Run(Login + "click Sync to GF\nshow\n"));
+            Assert.Contains("[labelStatus] \"Error syncing to GF\"", t);
+            Assert.DoesNotContain("error:", t);
         }
 
         [Fact]

@@ -12,16 +12,7 @@ namespace AlnoTro.Tests
     {
         private static string RunAgainst(string sites, string script)
         {
-            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
-            Environment.SetEnvironmentVariable("ALNOTRO_SITES", sites);
-            try
-            {
-                return TestSites.Run(script);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
-            }
+            return TestSites.Against(sites, () => TestSites.Run(script));
         }
 
         [Fact]

@@ -115,6 +115,32 @@ namespace AlnoTro.Tests
             return address;
         }
 
+        // The same with one data file's JSON changed by edit.
+        public static string StartWith(string file, Action<Newtonsoft.Json.Linq.JObject> edit)
+        {
+            return StartWith(data =>
+            {
+                var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(data, file)));
+                edit(json);
+                File.WriteAllText(Path.Combine(data, file), json.ToString());
+            });
+        }
+
+        // Runs with ALNOTRO_SITES pointing at the sites given (an address from StartWith), then points it back.
+        public static string Against(string sites, Func<string> run)
+        {
+            var old = Environment.GetEnvironmentVariable("ALNOTRO_SITES");
+            Environment.SetEnvironmentVariable("ALNOTRO_SITES", sites);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ALNOTRO_SITES", old);
+            }
+        }
+
         public static string Start()
         {
             lock (typeof(TestSites))

@@ -123,7 +123,6 @@ namespace RalvoVo.Views
 
         private void DateChanged(Entry entry, TextChangedEventArgs args)
         {
-            string newText = args.NewTextValue;
             string oldText = args.OldTextValue;
 
             string cleanText = FilterTextAs(entry.Text);
