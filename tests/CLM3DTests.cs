@@ -34,7 +34,7 @@ namespace AlnoTro.Tests
             foreach (var family in new[] { new[] { "M1", "M2", "M3", "M4" }, new[] { "M5", "M6", "M7" } })
                 foreach (var a in family)
                     foreach (var b in family.Where(b => string.CompareOrdinal(a, b) < 0))
-                        await db.AddICWtem(new Ancestry_ICW { matchid = a, icwid = b });
+                        await db.AddICWItem(new Ancestry_ICW { matchid = a, icwid = b });
             foreach (var (id, surname) in new[] { ("M1", "Hollis"), ("M2", "Hollis"), ("M5", "Warner") })
                 await db.AddMatchTreeItem(new Ancestry_matchTrees { matchid = id, personId = id + "P", surname = surname, given = "John", relid = 4 });
             return home;

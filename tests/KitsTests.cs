@@ -49,7 +49,7 @@ namespace AlnoTro.Tests
                 await db.AddMatchTreeItem(new Ancestry_matchTrees { matchid = matches[int.Parse(w[0])].Split(' ')[0], relid = i, personId = "P" + i, given = w[1], surname = w[2],
                     birthdate = w[1] == "John" ? "1850" : null });
             }
-            await db.AddICWtem(new Ancestry_ICW { matchid = matches[0].Split(' ')[0], icwid = matches[1].Split(' ')[0] });
+            await db.AddICWItem(new Ancestry_ICW { matchid = matches[0].Split(' ')[0], icwid = matches[1].Split(' ')[0] });
             await db.Add_DNAKit(new DNA_Kits { company = "MyHeritage", guid = "dnakit-AB12", name = "Ruth on MyHeritage" });
             await db.AddMH_Match(new MH_Match { guid = "dnamatch-D-AB12-D-M1", testid = "D-AB12", matchid = "D-M1", name = "Lena Voss", totalCM = "55.5", tree_url = "https://www.myheritage.com/t/1" });
             int tree = await db.AddMH_Tree(new MH_Tree { treeurl = "https://www.myheritage.com/t/1", treeid = "1" });

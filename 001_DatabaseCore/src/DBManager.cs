@@ -1996,7 +1996,7 @@ namespace DatabaseCore
             await dbConnection.ExecuteAsync("update Ancestry_matchGroups set icwRunDate=date('now') where testGuid=? and matchGuid=?", testGuid, matchGuid);
         }
 
-        public async Task AddICWtem(Ancestry_ICW obj)
+        public async Task AddICWItem(Ancestry_ICW obj)
         {
             string strId = obj.matchid.Replace("\"", string.Empty);
             try
@@ -2455,7 +2455,7 @@ namespace DatabaseCore
         {
             string query = "select fi.* from ftdna_icw2 fi left join ftdna_chromo2 fi2 on fi.ekit1 = fi2.ekit1 and fi.ekit2 = fi2.ekit2 where fi2.id is null and fi.ekit1=?";
             List<FTDNA_ICW> r = await dbConnection.QueryAsync<FTDNA_ICW>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
 
@@ -2465,14 +2465,14 @@ namespace DatabaseCore
             // date window. Rows with a date in that window are run again.
             string query = "select distinct fm.* from FTDNA_Matches fm where (fm.icw_date is null or fm.icw_date=0 or (fm.icw_date >= '2018-02-06' and fm.icw_date <= '2018-02-10')) and fm.resultId1=?";
             List<FTDNA_Matches> r = await dbConnection.QueryAsync<FTDNA_Matches>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
         public async Task<List<FTDNA_Matches>> Todo_FTDNA_Tree(string resultId1)
         {
             string query = "select fm.* from FTDNA_Matches fm left join FTDNA_Tree ft on replace(fm.familyTreeUrl,'https://www.familytreedna.com/my/family-tree/Share?k=','')=ft.personKitNum where ft.treeid is null and familyTreeUrl is not null and familyTreeUrl <>'' and fm.resultId1=? order by totalCM desc";
             List<FTDNA_Matches> r = await dbConnection.QueryAsync<FTDNA_Matches>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
 
@@ -2535,14 +2535,14 @@ namespace DatabaseCore
         {
             string query = "select fm.* from FTDNA_Matches fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.resultId1=?";
             List<FTDNA_Matches> r = await dbConnection.QueryAsync<FTDNA_Matches>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
         public async Task<List<FTDNA_Matches2>> GetFTDNA_Matches2(string eKit1)
         {
             string query = "select fm.* from FTDNA_Matches2 fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.eKit1=?";
             List<FTDNA_Matches2> r = await dbConnection.QueryAsync<FTDNA_Matches2>(query, eKit1);
-            return r.ToList();
+            return r;
         }
 
 
@@ -2550,14 +2550,14 @@ namespace DatabaseCore
         {
             string query = "select fm.* from FTDNA_Matches fm left join FTDNA_Chromo fc on fm.resultId1 = fc.resultid1 and fm.resultId2 = fc.resultid2 where fc.resultId1 is null and fm.resultId1=?";
             List<FTDNA_Matches> r = await dbConnection.QueryAsync<FTDNA_Matches>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
         public async Task<List<FTDNA_Matches>> Todo_FTDNA_Family(string resultId1)
         {
             string query = "select fm.* from FTDNA_Matches fm where fm.resultId1=?";
             List<FTDNA_Matches> r = await dbConnection.QueryAsync<FTDNA_Matches>(query, resultId1);
-            return r.ToList();
+            return r;
         }
 
         public async Task<bool> FTDNA_HasChromo(FTDNA_Matches rl)
@@ -2961,7 +2961,7 @@ namespace DatabaseCore
                 args = new object[] { psid, shareId };
             }
 			List<MeAnd23W_Shares> r = await dbConnection.QueryAsync<MeAnd23W_Shares>(query, args);
-            return r.ToList();
+            return r;
         }
 
         public async Task<bool> Todo_FIA(string human1, string human2)
@@ -3308,17 +3308,17 @@ namespace DatabaseCore
                             "count(distinct m.matchTreeId) as TreeCount, min(m.matchTreeId) as TreeLink " +
                             "from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = ? and upper(t.Surname) = ? " +
                             "group by replace(upper(t.Given),'.',''), replace(upper(t.Surname),'''',''), t.BirthDate, t.DeathDate";
-                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
+                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper());
                     case "FTDNA":
                         query = "select person_birthYear || '-' || person_birthMonth || '-' || person_birthDay as BirthDate, person_deathYear || '-' || person_deathMonth || '-' || person_deathDay  as DeathDate, t.person_firstname as Name, t.person_lastname as Surname, " +
                             "count(distinct treeId) as TreeCount, 'https://www.familytreedna.com/my/family-tree/Share?k=' || min(personKitNum) as TreeLink from FTDNA_Tree t inner join FTDNA_Matches m on replace(m.kitEncrypted,'%3D%3D','==') = replace(t.personKitNum,'%3D%3D','==') where m.resultId1= ? " +
                             "and upper(person_lastname) = ?  group by t.person_firstname, t.person_lastname";
-                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
+                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper());
                     case "MyHeritage":
                         query = "select a.BirthDate, a.DeathDate, a.Given as Name, a.Surname, " +
                             "count(distinct a.TreeId) as TreeCount, min(t.treeurl) as TreeLink From MH_Ancestors a join MH_Match m on m.matchid = a.matchid join MH_Tree t on t.Id = a.TreeId where m.testid = ? " +
                             "and upper(a.Surname) = ? group by a.Given";
-                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper()); ;
+                        return await dbConnection.QueryAsync<KSName>(query, KitIdentifier, Surname.ToUpper());
                 }
             }
             catch (System.OperationCanceledException)

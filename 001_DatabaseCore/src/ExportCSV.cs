@@ -13,7 +13,7 @@ namespace DatabaseCore
     public class ExportCSV
     {
         private SQLiteConnection dbConnection;
-        private SQLiteCommand sqlCmd2;
+        private SQLiteCommand sqlCmd;
 
         public string ExportDir { get; set; }
 
@@ -34,12 +34,10 @@ namespace DatabaseCore
                 if (dbConnection == null)
                     throw new Exception("Cannot open database.");
 
-                sqlCmd2 = new SQLiteCommand(dbConnection);
+                sqlCmd = new SQLiteCommand(dbConnection);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var error = ex.Message;
-                error = "db error!";
             }
         }
 
@@ -50,26 +48,25 @@ namespace DatabaseCore
             {      
                 dbConnection.Open();
 
-                sqlCmd2.CommandText = sqlQuery;
-                using var dr2 = sqlCmd2.ExecuteReader();
-                DataTable schemaTable = dr2.GetSchemaTable();
+                sqlCmd.CommandText = sqlQuery;
+                using var reader = sqlCmd.ExecuteReader();
+                DataTable schemaTable = reader.GetSchemaTable();
 
-                Encoding utf8 = Encoding.UTF8;
                 // Passing false overwrites any existing file, and the UTF-8 writer is flushed and
                 // closed when the using block ends.
-                using (StreamWriter sw = new StreamWriter(fileOut, false, utf8))
+                using (StreamWriter sw = new StreamWriter(fileOut, false, Encoding.UTF8))
                 {
                     //write headers
                     sw.WriteLine(columnNames(schemaTable, delimiter));
                     
-                    while (dr2.Read())
+                    while (reader.Read())
                     {
                         // A null value leaves its field empty, but the delimiter is still
                         // appended, so every row keeps the same column count.
                         string row = string.Empty;
-                        for (int i = 0; i < dr2.FieldCount; i++)
+                        for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            if (!dr2.IsDBNull(i))
+                            if (!reader.IsDBNull(i))
                             {
                                 string value = string.Empty;
                                 try
@@ -77,14 +74,14 @@ namespace DatabaseCore
                                     
                                     // Values are read by their reported type; if a read throws,
                                     // the field becomes empty instead of stopping the export.
-                                    if (dr2.GetFieldType(i) == typeof(Int64))
-                                        value = dr2.GetInt64(i).ToString();
-                                    else if (dr2.GetFieldType(i) == typeof(Int32))
-                                        value = dr2.GetInt32(i).ToString();
-                                    else if (dr2.GetFieldType(i) == typeof(double))
-                                        value = dr2.GetDouble(i).ToString();
+                                    if (reader.GetFieldType(i) == typeof(Int64))
+                                        value = reader.GetInt64(i).ToString();
+                                    else if (reader.GetFieldType(i) == typeof(Int32))
+                                        value = reader.GetInt32(i).ToString();
+                                    else if (reader.GetFieldType(i) == typeof(double))
+                                        value = reader.GetDouble(i).ToString();
                                     else
-                                        value = dr2.GetString(i);
+                                        value = reader.GetString(i);
 
                                 }
                                 catch 
@@ -107,7 +104,7 @@ namespace DatabaseCore
                             }
 
                             //append delim
-                            if (i < dr2.FieldCount - 1)
+                            if (i < reader.FieldCount - 1)
                             {
                                 row += delimiter;
                             }
@@ -115,7 +112,7 @@ namespace DatabaseCore
                         sw.WriteLine(row);
                     }
                 }
-                dr2.Close();
+                reader.Close();
 
             }
             catch (Exception)

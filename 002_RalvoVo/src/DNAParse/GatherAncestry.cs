@@ -211,7 +211,7 @@ namespace DNAParse
                 foreach (Ancestry_matchGroups mg in todo)
                 {
                     foreach (JToken icw in await Send(HttpMethod.Get, kit + "/" + mg.matchGuid + "/icw", null, token))
-                        await db.AddICWtem(new Ancestry_ICW { matchid = mg.matchGuid, icwid = (string)icw["id"], created_date = Today() });
+                        await db.AddICWItem(new Ancestry_ICW { matchid = mg.matchGuid, icwid = (string)icw["id"], created_date = Today() });
                     await db.UpdateAncestryICW(testGuid, mg.matchGuid);
                     PCValues["ICW"].cnt = ++cnt;
                     Report(progress, "Gathering shared matches", cnt, todo.Count);
