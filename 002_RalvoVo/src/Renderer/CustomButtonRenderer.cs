@@ -135,9 +135,6 @@ namespace RalvoVo.Renderer
                 var nsFont = Element.Font.WithSize(v.CustomTextSize).ToNSFont();
                 var nsColor = xamColor.ToNSColor();
                 
-                // Both underline values are zero, meaning no underline or strikethrough.
-                long zero = 0;
-                long no_underlines = 0;
                 NSMutableParagraphStyle  myParagraphStyle = new NSMutableParagraphStyle();
 				myParagraphStyle.Alignment = NSTextAlignment.Center;
 				var newText = new NSAttributedString(
@@ -148,8 +145,8 @@ namespace RalvoVo.Renderer
                     null,
                     null,
                     null,
-                    (NSUnderlineStyle)zero,
-                    (NSUnderlineStyle)no_underlines,
+                    NSUnderlineStyle.None,
+                    NSUnderlineStyle.None,
                     myParagraphStyle,
                     0
                     );

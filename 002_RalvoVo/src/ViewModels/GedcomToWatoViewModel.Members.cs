@@ -8,7 +8,7 @@ namespace RalvoVo.ViewModels
     public partial class GedcomToWatoViewModel
     {
         DGIndividual _selectedDGIndividual;
-        DGedcom dB;
+        DGedcom gedcom;
 
         public ObservableCollection<DGIndividual> DGIndividualCollection { get; set; }
         public ICommand IndividualTappedCommand { get; set; }

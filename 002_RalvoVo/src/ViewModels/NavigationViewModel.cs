@@ -179,7 +179,7 @@ namespace RalvoVo.ViewModels
                 OnPropertyChanged("FTDNANavTextColor");
             }
         }
-        public Color FtaDNABackGroundColor
+        public Color FTDNABackGroundColor
         {
             get
             {
@@ -188,7 +188,7 @@ namespace RalvoVo.ViewModels
             set
             {
                 ftDNABackColor = value;
-                OnPropertyChanged("FtaDNABackGroundColor");
+                OnPropertyChanged("FTDNABackGroundColor");
             }
         }
 

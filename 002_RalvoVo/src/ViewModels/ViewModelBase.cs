@@ -43,11 +43,11 @@ namespace RalvoVo.ViewModels
         /// </summary>
         private bool MakeStringFilter<T>(T o, string option, string condition)
         {
-            PropertyInfo type = o.GetType().GetProperty(option);
-            var property = type.GetValue(o, null) ?? "";
-            property = property.ToString().ToLower();
+            PropertyInfo propertyInfo = o.GetType().GetProperty(option);
+            var value = propertyInfo.GetValue(o, null) ?? "";
+            value = value.ToString().ToLower();
 
-            var mstring = FilterText.ToLower();
+            var searchText = FilterText.ToLower();
 
             var methods = typeof(string).GetMethods();
 
@@ -55,19 +55,19 @@ namespace RalvoVo.ViewModels
             {
                 // "Contains" is looked up by name and string argument and invoked through reflection with
                 // the lowercased search text.
-                var stringMethods = typeof(string).GetMethod(condition, new[] { typeof(string) });
+                var method = typeof(string).GetMethod(condition, new[] { typeof(string) });
                 if (condition == "Contains")
                 {
-                    var result = (bool)(stringMethods.Invoke(property, new object[] { mstring}));
+                    var result = (bool)(method.Invoke(value, new object[] { searchText }));
                     return result;
                 }
                 else
                 {
                     // Equals and NotEquals compare the lowercased texts. Any condition other than
                     // Contains, Equals or NotEquals yields false.
-                    if (property.ToString() == mstring.ToString())
+                    if (value.ToString() == searchText)
                     {
-                        var result = string.Equals(property.ToString(), mstring.ToString());
+                        var result = string.Equals(value.ToString(), searchText);
                         if (condition == "Equals") return result;
                         if (condition == "NotEquals") return !result;
                     }
@@ -85,11 +85,11 @@ namespace RalvoVo.ViewModels
         }
         private bool MakeNumericFilter<T>(T o, string option, string condition)
         {
-            PropertyInfo type = o.GetType().GetProperty(option);
-            var result = type.GetValue(o, null);
+            PropertyInfo propertyInfo = o.GetType().GetProperty(option);
+            var value = propertyInfo.GetValue(o, null);
             // A row value that does not parse as a double is never kept in numeric mode, whatever
             // the condition.
-            bool parsed = double.TryParse(result?.ToString(), out double tResult);
+            bool parsed = double.TryParse(value?.ToString(), out double tResult);
             if (parsed)
             switch (condition)
             {
@@ -98,9 +98,9 @@ namespace RalvoVo.ViewModels
                     {
                         // Equals first requires the row value's text to equal the search text
                         // exactly, so a search of "5.0" does not match a value of 5.
-                        if (result.ToString() == FilterText)
+                        if (value.ToString() == FilterText)
                         {
-                            if (System.Convert.ToDouble(result) == System.Convert.ToDouble(FilterText)) return true;
+                            if (System.Convert.ToDouble(value) == System.Convert.ToDouble(FilterText)) return true;
                         }
                     }catch (Exception ex) { Console.WriteLine(ex); }
                     break;
@@ -109,7 +109,7 @@ namespace RalvoVo.ViewModels
                     {
                         // NotEquals compares numerically only. If the conversion throws, the row
                         // counts as not equal and is kept.
-                        if (!(System.Convert.ToDouble(FilterText) == System.Convert.ToDouble(result))) return true;
+                        if (System.Convert.ToDouble(FilterText) != System.Convert.ToDouble(value)) return true;
                     }
                     catch (Exception ex) { Console.WriteLine(ex); return true; } 
                     break;
@@ -156,11 +156,10 @@ namespace RalvoVo.ViewModels
             FilterSearch = new FilterSearchViewPage(this, searches);
         }
 
-        public bool FilerRecords(object o)
+        public bool FilterRecords(object obj)
         {
             bool parsed = double.TryParse(FilterText, out double tResult);
             // A null row falls through and is filtered out.
-            var obj = o;
 
             // Empty search text shows every row. A null FilterText fails the comparison here and
             // reaches the per-type tests instead.
@@ -256,10 +255,9 @@ namespace RalvoVo.ViewModels
             return false;
         }
 
-        public bool FilersRecords(object o)
+        public bool FiltersRecords(object obj)
         {
             bool parsed = double.TryParse(FilterText, out double tResult);
-            var obj = o;
 
             // An empty or null FilterTexts passes every row. Entries whose values are all empty
             // also end up passing every row of a known type, because each empty field skips its
@@ -549,7 +547,7 @@ namespace RalvoVo.ViewModels
             else if(range != null)
                 {
                 // The suffix builds keys such as "SurnameCountFrom", which GetFilter reads back in
-                // FilersRecords.
+                // FiltersRecords.
                 if (range.Value) column += "From";
                 else column += "To";
                 }
@@ -593,7 +591,7 @@ namespace RalvoVo.ViewModels
             if (DataGrid.View != null)
             {
                 // The search text and the per-field filters both apply.
-                DataGrid.View.Filter = o => FilerRecords(o) && FilersRecords(o);
+                DataGrid.View.Filter = o => FilterRecords(o) && FiltersRecords(o);
                 DataGrid.View.RefreshFilter();
             }
         }
@@ -603,7 +601,7 @@ namespace RalvoVo.ViewModels
             {
                 // The per-field filters and the search text both apply. RefreshFilter re-evaluates
                 // every row against the predicate just assigned.
-                DataGrid.View.Filter = o => FilerRecords(o) && FilersRecords(o);
+                DataGrid.View.Filter = o => FilterRecords(o) && FiltersRecords(o);
                 DataGrid.View.RefreshFilter();
             }
         }
@@ -611,7 +609,7 @@ namespace RalvoVo.ViewModels
         public ViewModelBase()
         {
             // These defaults start with no text filter, all columns searched and the Equals
-            // condition. The empty FilterText makes FilerRecords pass every row.
+            // condition. The empty FilterText makes FilterRecords pass every row.
             filterText = string.Empty;
             filterTexts = new Dictionary<string, string>();
             selectedColumn = "All Columns";

@@ -59,7 +59,7 @@ namespace RalvoVo.Views.Kits
         void DataGrid_GridLoaded(object sender, GridLoadedEventArgs e)
         {
             // Sets the view model's predicate as the grid filter and reapplies it at once.
-            this.DataGrid.View.Filter = ViewModel.FilersRecords;
+            this.DataGrid.View.Filter = ViewModel.FiltersRecords;
             this.DataGrid.View.RefreshFilter(false);
         }
 

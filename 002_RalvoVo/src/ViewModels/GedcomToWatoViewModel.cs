@@ -14,12 +14,12 @@ namespace RalvoVo.ViewModels
         {
         }
 
-        public void UpdateInstructions(string i)
+        public void UpdateInstructions(string instructions)
         {
             // Marshals to the UI thread so background work can set the status text.
             Device.BeginInvokeOnMainThread(() =>
             {
-                this.Instructions = i;
+                this.Instructions = instructions;
                 this.OnPropertyChanged("Instructions");
             });
         }
@@ -50,11 +50,11 @@ namespace RalvoVo.ViewModels
             this.IndividualTappedCommand = new Xamarin.Forms.Command(async () => await IndividualTapped());
         }
 
-        public void LoadIndividuals(DGedcom _dB)
+        public void LoadIndividuals(DGedcom gedcom)
         {
             this.DGIndividualCollection.Clear();
-            dB = _dB;
-            foreach (var dgi in dB.dgil)
+            this.gedcom = gedcom;
+            foreach (var dgi in gedcom.dgil)
             {
                 // People with an empty or null surname are left out of the list, so they can never
                 // be picked for export.
@@ -77,7 +77,7 @@ namespace RalvoVo.ViewModels
                 // their underscores in place.
                 using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(AppSettings.DBFolder, "AlnoTro_" + FormatFilename(_selectedDGIndividual.given + "_" + _selectedDGIndividual.surname + "_" + _selectedDGIndividual.birthdate + "_" + _selectedDGIndividual.deathdate) + ".wato")))
                 {
-                    dB.DGCreateWATO(sw, _selectedDGIndividual.personId);
+                    gedcom.DGCreateWATO(sw, _selectedDGIndividual.personId);
                 }
 
                 // Status is set only after the writer is disposed, so the message appears once the
