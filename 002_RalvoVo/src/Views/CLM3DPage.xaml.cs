@@ -440,9 +440,7 @@ namespace RalvoVo.Views
 						labelStatus.TextColor = CommonFields.GreenTextColor;
 					});
 
-					List<CL_ICW> cl_ICW = await dbM.GetCLICW(kitDbField, mincM, maxcM, dk.company);
-
-					ICWs = cl_ICW;
+					ICWs = await dbM.GetCLICW(kitDbField, mincM, maxcM, dk.company);
 					// Clustering needs ICW data, so the run stops here with a hint; the finally
 					// block still re-enables the button.
 					if (ICWs.Count == 0) // check to see if we have any results
@@ -751,14 +749,14 @@ namespace RalvoVo.Views
 		}
 
 
-		private string GetAsset(string v)
+		private string GetAsset(string name)
 		{
 			// load assembly resources static - only allow within this page/class
-			var _assembly = Assembly.GetExecutingAssembly();
+			var assembly = Assembly.GetExecutingAssembly();
 			// Single throws unless exactly one resource ends with the name plus ".txt", so
 			// resource names must be unique by suffix.
-			var resourceName = _assembly.GetManifestResourceNames().Single(x => x.EndsWith(v + ".txt"));
-			using (var stream = new StreamReader(_assembly.GetManifestResourceStream(resourceName)))
+			var resourceName = assembly.GetManifestResourceNames().Single(x => x.EndsWith(name + ".txt"));
+			using (var stream = new StreamReader(assembly.GetManifestResourceStream(resourceName)))
 			{
 				return stream.ReadToEnd();
 			}

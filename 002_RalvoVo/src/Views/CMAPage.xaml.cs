@@ -444,7 +444,7 @@ namespace RalvoVo.Views
                     tool.Options.Chromosome = int.Parse(chromo);
                 }
 
-                string sourceCompamy = "Ancestry";
+                string sourceCompany = "Ancestry";
                 // File-import mode. The combo label picks the source format. A label not in the
                 // switch keeps the "Ancestry" default.
                 if (AppSettings.UserLevel != "Demo" && (comboKit.SelectedIndex >= dkListFiltered.Count))
@@ -453,19 +453,19 @@ namespace RalvoVo.Views
                     switch (company)
                     {
                         case "Ancestry Match/ICW Files":
-                            sourceCompamy = "Ancestry";
+                            sourceCompany = "Ancestry";
                             break;
                         case "FTDNA Match/ICW Files":
-                            sourceCompamy = "FTDNA";
+                            sourceCompany = "FTDNA";
                             break;
                         case "GEDmatch Match/ICW Files":
-                            sourceCompamy = "GEDmatch";
+                            sourceCompany = "GEDmatch";
                             break;
                     }
 
                     // Each read returns an error text, or null or empty on success. The first
                     // failure stops the run, and later files are not read.
-                    string err = tool.ReadMatches(txtMatch.Text, sourceCompamy);
+                    string err = tool.ReadMatches(txtMatch.Text, sourceCompany);
                     if (!string.IsNullOrEmpty(err))
                     {
                         Device.BeginInvokeOnMainThread(() =>
@@ -482,7 +482,7 @@ namespace RalvoVo.Views
                         labelStatus.TextColor = CommonFields.GreenTextColor;
                     });
 
-                    err = tool.ReadICWs(txtICW.Text, sourceCompamy);
+                    err = tool.ReadICWs(txtICW.Text, sourceCompany);
                     if (!string.IsNullOrEmpty(err))
                     {
                         Device.BeginInvokeOnMainThread(() =>
@@ -504,7 +504,7 @@ namespace RalvoVo.Views
                         });
                         return;
                     }
-                    err = tool.ReadChromos(txtChromo.Text, sourceCompamy);
+                    err = tool.ReadChromos(txtChromo.Text, sourceCompany);
                     if (!string.IsNullOrEmpty(err))
                     {
                         Device.BeginInvokeOnMainThread(() =>
@@ -526,7 +526,7 @@ namespace RalvoVo.Views
 
                     string fileName = Path.GetFileNameWithoutExtension(txtMatch.Text);
                     string[] parts = fileName.Split("_");
-                    switch (sourceCompamy)
+                    switch (sourceCompany)
                     {
                         case "Ancestry":
                             name = string.Join(" ", parts, 0, parts.Length - 2);
@@ -567,11 +567,11 @@ namespace RalvoVo.Views
                 if (AppSettings.Anon && (AppSettings.Token != null))
                 {
                     List<string> name_list = tool.Matches.Select(x => x.Value.Name).ToList();
-                    Dictionary<string, string> xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
+                    Dictionary<string, string> map = await GFDirect.AnonNames(AppSettings.Token, name_list);
                     foreach (KeyValuePair<string,CMA_Match> o in tool.Matches)
                     {
-                        if (o.Value.Name != null && xxx.ContainsKey(o.Value.Name))
-                            o.Value.Name = xxx[o.Value.Name];
+                        if (o.Value.Name != null && map.ContainsKey(o.Value.Name))
+                            o.Value.Name = map[o.Value.Name];
                     }
                     // Ancestors
                     if (tool.Ancestors != null && tool.Ancestors.Count > 0)
@@ -580,34 +580,34 @@ namespace RalvoVo.Views
                         // keep only the last word. This way a full generated name fits each single
                         // field.
                         name_list = tool.Ancestors.Select(x => x.Given).ToList<string>();
-                        xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
+                        map = await GFDirect.AnonNames(AppSettings.Token, name_list);
                         foreach (CL_Ancestor o in tool.Ancestors)
                         {
-                            if (o.Given != null && xxx.ContainsKey(o.Given))
+                            if (o.Given != null && map.ContainsKey(o.Given))
                             {
-                                string xxNames = xxx[o.Given];
-                                if (xxNames.Contains(" "))
-                                    o.Given = xxNames.Split(' ')[0];
+                                string newname = map[o.Given];
+                                if (newname.Contains(" "))
+                                    o.Given = newname.Split(' ')[0];
                                 else
-                                    o.Given = xxNames;
+                                    o.Given = newname;
                             }
                         }
                         name_list = tool.Ancestors.Select(x => x.Surname).ToList<string>();
-                        xxx = await GFDirect.AnonNames(AppSettings.Token, name_list);
+                        map = await GFDirect.AnonNames(AppSettings.Token, name_list);
                         foreach (CL_Ancestor o in tool.Ancestors)
                         {
-                            if (o.Surname != null && xxx.ContainsKey(o.Surname))
+                            if (o.Surname != null && map.ContainsKey(o.Surname))
                             {
-                                string xxNames = xxx[o.Surname];
-                                if (xxNames.Contains(" "))
-                                    o.Surname = xxNames.Split(' ').ToList<string>().Last();
+                                string newname = map[o.Surname];
+                                if (newname.Contains(" "))
+                                    o.Surname = newname.Split(' ').ToList<string>().Last();
                                 else
-                                    o.Surname = xxNames;
+                                    o.Surname = newname;
                             }
                         }
                     }
                     name_list = null;
-                    xxx = null;
+                    map = null;
                 }
 
                 Device.BeginInvokeOnMainThread(() =>
@@ -616,14 +616,14 @@ namespace RalvoVo.Views
                     labelStatus.TextColor = CommonFields.GreenTextColor;
                 });
 
-                string fileName2 = string.Empty;
+                string reportFileName = string.Empty;
 
                 try
                 {
-                    // WriteData runs off the UI thread. fileName2 is a local, so the ref
+                    // WriteData runs off the UI thread. reportFileName is a local, so the ref
                     // assignment is visible after the await. It stays empty if no file path is
                     // returned.
-                    await Task.Run(() => tool.WriteData(name, saveFolder, ref fileName2));
+                    await Task.Run(() => tool.WriteData(name, saveFolder, ref reportFileName));
                 }
                 catch (Exception ex)
                 {
@@ -645,10 +645,10 @@ namespace RalvoVo.Views
                 {
                     // The report is opened only when requested and a path exists. A failure to
                     // launch it is ignored, because the file is already written.
-                    if (this.SwitchHTML.IsToggled && !string.IsNullOrEmpty(fileName2))
+                    if (this.SwitchHTML.IsToggled && !string.IsNullOrEmpty(reportFileName))
                     {
                         // Open the file
-                        Process.Start(fileName2);
+                        Process.Start(reportFileName);
                     }
                 }
                 catch { }
@@ -675,12 +675,12 @@ namespace RalvoVo.Views
             }
         }
 
-        private string GetAsset(string v)
+        private string GetAsset(string name)
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             // Single throws if no resource, or more than one, ends with the given name plus
             // ".txt".
-            var resourceName = assembly.GetManifestResourceNames().Single(x => x.EndsWith(v + ".txt"));
+            var resourceName = assembly.GetManifestResourceNames().Single(x => x.EndsWith(name + ".txt"));
 
             using (var sr = new System.IO.StreamReader(assembly.GetManifestResourceStream(resourceName)))
             {

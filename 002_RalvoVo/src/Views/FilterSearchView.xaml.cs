@@ -163,13 +163,13 @@ namespace RalvoVo.Views
         {
             if (_hidden)
             {
-                Margin = new Thickness(00, 0, 0, 0);
+                Margin = new Thickness(0, 0, 0, 0);
                 Grid.SetColumn(Collapser, 0);
 
                 await CollapseBtn.RotateTo(0, 150, Easing.Linear);
 
                 ViewModelBase.SearchBar.Margin = new Thickness(6, 0, 6, 0);
-                ViewModelBase.DataGrid.Margin = new Thickness(0, 0, 00, 0);
+                ViewModelBase.DataGrid.Margin = new Thickness(0, 0, 0, 0);
 
                 _hidden = false;
             }

@@ -105,7 +105,7 @@ namespace RalvoVo.Views
             // never stack across calls.
             List<Gather_History_Summary> list = summary;
 
-            #region copmany
+            #region company
             try
             {
                 // The first picker entry is empty, and selecting it means no company filter.

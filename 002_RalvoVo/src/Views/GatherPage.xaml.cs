@@ -59,7 +59,7 @@ namespace RalvoVo.Views
             }
 
         }
-        private async void Tp23Adme_Tapped(object sender, EventArgs e)
+        private async void Tp23andMe_Tapped(object sender, EventArgs e)
         {
             try
             {

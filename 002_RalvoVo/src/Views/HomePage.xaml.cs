@@ -25,7 +25,7 @@ namespace RalvoVo.Views
         {
             InitializeComponent();
             // The entry assembly version is shown in the welcome text.
-            string v = Assembly.GetEntryAssembly().GetName().Version.ToString();
+            string version = Assembly.GetEntryAssembly().GetName().Version.ToString();
             Header.ViewModel.HideBackButton = true;
 
             vm = new ViewModels.NavigationViewModel(null);
@@ -34,7 +34,7 @@ namespace RalvoVo.Views
             // never opens the database.
             if (AppSettings.UserLevel == "Demo")
             {
-                lblWelcome.Text = "Welcome to the AlnoTro Client Demo " + v + ".";
+                lblWelcome.Text = "Welcome to the AlnoTro Client Demo " + version + ".";
                 lblFolder.Text = "You are currently using the demo data. To unlock use with your own data, log in as a subscribed user.";
                 lblMenu.IsVisible = false;
                 lblDB.IsVisible = false;
@@ -43,7 +43,7 @@ namespace RalvoVo.Views
             }
             else
             {
-                lblWelcome.Text = "Welcome to the AlnoTro Client " + v + ".";
+                lblWelcome.Text = "Welcome to the AlnoTro Client " + version + ".";
 
                 RefreshFolderStatus();
 

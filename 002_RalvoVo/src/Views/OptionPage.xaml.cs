@@ -268,7 +268,7 @@ namespace RalvoVo.Views
                             h.kitIdentifier = sched.kitIdentifier;
                             h.minCM = (decimal)sched.minCM;
                             h.maxCM = (decimal)sched.maxCM;
-                            h.requestDate = (DateTime)curMin;
+                            h.requestDate = curMin;
                             h.userID = sched.userID;
                             await dbM.InsertGatherHistory(h);
 

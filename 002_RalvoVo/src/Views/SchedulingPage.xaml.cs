@@ -68,11 +68,11 @@ namespace RalvoVo.Views
 		{
 			// InitDB must finish before schedules are read.
 			DBManager dba = new DBManager();
-			string path = AppSettings.DBName;
+			string dbName = AppSettings.DBName;
 			string dir = AppSettings.DBFolder;
 
 			dba.ExportDir = dir;
-			await dba.InitDB(path);
+			await dba.InitDB(dbName);
 
 			List<DNA_Schedule> schedules = await dba.LoadSchedules();
 			// A new collection is built on every load, so saved or edited schedules replace the
@@ -197,14 +197,14 @@ namespace RalvoVo.Views
 		private async void Credentials_Clicked(object sender, EventArgs args)
 		{
 			if (comboCompany.SelectedItem == null) return;
-			CredentialPage viewModel = new CredentialPage(comboCompany.SelectedItem.ToString());
+			CredentialPage credentialPage = new CredentialPage(comboCompany.SelectedItem.ToString());
 			// When the credential page closes, the account list is reloaded so accounts added
 			// there show up.
-			viewModel.Disappearing += (sender2, e2) =>
+			credentialPage.Disappearing += (sender2, e2) =>
 			{
 				LoadCredentialList();
 			};
-			await Navigation.PushModalAsync(viewModel);
+			await Navigation.PushModalAsync(credentialPage);
 		}
 
 		private async void Login_Clicked(object sender, EventArgs args)
@@ -418,11 +418,11 @@ namespace RalvoVo.Views
 			// Save schedule to DB
 
 			DBManager dba = new DBManager();
-			string path = AppSettings.DBName;
+			string dbName = AppSettings.DBName;
 			string dir = AppSettings.DBFolder;
 
 			dba.ExportDir = dir;
-			await dba.InitDB(path);
+			await dba.InitDB(dbName);
 
 			// The same call stores both new and edited schedules.
 			await dba.UpdateSchedule(currentSchedulingEntry.Schedule);

@@ -57,12 +57,11 @@ namespace RalvoVo.Views
         /// </summary>
         public void LoadHtml(string source)
         {
-            var content = source;
             var web = GetWebView();
 
             web.Source = new HtmlWebViewSource
             {
-                Html = content
+                Html = source
             };
 
             WebViewLayout.Children.Add(web);

@@ -81,14 +81,14 @@ namespace RalvoVo.Views.Gather
 
         private async void Credentials_Clicked(object sender, EventArgs args)
         {
-            var viewModel = new CredentialPage("FTDNA");
+            var credentialPage = new CredentialPage("FTDNA");
             // Reloads the picker when the credentials page closes, so added or removed logins
             // show.
-            viewModel.Disappearing += (sender2, e2) =>
+            credentialPage.Disappearing += (sender2, e2) =>
             {
                 LoadCredentialList();
             };
-            await Navigation.PushModalAsync(viewModel);
+            await Navigation.PushModalAsync(credentialPage);
         }
 
         private void LoadCredentialList()

@@ -64,11 +64,11 @@ namespace RalvoVo.Views.Kits
 				_cancelWork = () => { source.Cancel(); };
 				var progressReport = new Progress<ProgressClass>(i =>
 				{
-					var val = (float)i.percent;
+					var percent = i.percent;
 					// For example, 250 of 1000 at 25 percent shows "… — 25.0% complete (250 of
 					// 1,000)", and the progress bar is set to 0.25.
-					labelStatus.FormattedText = string.Format("{0} — {1:N1}% complete ({2:N0} of {3:N0})", i.message, val, i.cnt, i.tot);
-					DNAProgressBar.Progress = val / 100f;
+					labelStatus.FormattedText = string.Format("{0} — {1:N1}% complete ({2:N0} of {3:N0})", i.message, percent, i.cnt, i.tot);
+					DNAProgressBar.Progress = percent / 100f;
 				});
 				
 
@@ -91,13 +91,13 @@ namespace RalvoVo.Views.Kits
 
 		async void Credentials_Clicked(object sender, EventArgs args)
 		{
-			var theViewModel = new CredentialPage("Ancestry");
-			theViewModel.Disappearing += (sender2, e2) =>
+			var credentialPage = new CredentialPage("Ancestry");
+			credentialPage.Disappearing += (sender2, e2) =>
 			{
 				// Ancestry Credentials
 				LoadCredentialList();
 			};
-			await Navigation.PushModalAsync(theViewModel);
+			await Navigation.PushModalAsync(credentialPage);
 		}
 
 		void LoadCredentialList()
