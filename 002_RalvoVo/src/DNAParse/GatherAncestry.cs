@@ -149,12 +149,12 @@ namespace DNAParse
 
             // AddGroupItem replaces a known match, so what was fetched for it before is carried over.
             Dictionary<string, Ancestry_matchGroups> known = (await Matches(testGuid, 0, decimal.MaxValue)).ToDictionary(x => x.matchGuid);
-            string kit = "api/kits/" + testGuid + "/matches";
+            string matchesPath = "api/kits/" + testGuid + "/matches";
             List<Ancestry_matchGroups> matches = new List<Ancestry_matchGroups>();
             int total = 0;
             for (int page = 1; page == 1 || (page - 1) * PageSize < total; page++)
             {
-                JToken list = await Send(HttpMethod.Get, kit + "?page=" + page + "&pageSize=" + PageSize + "&mincm=" + Number(mincM) + "&maxcm=" + Number(maxcM), null, token);
+                JToken list = await Send(HttpMethod.Get, matchesPath + "?page=" + page + "&pageSize=" + PageSize + "&mincm=" + Number(mincM) + "&maxcm=" + Number(maxcM), null, token);
                 total = (int)list["total"];
                 foreach (JToken m in list["matches"])
                 {
@@ -193,7 +193,7 @@ namespace DNAParse
                 {
                     if (await db.AncestryNeedSegmentInfo(testGuid, mg.matchGuid))
                     {
-                        JToken segments = await Send(HttpMethod.Get, kit + "/" + mg.matchGuid + "/segments", null, token);
+                        JToken segments = await Send(HttpMethod.Get, matchesPath + "/" + mg.matchGuid + "/segments", null, token);
                         decimal longest = segments.Any() ? segments.Max(x => (decimal)x["cm"]) : 0;
                         await db.UpdateGroupItem(testGuid, mg.matchGuid, segments.Sum(x => (decimal)x["cm"]), longest);
                         if (await db.AncestryNeedMatchDetail(testGuid, mg.matchGuid))
@@ -210,7 +210,7 @@ namespace DNAParse
                 int cnt = 0;
                 foreach (Ancestry_matchGroups mg in todo)
                 {
-                    foreach (JToken icw in await Send(HttpMethod.Get, kit + "/" + mg.matchGuid + "/icw", null, token))
+                    foreach (JToken icw in await Send(HttpMethod.Get, matchesPath + "/" + mg.matchGuid + "/icw", null, token))
                         await db.AddICWItem(new Ancestry_ICW { matchid = mg.matchGuid, icwid = (string)icw["id"], created_date = Today() });
                     await db.UpdateAncestryICW(testGuid, mg.matchGuid);
                     PCValues["ICW"].cnt = ++cnt;
@@ -225,7 +225,7 @@ namespace DNAParse
                 int cnt = 0;
                 foreach (Ancestry_matchGroups mg in todo)
                 {
-                    JToken tree = await Send(HttpMethod.Get, kit + "/" + mg.matchGuid + "/tree", null, token);
+                    JToken tree = await Send(HttpMethod.Get, matchesPath + "/" + mg.matchGuid + "/tree", null, token);
                     foreach (Ancestry_matchTrees person in TreePeople(mg.matchGuid, tree["people"]))
                         await db.AddMatchTreeItem(person);
                     await db.UpdateAncestryTree(mg.matchGuid);
@@ -241,7 +241,7 @@ namespace DNAParse
                 {
                     if (await db.AncestryNeedEthnicity(mg.matchGuid))
                     {
-                        JToken ethnicity = await Send(HttpMethod.Get, kit + "/" + mg.matchGuid + "/ethnicity", null, token);
+                        JToken ethnicity = await Send(HttpMethod.Get, matchesPath + "/" + mg.matchGuid + "/ethnicity", null, token);
                         await db.AddAncestryEthnicity(new Ancestry_matchEthnicity { loginUsername = db.Username, testGuid = testGuid, matchGuid = mg.matchGuid, ethnicity = ethnicity.ToString(Newtonsoft.Json.Formatting.None), created_date = Today() });
                     }
                     Report(progress, "Gathering ethnicity", ++cnt, matches.Count);

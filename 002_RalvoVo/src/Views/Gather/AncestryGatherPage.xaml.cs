@@ -101,7 +101,7 @@ namespace RalvoVo.Views.Gather
                 {
                     ks.Add(ksi);
                 }
-                lstStats.ItemsSource = ks; ;
+                lstStats.ItemsSource = ks;
             }
             catch (Exception ex)
             {
@@ -340,7 +340,7 @@ namespace RalvoVo.Views.Gather
                 // on, here the UI thread, so the controls can be set directly.
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percComplete = (float)i.percent;
+                    float percComplete = i.percent;
 
                     labelStatus.FormattedText = $"{i.message} — {percComplete:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
                     DNAProgressBar.Progress = percComplete / 100;
@@ -491,7 +491,7 @@ namespace RalvoVo.Views.Gather
 
                 var progressReportGF = new Progress<ProgressClass>(i =>
                 {
-                    float percComplete = (float)i.percent;
+                    float percComplete = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = $"Syncing to GF {i.message} — {percComplete:N1}% complete ({i.cnt} of {i.tot})";
                     DNAProgressBar.Progress = percComplete / 100;
@@ -591,7 +591,7 @@ namespace RalvoVo.Views.Gather
 
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percComplete = (float)i.percent;
+                    float percComplete = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = $"Running report {i.message} — {percComplete:N1}% complete ({i.cnt} of {i.tot})";
                     DNAProgressBar.Progress = percComplete / 100;

@@ -404,19 +404,18 @@ namespace RalvoVo.Views.Gather
                 // captured by this lambda and updated by every report.
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percent = (float)i.percent;
+                    float percent = i.percent;
                     labelStatus.FormattedText = string.Format("{0} — {1:N1}% complete ({2:N0} of {3:N0})", i.message, percent, i.cnt, i.tot);
                     DNAProgressBar.Progress = (percent / 100);
 
                     try
                     {
-                        var endTime = DateTime.UtcNow;
-                        TimeSpan ts = endTime - startTime;
+                        TimeSpan timeSpent = DateTime.UtcNow - startTime;
                         // Linear estimate of seconds left from elapsed time and percent done.
                         // Example: 60 seconds elapsed at 20% gives 60 / 20 × 80 = 240 seconds. At
                         // 0% this divides by zero and yields infinity, or NaN when no time has
                         // elapsed yet.
-                        double timeLeftOne = (ts.TotalSeconds / percent) * (100 - percent);
+                        double timeLeftSeconds = (timeSpent.TotalSeconds / percent) * (100 - percent);
 
                         if (percent > 1)
                         {
@@ -430,7 +429,7 @@ namespace RalvoVo.Views.Gather
                             }
                             // Adds half of the last one-percent step scaled to 100 steps. Example:
                             // a step that took 3 seconds adds 3 × 100 / 2 = 150 seconds.
-                            timeLeftOne += (timeSpentOne.TotalSeconds * 100) / 2.0;
+                            timeLeftSeconds += (timeSpentOne.TotalSeconds * 100) / 2.0;
                             prevOne = (int)percent;
                         }
 
@@ -444,7 +443,7 @@ namespace RalvoVo.Views.Gather
                                 timeSpentTen = DateTime.UtcNow - lastTimeTen;
                                 lastTimeTen = DateTime.UtcNow;
                             }
-                            timeLeftOne += (timeSpentTen.TotalSeconds * 10) / 2.0;
+                            timeLeftSeconds += (timeSpentTen.TotalSeconds * 10) / 2.0;
                             prevTen = (int)percent;
                         }
 
@@ -452,9 +451,9 @@ namespace RalvoVo.Views.Gather
                         // passes this test. TimeSpan.FromSeconds throws on NaN or on a value
                         // beyond TimeSpan's range, and the catch below swallows that so a progress
                         // update never fails.
-                        if (!Double.IsInfinity(timeLeftOne))
+                        if (!Double.IsInfinity(timeLeftSeconds))
                         {
-                            TimeSpan t = TimeSpan.FromSeconds(timeLeftOne);
+                            TimeSpan t = TimeSpan.FromSeconds(timeLeftSeconds);
                             // The day part is shown only when needed, because the hh format alone
                             // would drop whole days. Example: 90000 seconds shows as 1.01:00:00.
                             if (t.Days > 0)
@@ -703,7 +702,7 @@ namespace RalvoVo.Views.Gather
 
                 var progressReportGF = new Progress<ProgressClass>(i =>
                 {
-                    float percent = (float)i.percent;
+                    float percent = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = string.Format("Syncing to GF {0} — {1:N1}% complete ({2} of {3})", i.message, percent, i.cnt, i.tot);
                     DNAProgressBar.Progress = (percent / 100);
@@ -822,7 +821,7 @@ namespace RalvoVo.Views.Gather
 
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percent = (float)i.percent;
+                    float percent = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = string.Format("Running report {0} — {1:N1}% complete ({2} of {3})", i.message, percent, i.cnt, i.tot);
                     DNAProgressBar.Progress = (percent / 100);

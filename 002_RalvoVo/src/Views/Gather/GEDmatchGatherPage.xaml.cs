@@ -143,16 +143,16 @@ namespace RalvoVo.Views.Gather
 
         public async void Credentials_Clicked(object sender, EventArgs args)
         {
-            var p = new CredentialPage("GEDmatch");
+            var credentialPage = new CredentialPage("GEDmatch");
 
             // The credential list is rebuilt when the modal closes, so added or removed
             // credentials show up at once.
-            p.Disappearing += (sender2, e2) =>
+            credentialPage.Disappearing += (sender2, e2) =>
             {
                 LoadCredentialList();
             };
 
-            await Navigation.PushModalAsync(p);
+            await Navigation.PushModalAsync(credentialPage);
         }
 
         private void LoadCredentialList()
@@ -539,7 +539,7 @@ namespace RalvoVo.Views.Gather
                 // Create progress tracker so we can update the UI
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    var percent = (float)i.percent;
+                    var percent = i.percent;
                     labelStatus.FormattedText = $"{i.message} — {percent:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
                     DNAProgressBar.Progress = percent / 100.0f;
 
@@ -595,7 +595,7 @@ namespace RalvoVo.Views.Gather
                             labelRemaining.IsVisible = true;
                         }
                     }
-                    catch { };
+                    catch { }
 
                 });
 
@@ -837,7 +837,7 @@ namespace RalvoVo.Views.Gather
                 // Create progress tracker so we can update the UI
                 var progressReportGF = new Progress<ProgressClass>(i =>
                 {
-                    var percent = (float)i.percent;
+                    var percent = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = $"Syncing to GF {i.message} — {percent:N1}% complete ({i.cnt} of {i.tot})";
                     DNAProgressBar.Progress = percent / 100.0f;
@@ -946,7 +946,7 @@ namespace RalvoVo.Views.Gather
                 // Create progress tracker so we can update the UI
                 var progressReport = new Progress<ProgressClass>(i =>
                 {
-                    var percent = (float)i.percent;
+                    var percent = i.percent;
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = $"Running report {i.message} — {percent:N1}% complete ({i.cnt} of {i.tot})";
                     DNAProgressBar.Progress = percent / 100.0f;

@@ -174,8 +174,8 @@ namespace RalvoVo.Views.Gather
       else if (webUri.PathAndQuery.Contains("site"))
       {
         // Cookies are read while WebPage is still on the navigation stack, before it is popped.
-        string myHeritageWeb = GatherUtility.GetCookie(WebPage, "https://www.myheritage.com");
-        dc.SetCookies(myHeritageWeb);
+        string cookies = GatherUtility.GetCookie(WebPage, "https://www.myheritage.com");
+        dc.SetCookies(cookies);
         WebPage.webview.Navigated -= WebPage_webviewNavigated;
         await Application.Current.MainPage.Navigation.PopAsync();
 
@@ -191,12 +191,12 @@ namespace RalvoVo.Views.Gather
           // The picker shows names in this sorted order, and its index is used straight into
           // profileList, so both lists must keep the same order.
           profileList = dc.pil.OrderBy(x => x.name).ToList<ProfileItem>();
-          List<String> profileName = new List<String>();
+          List<String> names = new List<String>();
           foreach (ProfileItem pi in profileList)
           {
-            profileName.Add(pi.name);
+            names.Add(pi.name);
           }
-          comboProfile.ItemsSource = profileName;
+          comboProfile.ItemsSource = names;
           // Moving the index from -1 to 0 raises SelectedIndexChanged, which loads stats for the
           // first profile.
           comboProfile.SelectedIndex = 0;
@@ -225,9 +225,9 @@ namespace RalvoVo.Views.Gather
       {
         // user has successfully logged in (earlier web login); without a session cookie this is
         // the sign-in page again (a wrong password), so wait for another navigation
-        string myHeritageWeb = GatherUtility.GetCookie(WebPage, "https://www.myheritage.com");
-        if (myHeritageWeb.Length == 0) return;
-        dc.SetCookies(myHeritageWeb);
+        string cookies = GatherUtility.GetCookie(WebPage, "https://www.myheritage.com");
+        if (cookies.Length == 0) return;
+        dc.SetCookies(cookies);
         WebPage.webview.Navigated -= WebPage_webviewNavigated;
         await Application.Current.MainPage.Navigation.PopAsync();
         try
@@ -240,12 +240,12 @@ namespace RalvoVo.Views.Gather
           await dc.GatherProfiles();
           await Task.Yield();
           profileList = dc.pil.OrderBy(x => x.name).ToList<ProfileItem>();
-          List<String> profileName = new List<String>();
+          List<String> names = new List<String>();
           foreach (ProfileItem pi in profileList)
           {
-            profileName.Add(pi.name);
+            names.Add(pi.name);
           }
-          comboProfile.ItemsSource = profileName;
+          comboProfile.ItemsSource = names;
           comboProfile.SelectedIndex = 0;
           labelStatus.FormattedText = $"You are logged into MyHeritage.";
           Buttons_On();
@@ -336,7 +336,7 @@ namespace RalvoVo.Views.Gather
         // controls directly.
         var progressReport = new Progress<ProgressClass>(i =>
         {
-          float p = (float)i.percent;
+          float p = i.percent;
           labelStatus.FormattedText = $"{i.message} — {p:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
           DNAProgressBar.Progress = ((double)p) / 100;
           try
@@ -346,7 +346,7 @@ namespace RalvoVo.Views.Gather
             // done, times percent still to go. For example, 60 s at 20% gives 60 / 20 × 80 = 240
             // s. At 0% this is infinite and is skipped below. At 0% with no time elapsed it is
             // NaN, and TimeSpan.FromSeconds throws, which the empty catch absorbs.
-            var timeLeftSec = (double)timeSpent.TotalSeconds / p * (((float)100) - p);
+            var timeLeftSec = timeSpent.TotalSeconds / p * (100 - p);
             if (p > 1)
             {
               // timeSpentOne changes only when the whole-number percent moves past the last one
@@ -358,7 +358,7 @@ namespace RalvoVo.Views.Gather
               }
               // Adds 50 times the last 1% step to the estimate. For example, a 3 s step adds 150
               // s.
-              timeLeftSec += (double)timeSpentOne.TotalSeconds * 100 / 2;
+              timeLeftSec += timeSpentOne.TotalSeconds * 100 / 2;
               prevOne = (int)p;
             }
             if (p > 10)
@@ -369,7 +369,7 @@ namespace RalvoVo.Views.Gather
                 lastTimeTen = DateTime.UtcNow;
               }
               // Adds 5 times timeSpentTen to the estimate. For example, 4 s adds 20 s.
-              timeLeftSec += (double)timeSpentTen.TotalSeconds * 10 / 2;
+              timeLeftSec += timeSpentTen.TotalSeconds * 10 / 2;
               prevTen = (int)p;
             }
             if (!double.IsInfinity(timeLeftSec))
@@ -593,7 +593,7 @@ namespace RalvoVo.Views.Gather
         ProfileItem pi = profileList[comboProfile.SelectedIndex];
         var progressReportGF = new Progress<ProgressClass>(i =>
         {
-          float p = (float)i.percent;
+          float p = i.percent;
           gridStatus.IsVisible = true;
           labelStatus.FormattedText = $"Syncing to GF {i.message} — {p:N1}% complete ({i.cnt} of {i.tot})";
           DNAProgressBar.Progress = ((double)p) / 100;
@@ -686,7 +686,7 @@ namespace RalvoVo.Views.Gather
         var progressReport = new Progress<ProgressClass>(i =>
         {
           gridStatus.IsVisible = true;
-          float p = (float)i.percent;
+          float p = i.percent;
           labelStatus.FormattedText = $"Running report {i.message} — {p:N1}% complete ({i.cnt} of {i.tot})";
           DNAProgressBar.Progress = ((double)p) / 100;
         });

@@ -269,9 +269,9 @@ namespace RalvoVo.Views.Gather
                 labelStatus.FormattedText = "Canceled logging into 23andMe.";
                 labelStatus.TextColor = CommonFields.RedTextColor;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                labelStatus.FormattedText = ex1.Message;
+                labelStatus.FormattedText = ex.Message;
                 labelStatus.TextColor = CommonFields.RedTextColor;
             }
             finally
@@ -356,22 +356,22 @@ namespace RalvoVo.Views.Gather
 
                     Progress<ProgressClass> progressReport = new Progress<ProgressClass>(i =>
                     {
-                        float percent2 = i.percent;
-                        labelStatus.FormattedText = $"Gathering shares — {percent2:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
+                        float percent = i.percent;
+                        labelStatus.FormattedText = $"Gathering shares — {percent:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
                         DNAProgressBar.ProgressColor = CommonFields.GreenFillColor;
                         // percent runs from 0 to 100, but the bar takes 0 to 1. For example, 42.5
                         // becomes 0.425.
-                        DNAProgressBar.Progress = percent2 / 100;
+                        DNAProgressBar.Progress = percent / 100;
                     });
 
                     await DoShareWork(token, progressReport);
 
                     List<string> data = new List<string>();
                     int cnt = 0;
-                    foreach (ProfileItem pi2 in mel.sil)
+                    foreach (ProfileItem share in mel.sil)
                     {
                         token.ThrowIfCancellationRequested();
-                        data.Add(pi2.name);
+                        data.Add(share.name);
 
                         // Because of the post-increment, the break happens on the 502nd item, so
                         // at most 502 names are collected (cnt values 0 through 501).
@@ -390,12 +390,12 @@ namespace RalvoVo.Views.Gather
                     await Task.Yield();
                     return;
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     // The log is appended to, never overwritten, and lives beside the database.
                     using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "23andMeDebug.txt"), true))
                     {
-                        sw.WriteLine("Error gathering shares — " + ex2.Message);
+                        sw.WriteLine("Error gathering shares — " + ex.Message);
                     }
                     gridStatus.IsVisible = true;
                     labelStatus.FormattedText = "Error gathering shares.";
@@ -445,10 +445,10 @@ namespace RalvoVo.Views.Gather
                 };
                 Progress<ProgressClass> progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percent2 = i.percent;
+                    float percent = i.percent;
                     gridStatus.IsVisible = true;
-                    labelStatus.FormattedText = $"Gathering matches — {percent2:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
-                    DNAProgressBar.Progress = percent2 / 100;
+                    labelStatus.FormattedText = $"Gathering matches — {percent:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
+                    DNAProgressBar.Progress = percent / 100;
                 });
 
                 CancellationToken token = cancellationTokenSource.Token;
@@ -481,11 +481,11 @@ namespace RalvoVo.Views.Gather
                         timer.Enabled = false;
                         throw;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         timer.Enabled = false;
                         gridStatus.IsVisible = true;
-                        labelStatus.FormattedText = ex2.Message;
+                        labelStatus.FormattedText = ex.Message;
                         labelStatus.TextColor = CommonFields.RedTextColor;
                         // A non-cancel failure is swallowed here: the message stays up for 15 s,
                         // then the method continues to the "Finished" path, which may also start
@@ -504,11 +504,11 @@ namespace RalvoVo.Views.Gather
                 await Task.Yield();
                 return;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 using (StreamWriter sw = new StreamWriter(Path.Combine(AppSettings.DBFolder, "23andMeDebug.txt"), true))
                 {
-                    sw.WriteLine("Error gathering 23andMe data — " + ex2.Message);
+                    sw.WriteLine("Error gathering 23andMe data — " + ex.Message);
                 }
                 gridStatus.IsVisible = true;
                 labelStatus.FormattedText = "Error gathering 23andMe data.";
@@ -710,10 +710,10 @@ namespace RalvoVo.Views.Gather
                 };
                 Progress<ProgressClass> progressReport = new Progress<ProgressClass>(i =>
                 {
-                    float percent2 = i.percent;
+                    float percent = i.percent;
                     gridStatus.IsVisible = true;
-                    labelStatus.FormattedText = $"Running Reports — {percent2:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
-                    DNAProgressBar.Progress = percent2 / 100;
+                    labelStatus.FormattedText = $"Running Reports — {percent:N1}% complete ({i.cnt:N0} of {i.tot:N0})";
+                    DNAProgressBar.Progress = percent / 100;
                 });
                 CancellationToken token = cancellationTokenSource.Token;
 
