@@ -95,12 +95,12 @@ namespace RalvoVo
             {
                 var vGed = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
 
-                var result = PostAsJsonAsync(Genetic.Family.CLM3D.Sites.Url("https://settings.example/Setting/QuerySystem"), new { SettingKey = "DGCMac3" });
-                var result2 = PostAsJsonAsync(Genetic.Family.CLM3D.Sites.Url("https://settings.example/Setting/QuerySystem"), new { SettingKey = "DGCMac3_Beta" });
+                var releaseAnswer = PostAsJsonAsync(Genetic.Family.CLM3D.Sites.Url("https://settings.example/Setting/QuerySystem"), new { SettingKey = "DGCMac3" });
+                var betaAnswer = PostAsJsonAsync(Genetic.Family.CLM3D.Sites.Url("https://settings.example/Setting/QuerySystem"), new { SettingKey = "DGCMac3_Beta" });
                 // A missing or malformed version string throws here. The outer catch then skips
                 // the update check silently.
-                var vDGC = new Version((string)result.Data);
-                var vDGCB = new Version((string)result2.Data);
+                var vDGC = new Version((string)releaseAnswer.Data);
+                var vDGCB = new Version((string)betaAnswer.Data);
 
                 // A release update is offered only when this build is older than the release. The
                 // beta is checked only when the release check finds nothing newer.

@@ -195,50 +195,50 @@ namespace RalvoVo.ViewModels
                     }
                     else if (obj is KSSurname)
                     {
-                        var kit = obj as KSSurname;
-                        if ((kit.Surname == null || !kit.Surname.ToLower().Contains(FilterText.ToLower())) &&
-                            !kit.TreeCount.ToString().Contains(FilterText.ToLower()) &&
-                            (kit.Surname == null || !kit.Surname.Contains(FilterText.ToLower())))
+                        var surname = obj as KSSurname;
+                        if ((surname.Surname == null || !surname.Surname.ToLower().Contains(FilterText.ToLower())) &&
+                            !surname.TreeCount.ToString().Contains(FilterText.ToLower()) &&
+                            (surname.Surname == null || !surname.Surname.Contains(FilterText.ToLower())))
                             return false;
                         return true;
                     }
                     else if (obj is KSName)
                     {
-                        var kit = obj as KSName;
-                        if ((kit.Name == null || !kit.Name.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.BirthDate == null || !kit.BirthDate.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.DeathDate == null || !kit.DeathDate.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.BirthPlace == null || !kit.BirthPlace.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.DeathPlace == null || !kit.DeathPlace.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.Surname == null || !kit.Surname.ToLower().Contains(FilterText.ToLower())) &&
-                            !kit.TreeCount.ToString().Contains(FilterText.ToLower()))
+                        var name = obj as KSName;
+                        if ((name.Name == null || !name.Name.ToLower().Contains(FilterText.ToLower())) &&
+                            (name.BirthDate == null || !name.BirthDate.ToLower().Contains(FilterText.ToLower())) &&
+                            (name.DeathDate == null || !name.DeathDate.ToLower().Contains(FilterText.ToLower())) &&
+                            (name.BirthPlace == null || !name.BirthPlace.ToLower().Contains(FilterText.ToLower())) &&
+                            (name.DeathPlace == null || !name.DeathPlace.ToLower().Contains(FilterText.ToLower())) &&
+                            (name.Surname == null || !name.Surname.ToLower().Contains(FilterText.ToLower())) &&
+                            !name.TreeCount.ToString().Contains(FilterText.ToLower()))
                             return false;
                         return true;
                     }
                     else if (obj is KSTree)
                     {
-                        var kit = obj as KSTree;
-                        if ((kit.MatchName == null || !kit.MatchName.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.TreeName == null || !kit.TreeName.ToLower().Contains(FilterText.ToLower())) &&
-                            !kit.NodeCount.ToString().Contains(FilterText.ToLower()) &&
-                            !kit.cM.ToString().Contains(FilterText.ToLower()))
+                        var tree = obj as KSTree;
+                        if ((tree.MatchName == null || !tree.MatchName.ToLower().Contains(FilterText.ToLower())) &&
+                            (tree.TreeName == null || !tree.TreeName.ToLower().Contains(FilterText.ToLower())) &&
+                            !tree.NodeCount.ToString().Contains(FilterText.ToLower()) &&
+                            !tree.cM.ToString().Contains(FilterText.ToLower()))
                             return false;
                         return true;
                     }
                     else if (obj is KSMatch)
                     {
-                        var kit = obj as KSMatch;
-                        if ((kit.Name == null || !kit.Name.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.ActualRelationship == null || !kit.ActualRelationship.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.CalculatedRelationship == null || !kit.CalculatedRelationship.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.CompanyRelationship == null || !kit.CompanyRelationship.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.Contact == null || !kit.Contact.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.FamilyTree == null || !kit.FamilyTree.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.Notes == null || !kit.Notes.ToLower().Contains(FilterText.ToLower())) &&
-                            (kit.Tags == null || !string.Join("|", kit.Tags).ToLower().Contains(FilterText.ToLower())) &&
-                            !kit.SharedCM.ToString().Contains(FilterText.ToLower()) &&
-                            !kit.NumberOfSegments.ToString().Contains(FilterText.ToLower()) &&
-                            !kit.LargestCM.ToString().Contains(FilterText.ToLower()))
+                        var match = obj as KSMatch;
+                        if ((match.Name == null || !match.Name.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.ActualRelationship == null || !match.ActualRelationship.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.CalculatedRelationship == null || !match.CalculatedRelationship.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.CompanyRelationship == null || !match.CompanyRelationship.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.Contact == null || !match.Contact.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.FamilyTree == null || !match.FamilyTree.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.Notes == null || !match.Notes.ToLower().Contains(FilterText.ToLower())) &&
+                            (match.Tags == null || !string.Join("|", match.Tags).ToLower().Contains(FilterText.ToLower())) &&
+                            !match.SharedCM.ToString().Contains(FilterText.ToLower()) &&
+                            !match.NumberOfSegments.ToString().Contains(FilterText.ToLower()) &&
+                            !match.LargestCM.ToString().Contains(FilterText.ToLower()))
                             return false;
                         return true;
                     }

@@ -324,12 +324,12 @@ namespace RalvoVo.Views
 					name = "Demo Data";
 					if (SwitchAncestors.IsToggled) Ancestors = JsonConvert.DeserializeObject<List<CL_Ancestor>>(GetAsset("aSerCLM"));
 					// remove matches outside the cM range
-					var range = Matches.Values.Where(x => (x.SharedCM < mincM) || (x.SharedCM > maxcM)).ToList();
-					foreach (CL_Match m in range)
+					var removeMatches = Matches.Values.Where(x => (x.SharedCM < mincM) || (x.SharedCM > maxcM)).ToList();
+					foreach (CL_Match m in removeMatches)
 					{
 						if (Matches.ContainsKey(m.MatchID)) Matches.Remove(m.MatchID);
 					}
-					range = null;
+					removeMatches = null;
 				}
 				else if (comboKit.SelectedIndex < dkListFiltered.Count)
 				{
