@@ -43,7 +43,7 @@ namespace Genetic.Family.CLM3D
         public SortOption SortBy { get; set; }
         public InclusionThreshold Threshold { get; set; }
         public ClusterSortOption ClusterSort { get; set; }
-        public bool HightlightMidline { get; set; }
+        public bool HighlightMidline { get; set; }
         public List<string> IncludeTags { get; set; }
         public List<string> ExcludeTags { get; set; }
         public TagWeightOption TagWeight { get; set; }

@@ -32,7 +32,7 @@ namespace Genetic.Family.CLM3D
     /// 6. WriteData writes the matches in cluster order as rows and columns, members by rank; a TagWeight
     ///    lifts tagged matches within their cluster (their rank key times 1.25, 1.5 or 2). A cell is marked
     ///    where two matches are in common, coloured by the cluster when both are in it, grey otherwise;
-    ///    HightlightMidline marks the diagonal.
+    ///    HighlightMidline marks the diagonal.
     /// </summary>
     public class ClusterTool
     {
@@ -206,7 +206,7 @@ namespace Genetic.Family.CLM3D
                     .Select(c => (c.Chromosome == 23 ? "X" : c.Chromosome.ToString()) + ":" + c.Start.ToString("N0", CultureInfo.InvariantCulture) + "-" + c.End.ToString("N0", CultureInfo.InvariantCulture) + " " + c.cM.ToString(CultureInfo.InvariantCulture) + " cM"))) + "</td>");
                 for (int j = 0; j < rows.Count; j++)
                 {
-                    if (i == j) h.Append(Options.HightlightMidline ? "<td class=\"c mid\"></td>" : "<td class=\"c\"></td>");
+                    if (i == j) h.Append(Options.HighlightMidline ? "<td class=\"c mid\"></td>" : "<td class=\"c\"></td>");
                     else if (links[m.MatchID].Contains(rows[j].m)) h.Append("<td class=\"c\" style=\"background:" + (rows[i].n == rows[j].n && rows[i].n < clusters.Count ? Colour(rows[i].n) : "#bbb") + "\"></td>");
                     else h.Append("<td class=\"c\"></td>");
                 }

@@ -15,7 +15,6 @@ namespace Genetic.Family.CLM3D
         /// </summary>
         public async static Task<dynamic> MatchTags(string Token, string KitIdentifier, List<string> MatchKeys = null)
         {
-            HttpClient httpClient = new HttpClient();
             try
             {
                 dynamic data = new ExpandoObject();
@@ -32,7 +31,6 @@ namespace Genetic.Family.CLM3D
             }
             catch (Exception E)
             {
-                var m = E.Message;
 
             }
             return null;
@@ -40,7 +38,6 @@ namespace Genetic.Family.CLM3D
 
         public async static Task<dynamic> MyTags(string Token)
         {
-            HttpClient httpClient = new HttpClient();
             try
             {
                 dynamic data = new ExpandoObject();
@@ -61,7 +58,6 @@ namespace Genetic.Family.CLM3D
         /// </summary>
         public async static Task<Dictionary<string,string>> AnonNames(string Token, List<string> Names)
         {
-            HttpClient httpClient = new HttpClient();
             Dictionary<string, string> ret = new Dictionary<string, string>();
             try
             {
@@ -87,7 +83,6 @@ namespace Genetic.Family.CLM3D
         /// </summary>
         public async static Task<string> BeginSynctoGF(string Token, string UploadType, string guid)
         {
-            HttpClient httpClient = new HttpClient();
             try
             {
                 dynamic data = new ExpandoObject();
@@ -107,7 +102,6 @@ namespace Genetic.Family.CLM3D
         /// </summary>
         public async static Task<string> EndSynctoGF(string Token, string UserUploadID)
         {
-            HttpClient httpClient = new HttpClient();
             try
             {
                 dynamic data = new ExpandoObject();
@@ -123,7 +117,6 @@ namespace Genetic.Family.CLM3D
 
         public async static Task<dynamic> SyncToGF(string Token, string UserUploadID, List<object> Matches = null)
         {
-            HttpClient httpClient = new HttpClient();
             try
             {
                 dynamic data = new ExpandoObject();
@@ -138,7 +131,6 @@ namespace Genetic.Family.CLM3D
             }
             catch(Exception E)
             {
-                var m = E.Message;
                 
             }
             return null;

@@ -21,14 +21,14 @@ namespace Genetic.Family.CLM3D
                 json.TagColor = m.TagColor;
                 json.KitIdentifierList = m.KitIdentifierList;
                 json.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
-                dynamic r = await PostAsJsonAsync(GFController.baseUrl + "Match/AssociateTag", json);
-                var rId = r.Token.Value.ToString();
-                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", rId);
+                dynamic r = await PostAsJsonAsync(baseUrl + "Match/AssociateTag", json);
+                var token = r.Token.Value.ToString();
+                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
                 return Json(r);
             }
             catch
             {
-                return null!;
+                return null;
             }
         }
 
@@ -43,15 +43,15 @@ namespace Genetic.Family.CLM3D
                 json.TagText = m.TagText;
                 json.KitIdentifierList = m.KitIdentifierList;
                 json.Token = Environment.GetEnvironmentVariable("ASPNETCORE_TOKEN");
-                dynamic r = await PostAsJsonAsync(GFController.baseUrl + "Match/DisassociateTag", json);
-                var rId = r.Token.Value.ToString();
-                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", rId);
+                dynamic r = await PostAsJsonAsync(baseUrl + "Match/DisassociateTag", json);
+                var token = r.Token.Value.ToString();
+                Environment.SetEnvironmentVariable("ASPNETCORE_TOKEN", token);
                 return Json(r);
 
             }
             catch (Exception)
             {
-                return null!;
+                return null;
             }
         }
 

@@ -571,7 +571,7 @@ namespace RalvoVo.Views
 				else if (comboCluster.SelectedIndex == 1) tool.Options.ClusterSort = ClusterSortOption.Ancestor;
 				else if (comboCluster.SelectedIndex == 2) tool.Options.ClusterSort = ClusterSortOption.BranchSize;
 				else if (comboCluster.SelectedIndex == 3) tool.Options.ClusterSort = ClusterSortOption.Number;
-				tool.Options.HightlightMidline = SwitchMidline.IsToggled;
+				tool.Options.HighlightMidline = SwitchMidline.IsToggled;
 
 				// Set filter options
 				if (ViewModel.TagCollection != null)
